@@ -1,0 +1,17 @@
+/*
+ * Holds one card definition: id, display text, rarity, a once flag and kind/value modifiers.
+ */
+using System.Collections.Generic;
+
+namespace TallaDor
+{
+    public class HexDef
+    {
+        public string Id;
+        public string Name;
+        public string Desc;
+        public Rarity R;
+        public bool Once;
+        public List<KeyValuePair<HexKind, double>> Mods = new List<KeyValuePair<HexKind, double>>();
+    }
+}
