@@ -603,7 +603,7 @@ namespace TallaDor {
     static int RecipeProliferator(int level, int free, RecipeExecuteData recipe,
         int[] served, int[] incServed, ref bool incUsed) {
       if (free != AllIngredients) return level;
-      int result = 10, floor = ProductionSpray.PaintAmount(1);
+      int result = 10, floor = ProductionSpray.PaintAmount(1, 0);
       for (int i = 0; i < Math.Min(recipe.requires.Length, recipe.requireCounts.Length); i++) {
         if (recipe.requires[i] <= 0 || recipe.requireCounts[i] <= 0) continue;
         int progress = served != null && incServed != null && i < served.Length && i < incServed.Length &&

@@ -291,7 +291,7 @@ namespace TallaDor
         /// </summary>
         private void PatchOne(Harmony h, Type t)
         {
-            try { h.PatchAll(t); Log.LogInfo("patch ok: " + t.Name); }
+            try { h.CreateClassProcessor(t).Patch(); Log.LogInfo("patch ok: " + t.Name); }
             catch (Exception e) { Log.LogWarning("patch failed: " + t.Name + " :: " + e.Message); }
         }
 

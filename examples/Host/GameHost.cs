@@ -1,0 +1,71 @@
+// The start: does the host's part and no more. Like BepInEx it creates each plug-in's component on
+// a GameObject (Awake runs); like the game it begins a new game and runs frames (Update, LateUpdate,
+// OnGUI) on an advancing clock, with the plug-ins' log on the console.
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using UnityEngine;
+
+namespace Host
+{
+    public class GameHost
+    {
+        public GameHost(string root)
+        {
+            Paths.ConfigPath = Path.Combine(root, "config");
+            GameConfig.gameSaveFolder = Path.Combine(root, "save") + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(Paths.ConfigPath);
+            Directory.CreateDirectory(GameConfig.gameSaveFolder);
+        }
+
+        /// <summary>Loads every plug-in class of these assemblies, hard dependencies first, as BepInEx's chainloader does.</summary>
+        public void LoadPlugins(params Assembly[] assemblies)
+        {
+            var types = assemblies.SelectMany(a => a.GetTypes())
+                .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract && t.GetCustomAttribute<BepInPlugin>() != null)
+                .OrderBy(t => t.GetCustomAttributes<BepInDependency>().Count(d => d.Flags == BepInDependency.DependencyFlags.HardDependency));
+            foreach (Type t in types) Chainloader.Load(t);
+            if (UIRoot.instance == null) UIRoot.Create();
+        }
+
+        public void NewGame(string name = "New Game", int seed = 1234) =>
+            GameMain.StartNewGame(new GameDesc { galaxySeed = seed, creationTime = DateTime.Now }).gameName = name;
+
+        /// <summary>One frame: the clock moves by dt, the game ticks, then the Unity messages and an OnGUI pass (layout, then repaint).</summary>
+        public void Frame(float dt = 1f / 60f)
+        {
+            Time.Advance(dt);
+            if (GameMain.isRunning && !GameMain.isPaused && GameMain.data != null)
+            {
+                GameMain.gameTick++;
+                GameMain.gameTime = GameMain.gameTick / 60.0;
+                GameMain.data.GameTick(GameMain.gameTick);
+            }
+            GameObject.SendToAll("Update");
+            GameObject.SendToAll("LateUpdate");
+            Gui(EventType.Layout, Vector2.zero);
+            Gui(EventType.Repaint, Vector2.zero);
+        }
+
+        public void Gui(EventType type, Vector2 screenMouse)
+        {
+            Event.Begin(type, screenMouse);
+            GameObject.SendToAll("OnGUI");
+        }
+
+        public static void Main(string[] args)
+        {
+            ManualLogSource.LogEvent += (level, source, text) => Console.WriteLine($"[{level,-7}:{source}] {text}");
+            var host = new GameHost(Path.Combine(Path.GetTempPath(), "TallaDorHost"));
+            host.LoadPlugins(typeof(crecheng.DSPModSave.IModCanSave).Assembly, typeof(TallaDor.Plugin).Assembly);
+            host.NewGame();
+            int frames = args.Length > 0 && int.TryParse(args[0], out int n) ? n : 300;
+            for (int i = 0; i < frames; i++) host.Frame();
+            Application.RaiseQuitting();
+        }
+    }
+}

@@ -1,0 +1,66 @@
+// Test harness: boots the host example once per process (the mod's state is static and Harmony
+// patches are process-wide) and offers what a player does: frames, keys, clicks.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx.Logging;
+using Host;
+using TallaDor;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TallaDor.Tests
+{
+    public static class Harness
+    {
+        public static readonly List<string> Log = new List<string>();
+        public static GameHost Host { get; private set; }
+        public static string Root { get; private set; }
+        static readonly object gate = new object();
+
+        public static void Boot()
+        {
+            lock (gate)
+            {
+                if (Host != null) return;
+                System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
+                System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
+                ManualLogSource.LogEvent += (level, source, text) => { lock (Log) Log.Add(text); };
+                Root = Path.Combine(Path.GetTempPath(), "TallaDorTests-" + Guid.NewGuid().ToString("N"));
+                Host = new GameHost(Root);
+                Host.LoadPlugins(typeof(crecheng.DSPModSave.IModCanSave).Assembly, typeof(Plugin).Assembly);
+            }
+        }
+
+        /// <summary>A fresh new game, attached by one live frame.</summary>
+        public static void NewGame(string name = "New Game")
+        {
+            Boot();
+            if (HexState.Drawing) DrawUI.Close();
+            Effects.HardOff = false; Effects.SafeMode = false; Effects.PaintEnabled = true;
+            Host.NewGame(name);
+            Frame();
+        }
+
+        public static void Frame(float dt = 1f / 60f) => Host.Frame(dt);
+        public static void Frames(int n, float dt = 1f / 60f) { for (int i = 0; i < n; i++) Host.Frame(dt); }
+
+        public static void Press(KeyCode key) { Input.PressKey(key); Frame(); }
+
+        /// <summary>Clicks a point of the draw screen's 1280x720 canvas, as the mouse would on a 1920x1080 screen.</summary>
+        public static void ClickCanvas(float x, float y)
+        {
+            float s = Math.Min(1.5f, Math.Min(Screen.width / 1304f, Screen.height / 744f));
+            var p = new Vector2((Screen.width - 1280f * s) / 2f + s * x, (Screen.height - 720f * s) / 2f + s * y);
+            Host.Gui(EventType.MouseDown, p);
+            Host.Gui(EventType.MouseUp, p);
+        }
+
+        public static bool Logged(string text) { lock (Log) return Log.Any(l => l != null && l.Contains(text)); }
+        public static int LogMark() { lock (Log) return Log.Count; }
+        public static bool LoggedSince(int mark, string text) { lock (Log) return Log.Skip(mark).Any(l => l != null && l.Contains(text)); }
+    }
+}

@@ -1,0 +1,19 @@
+using System.Linq;
+using Xunit;
+
+namespace TallaDor.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void StartBuildsTheCatalogueAndANewGameAttachesWithOneDraw()
+        {
+            Harness.NewGame();
+            Assert.Equal(58, Catalog.All.Count);
+            Assert.True(Harness.Logged("1.0.10 installed, hexes=58, build=standard-draws"));
+            Assert.True(Harness.Logged("save loaded: New Game (owned=0, pending=1)"));
+            Assert.False(Harness.Logged("awake:"));
+            Assert.Equal(1, HexState.Pending);
+        }
+    }
+}
