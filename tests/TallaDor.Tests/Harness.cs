@@ -59,6 +59,22 @@ namespace TallaDor.Tests
             Host.Gui(EventType.MouseUp, p);
         }
 
+        /// <summary>Card i's centre on the canvas.</summary>
+        public static void ClickCard(int i) => ClickCanvas(296f + 344f * i, 364.2f);
+
+        /// <summary>Takes a card as a player does: the offer shows it first, F8 opens the screen, the fade-in passes, a click picks it.</summary>
+        public static void TakeCard(string id)
+        {
+            if (HexState.Pending <= 0) HexState.Pending = 1;
+            string[] others = Catalog.All.Select(c => c.Id).Where(c => c != id && !HexState.Owned.Contains(c) && c != "goliath").Take(2).ToArray();
+            HexState.Options = new[] { id, others[0], others[1] };
+            HexState.NeedRoll = false;
+            if (!HexState.Drawing) Press(KeyCode.F8);
+            Frames(20);
+            ClickCard(0);
+            Assert.Contains(id, HexState.Owned.Concat(HexState.OnceDone));
+        }
+
         public static bool Logged(string text) { lock (Log) return Log.Any(l => l != null && l.Contains(text)); }
         public static int LogMark() { lock (Log) return Log.Count; }
         public static bool LoggedSince(int mark, string text) { lock (Log) return Log.Skip(mark).Any(l => l != null && l.Contains(text)); }

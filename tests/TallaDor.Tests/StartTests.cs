@@ -15,5 +15,14 @@ namespace TallaDor.Tests
             Assert.False(Harness.Logged("awake:"));
             Assert.Equal(1, HexState.Pending);
         }
+
+        [Fact]
+        public void ACardTakenOnTheDrawScreenIsOwned()
+        {
+            Harness.NewGame();
+            Harness.TakeCard("weapon_all");
+            Assert.True(Harness.Logged("picked weapon_all, owned=1"));
+            Assert.Equal(0, HexState.Pending);
+        }
     }
 }
