@@ -178,7 +178,7 @@ public static partial class LDB
         int[] mined = { 1001, 1002, 1003, 1004, 1005, 1006, 1007, 1014 };
         for (int i = 0; i < mined.Length; i++)
         {
-            var desc = new PrefabDesc();
+            var desc = new PrefabDesc { colliders = new[] { new ColliderData { radius = 1.5f } } };
             var model = new ModelProto { ID = modelList.Count + 1, name = "Vein " + (i + 1), prefabDesc = desc };
             modelList.Add(model);
             veinList.Add(new VeinProto { ID = i + 1, name = "Vein " + (i + 1), description = "Yields item " + mined[i], MiningItem = mined[i], ModelIndex = model.ID, ModelCount = 1, prefabDesc = desc });

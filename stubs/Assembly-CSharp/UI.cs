@@ -30,6 +30,12 @@ public partial class UIRoot : MonoBehaviour
         game.mechaWindow._OnCreate();
         game.mechaWindow.gameObject.SetActive(false);
         game.planetDetail = NewChild<UIPlanetDetail>(game.transform, "Planet Detail");
+        if (Configs.builtin == null)
+        {
+            var tipPrefab = new GameObject("Button Tip Prefab", typeof(RectTransform));
+            tipPrefab.SetActive(false);
+            Configs.builtin = new Configs { uiButtonTipPrefab = tipPrefab.AddComponent<UIButtonTip>() };
+        }
         return instance;
     }
 

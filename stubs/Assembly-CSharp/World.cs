@@ -601,6 +601,7 @@ public static partial class GameMain
         galaxy = game.galaxy;
         localPlanet = game.localPlanet;
         localStar = game.localPlanet?.star;
+        gpuiManager = new GPUInstancingManager { activeFactory = game.localPlanet?.factory };
         gameTick = tick;
         gameTime = tick / 60.0;
         isLoading = false;
