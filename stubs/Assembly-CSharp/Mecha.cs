@@ -10,13 +10,13 @@ public partial class Mecha
     public Player player;
     public GameHistoryData history;
     public int coreLevel;
-    public double coreEnergy, coreEnergyCap, reactorPowerGen;
-    public float walkSpeed, jumpSpeed, maxSailSpeed, maxWarpSpeed;
+    public double coreEnergy = 1e8, coreEnergyCap = 1e8, reactorPowerGen;
+    public float walkSpeed = 8f, jumpSpeed = 30f, maxSailSpeed = 2000f, maxWarpSpeed = 480000f;
 
     // Durability in hp units; hpRecover is units per second, hpRecoverCD is ticks of delay after a hit.
-    public int hp, hpMax, hpMaxUpgrade, hpRecover, hpRecoverCD;
+    public int hp = 300000, hpMax = 300000, hpMaxUpgrade, hpRecover = 500, hpRecoverCD;
     double hpRecoverCarry;
-    public long energyShieldCapacity, energyShieldEnergy, energyShieldEnergyRate = 1, energyShieldRechargeSpeed;
+    public long energyShieldCapacity = 1000000, energyShieldEnergy = 1000000, energyShieldEnergyRate = 1, energyShieldRechargeSpeed = 1000;
 
     public bool laserActive;
     public double laserEnergy, laserEnergyCapacity;
