@@ -1646,7 +1646,7 @@ namespace TallaDor {
             // ApplyHpLayer can unwind it on its legacy path. The key is then removed.
             if (migBase >= 0) { double adu = m.hpMax - migBase; BSet("hp#f", adu > 0 ? adu : 0); HexState.Bases.Remove("hpLegacyBase"); }
             double qMul = CollectAllStatsMultiplier();
-            double legMul = qMul * HexNew.CrownSpeedMul() * HexNew.TempSpeedMul();
+            double legMul = qMul / HexNew.CrownStatMul() * HexNew.CrownSpeedMul() * HexNew.TempSpeedMul();
 
             ApplyHpLayer(m, 0);
             ApplyShieldLayer(m, qMul);
