@@ -101,7 +101,8 @@ public partial struct GeneralProjectile { public int id, damage, life, lifemax; 
 
 public partial class SkillSystem
 {
-    public static int[] HpMaxByModelIndex = new int[0], HpUpgradeByModelIndex = new int[0];
+    // Durability by model: the model's hp; enemies gain a tenth of it per evolve level.
+    public static int[] HpMaxByModelIndex = ModelTable(m => m.HpMax), HpUpgradeByModelIndex = ModelTable(m => m.prefabDesc != null && m.prefabDesc.isEnemy ? m.HpMax / 10 : 0);
     static EvolveData noEvolve;
 
     public GameHistoryData history;
@@ -118,6 +119,15 @@ public partial class SkillSystem
         if (SpaceSector.IsSectorAstro(astroId)) return sector?.enemyPool;
         if (factory == null && (uint)astroId < (uint)astroFactories.Length) factory = astroFactories[astroId];
         return factory?.enemyPool;
+    }
+
+    static int[] ModelTable(Func<ModelProto, int> value)
+    {
+        int length = 1;
+        foreach (ModelProto model in LDB.models.dataArray) length = Math.Max(length, model.ID + 1);
+        var table = new int[length];
+        foreach (ModelProto model in LDB.models.dataArray) table[model.ID] = value(model);
+        return table;
     }
 
     static bool Alive(EnemyData[] enemies, int id) => enemies != null && id > 0 && id < enemies.Length && enemies[id].id == id;
@@ -330,20 +340,51 @@ public partial class CombatModuleComponent
 {
     public struct FleetPose { public Vector3 position; public Quaternion rotation; }
 
+    public const int LaunchSlots = 8, GroundFleetProto = 1, SpaceFleetProto = 2;
     public bool isSpace;
     public int fleetCount;
     public Transform[] launchTemplates = new Transform[0];
     public ModuleFleet[] moduleFleets = new ModuleFleet[0];
     public FleetPose[] moduleFleetPoses = new FleetPose[0];
 
-    // One fleet slot per launch template; each slot takes its template's local pose.
+    public CombatModuleComponent() { }
+
+    // A mecha's module: one launch template per native fleet slot, side by side.
+    public CombatModuleComponent(bool isSpace)
+    {
+        this.isSpace = isSpace;
+        launchTemplates = new Transform[LaunchSlots];
+        for (int i = 0; i < LaunchSlots; i++)
+        {
+            launchTemplates[i] = new GameObject((isSpace ? "space" : "ground") + " launch " + i).transform;
+            launchTemplates[i].localPosition = new Vector3(2f * i - LaunchSlots + 1f, 0f, -2f);
+        }
+    }
+
+    // One fleet slot per launch template (or per slot already held); a new slot carries the module's
+    // fleet with its fighters, and every slot takes its template's local pose.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup(int fleetCount, GameData gameData)
     {
         Transform[] templates = launchTemplates;
-        int capacity = templates.Length;
-        moduleFleets = new ModuleFleet[capacity];
-        moduleFleetPoses = new FleetPose[capacity];
+        int capacity = Math.Max(templates.Length, moduleFleets.Length);
+        if (moduleFleets.Length < capacity)
+        {
+            int held = moduleFleets.Length;
+            Array.Resize(ref moduleFleets, capacity);
+            for (int i = held; i < capacity; i++)
+            {
+                ModuleFleet fleet = ModuleFleet.Create(isSpace ? SpaceFleetProto : GroundFleetProto);
+                if (isSpace)
+                {
+                    fleet.SetItemId(-1, ItemProto.kFighterSpaceSmallIds[0], ECraftSize.ECS_Small);
+                    fleet.SetItemId(-1, ItemProto.kFighterSpaceLargeIds[0], ECraftSize.ECS_Large);
+                }
+                else fleet.SetItemId(-1, ItemProto.kFighterGroundIds[0]);
+                moduleFleets[i] = fleet;
+            }
+        }
+        if (moduleFleetPoses.Length < capacity) moduleFleetPoses = new FleetPose[capacity];
         for (int i = 0; i < capacity; i++)
         {
             moduleFleetPoses[i].position = templates[i].localPosition;

@@ -19,25 +19,25 @@ public partial class Mecha
     public long energyShieldCapacity, energyShieldEnergy, energyShieldEnergyRate = 1, energyShieldRechargeSpeed;
 
     public bool laserActive;
-    public double laserEnergy, laserEnergyCapacity;
-    public int laserLocalDamage, laserSpaceDamage, laserLocalInterval, laserSpaceInterval, laserLocalEnergyCost, laserSpaceEnergyCost;
-    public float laserLocalAttackRange, laserSpaceAttackRange;
+    public double laserEnergy, laserEnergyCapacity = 1_000_000;
+    public int laserLocalDamage = 100, laserSpaceDamage = 100, laserLocalInterval = 20, laserSpaceInterval = 20, laserLocalEnergyCost = 2000, laserSpaceEnergyCost = 2000;
+    public float laserLocalAttackRange = 40f, laserSpaceAttackRange = 400f;
 
     // Guns: ROF is rounds per minute, muzzle count is shots per round.
-    public float bulletLocalAttackRange, bulletSpaceAttackRange, cannonLocalAttackRange, cannonSpaceAttackRange;
-    public float missileLocalAttackRange, missileSpaceAttackRange, plasmaLocalAttackRange, plasmaSpaceAttackRange;
+    public float bulletLocalAttackRange = 40f, bulletSpaceAttackRange = 400f, cannonLocalAttackRange = 50f, cannonSpaceAttackRange = 500f;
+    public float missileLocalAttackRange = 60f, missileSpaceAttackRange = 600f, plasmaLocalAttackRange = 50f, plasmaSpaceAttackRange = 500f;
     public int bulletROF = 600, cannonROF = 120, plasmaROF = 300, missileROF = 60;
     public int bulletMuzzleCount = 1, cannonMuzzleCount = 1, plasmaMuzzleCount = 1, missileMuzzleCount = 1;
 
     // Ammo: slots are 1-based over ammoStorage.grids; the chamber holds the loaded rounds.
     public const int RoundsPerAmmoItem = 10;
-    public StorageComponent ammoStorage;
+    public StorageComponent ammoStorage = new StorageComponent(3);
     public EAmmoType activeAmmoType;
     public bool autoReplenishAmmo;
     public int ammoSelectSlot = 1, ammoSelectSlotState;
     public int ammoItemId, ammoInc, ammoBulletCount, ammoMuzzleFire, ammoRoundFire, ammoMuzzleIndex;
 
-    public CombatModuleComponent groundCombatModule, spaceCombatModule;
+    public CombatModuleComponent groundCombatModule = new CombatModuleComponent(false), spaceCombatModule = new CombatModuleComponent(true);
 
     // Field cap plus the upgrade share (full at 150000), times the global hp scale.
     public int hpMaxApplied

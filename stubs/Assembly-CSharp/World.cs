@@ -561,7 +561,16 @@ public partial class GameData
             player.package.size = 80;
             player.package.grids = new StorageComponent.GRID[80];
         }
+        player.mecha.groundCombatModule.Setup(CombatModuleComponent.LaunchSlots, data);
+        player.mecha.spaceCombatModule.Setup(CombatModuleComponent.LaunchSlots, data);
         data.mainPlayer = player;
+        // One skill system for the sector and every planet: combat stats, projectiles and damage.
+        var skills = new SkillSystem { history = data.history, astroFactories = new PlanetFactory[planet.id + 1] };
+        data.spaceSector = new SpaceSector { skillSystem = skills };
+        skills.sector = data.spaceSector;
+        skills.astroFactories[planet.id] = factory;
+        factory.skillSystem = skills;
+        factory.enemySystem = new EnemyGroundSystem();
         return data;
     }
 
