@@ -232,6 +232,11 @@ namespace TallaDor.Tests
             Fs.ejectorPool[ej].InternalUpdate(1f, Used);
             Fs.siloPool[si].InternalUpdate(1f, Used);
             Assert.Equal((30000, 30000), (Fs.ejectorPool[ej].time, Fs.siloPool[si].time));
+            int gen = F.powerSystem.NewGeneratorComponent(Entity(2204), LDB.items.Select(2204).prefabDesc);
+            ref PowerGeneratorComponent burner = ref F.powerSystem.genPool[gen];
+            (burner.genEnergyPerTick, burner.fuelId, burner.fuelCount, burner.fuelInc) = (1000, 1006, 10, 40);
+            Assert.Equal(3000, burner.EnergyCap_Fuel());
+            Assert.Equal(1.5, burner.fuelYield);
         }
 
         [Fact]
@@ -258,6 +263,26 @@ namespace TallaDor.Tests
             F.EntityFastTakeOut(entity, true);
             StorageComponent.GRID grid = GameMain.mainPlayer.package.grids.First(g => g.itemId == 1802);
             Assert.Equal((3, 12), (grid.count, grid.inc));
+
+            var path = new CargoPath { id = 1, pathLength = 100 };
+            path.InsertChunk(0, 100, 1);
+            F.cargoTraffic.pathPool[1] = path; F.cargoTraffic.pathCursor = 2;
+            F.cargoTraffic.beltPool[1] = new BeltComponent { id = 1, segPathId = 1 }; F.cargoTraffic.beltCursor = 2;
+            int fr = Fractionator(1000, 1007, 1f);
+            Fs.fractionatorPool[fr].belt2 = 1;
+            Fs.fractionatorPool[fr].progress = 9999;
+            Fs.fractionatorPool[fr].InternalUpdate(F, 1f, F.entitySignPool, Made, Used);
+            Assert.Equal((1007, 4), (path.cargos[0].item, (int)path.cargos[0].inc));
+
+            int gen = F.powerSystem.NewGeneratorComponent(Entity(2208), LDB.items.Select(2208).prefabDesc);
+            ref PowerGeneratorComponent receiver = ref F.powerSystem.genPool[gen];
+            (receiver.productId, receiver.productHeat, receiver.warmup) = (1801, 1000, 1f);
+            receiver.GameTick_Gamma(3000, false, Made, F);
+            var window = new UnityEngine.GameObject("receiver").AddComponent<UIPowerGeneratorWindow>();
+            (window.powerSystem, window.factory, window.generatorId) = (F.powerSystem, F, gen);
+            window.OnProductButtonClick();
+            Player player = GameMain.mainPlayer;
+            Assert.Equal((1801, 3, 12), (player.inhandItemId, player.inhandItemCount, player.inhandItemInc));
 
             // level 4 spray costs +150 % power natively; the card keeps a quarter of that
             asm.served[0] = 4; asm.incServed[0] = 16;
