@@ -428,7 +428,8 @@ public partial class UIResAmountEntry : MonoBehaviour
 public partial class UIPlanetDetail : MonoBehaviour
 {
     public PlanetData planet;
-    public Sprite sprite8, sprite9;
+    // The wind and light row icons (assets of the window in the game).
+    public Sprite sprite8 = new Sprite { name = "wind" }, sprite9 = new Sprite { name = "light" };
     public int resCount;
     public int highlightVeinType;
     List<UIResAmountEntry> entries = new List<UIResAmountEntry>();
