@@ -37,22 +37,43 @@ namespace TallaDor.Tests
             DrawUI.Close();
         }
 
-        /// <summary>Kills Dark Fog units on the planet with a lethal hit from the given caster, as the skill system does.</summary>
-        static void KillDarkFog(int count, ETargetType caster)
+        const int LocalHive = 1000000, FarHive = 1000001;
+
+        /// <summary>The planet's and the space sector's skill system, with a hive at the local star and one at another star.</summary>
+        static SkillSystem Skills()
         {
             PlanetFactory f = Factory;
-            if (f.skillSystem == null)
-            {
-                f.skillSystem = new SkillSystem { history = H, astroFactories = new PlanetFactory[f.planetId + 1] };
-                f.skillSystem.astroFactories[f.planetId] = f;
-            }
-            int model = LDB.enemies.Select(1).ModelIndex;
+            if (f.skillSystem != null) return f.skillSystem;
+            var sector = GameMain.data.spaceSector = new SpaceSector();
+            sector.dfHivesByAstro = new[] { new EnemyDFHiveSystem { starData = GameMain.localStar }, new EnemyDFHiveSystem { starData = new StarData { id = 2, index = 1 } } };
+            f.skillSystem = sector.skillSystem = new SkillSystem { history = H, sector = sector, astroFactories = new PlanetFactory[f.planetId + 1] };
+            f.skillSystem.astroFactories[f.planetId] = f;
+            return f.skillSystem;
+        }
+
+        static EnemyData Unit(int id, int astroId) => new EnemyData { id = id, unitId = 1, modelIndex = LDB.enemies.Select(1).ModelIndex, astroId = astroId, originAstroId = astroId };
+
+        /// <summary>Kills Dark Fog units on the planet (or in the local hive) with a lethal hit from the given caster, as the skill system does.</summary>
+        static void KillDarkFog(int count, ETargetType caster, bool inSpace = false)
+        {
+            SkillSystem skills = Skills();
+            PlanetFactory f = Factory;
             for (int i = 0; i < count; i++)
             {
-                f.enemyPool[1] = new EnemyData { id = 1, unitId = 1, modelIndex = model, astroId = f.planetId };
-                f.enemyCursor = Math.Max(f.enemyCursor, 2);
-                var target = new SkillTargetLocal { id = 1, type = ETargetType.Enemy };
-                f.skillSystem.DamageGroundObjectByLocalCaster(f, 1_000_000, 1, ref target, new SkillTargetLocal { id = 1, type = caster });
+                if (inSpace)
+                {
+                    skills.sector.enemyPool[1] = Unit(1, LocalHive);
+                    skills.sector.enemyCursor = Math.Max(skills.sector.enemyCursor, 2);
+                    var target = new SkillTarget { id = 1, type = ETargetType.Enemy, astroId = LocalHive };
+                    skills.DamageObject(1_000_000, 1, ref target, new SkillTarget { id = 1, type = caster, astroId = LocalHive });
+                }
+                else
+                {
+                    f.enemyPool[1] = Unit(1, f.planetId);
+                    f.enemyCursor = Math.Max(f.enemyCursor, 2);
+                    var target = new SkillTargetLocal { id = 1, type = ETargetType.Enemy };
+                    skills.DamageGroundObjectByLocalCaster(f, 1_000_000, 1, ref target, new SkillTargetLocal { id = 1, type = caster });
+                }
             }
         }
 
@@ -141,6 +162,20 @@ namespace TallaDor.Tests
         }
 
         [Fact]
+        public void RemovingEscapePlanMidEscapeTakesTheShieldAndSpeedBack()
+        {
+            Harness.NewGame();
+            Harness.TakeCard("escape_plan");
+            float[] s0 = Speeds();
+            long cap0 = M.energyShieldCapacity;
+            M.TakeDamage(M.hp - 50000);
+            Assert.Equal(cap0 + 1_000_000, M.energyShieldCapacity);
+            Remove("escape_plan");
+            Assert.Equal(cap0, M.energyShieldCapacity);
+            AssertScaled(s0, Speeds(), 1);
+        }
+
+        [Fact]
         public void CritDefHalvesEveryHitAtFullCritChanceAndCritDoubleBlocksIt()
         {
             Harness.NewGame();
@@ -175,11 +210,12 @@ namespace TallaDor.Tests
             int hp0 = M.hpMaxApplied;
             KillDarkFog(3, ETargetType.Player);
             KillDarkFog(2, ETargetType.Craft);
+            KillDarkFog(1, ETargetType.Player, inSpace: true);
             KillDarkFog(4, ETargetType.None);
             Tick();
-            Assert.Equal(hp0 + 5 * 5 * U, M.hpMaxApplied);
+            Assert.Equal(hp0 + 6 * 5 * U, M.hpMaxApplied);
             Harness.TakeCard("stack_boost");
-            Assert.Equal(hp0 + 5 * 5 * 2 * U, M.hpMaxApplied);
+            Assert.Equal(hp0 + 6 * 5 * 2 * U, M.hpMaxApplied);
             Remove("kill_hp");
             Assert.Equal(hp0, M.hpMaxApplied);
         }
@@ -249,12 +285,16 @@ namespace TallaDor.Tests
             Harness.TakeCard("lonely_warrior");
             float[] drones0 = DroneRatios();
             PlanetFactory f = Factory;
-            for (int k = 1; k <= 5; k++) f.enemyPool[k] = new EnemyData { id = k, unitId = 1, modelIndex = LDB.enemies.Select(1).ModelIndex, astroId = f.planetId };
+            for (int k = 1; k <= 5; k++) f.enemyPool[k] = Unit(k, f.planetId);
             f.enemyCursor = 6;
+            SpaceSector sector = Skills().sector;
+            sector.enemyPool[1] = Unit(1, LocalHive);
+            sector.enemyPool[2] = Unit(2, FarHive);
+            sector.enemyCursor = 3;
             Tick();
             float[] now = DroneRatios();
             AssertScaled(new[] { drones0[0], drones0[3] }, new[] { now[0], now[3] }, 1);
-            AssertScaled(new[] { drones0[1], drones0[2], drones0[4], drones0[5] }, new[] { now[1], now[2], now[4], now[5] }, 1.0005);
+            AssertScaled(new[] { drones0[1], drones0[2], drones0[4], drones0[5] }, new[] { now[1], now[2], now[4], now[5] }, 1.0006);
             Remove("lonely_warrior");
             Tick();
             AssertScaled(drones0, DroneRatios(), 1);
