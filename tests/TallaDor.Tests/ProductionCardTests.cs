@@ -104,6 +104,24 @@ namespace TallaDor.Tests
         }
 
         [Fact]
+        public void F10PausesCritsAndFreeCyclesUntilPressedAgain()
+        {
+            Harness.NewGame();
+            int a = Assembler(Recipe(new[] { 1801 }, 1802, 1));
+            Take("crit_prod", "crit_def", "critical_chance", "endless_recursion");
+            ref AssemblerComponent asm = ref Fs.assemblerPool[a];
+            asm.served[0] = 2;
+
+            Harness.Press(UnityEngine.KeyCode.F10);
+            asm.InternalUpdate(1f, Made, Used);
+            Assert.Equal((1, 1), (asm.produced[0], asm.served[0]));
+
+            Harness.Press(UnityEngine.KeyCode.F10);
+            asm.InternalUpdate(1f, Made, Used);
+            Assert.Equal((3, 1), (asm.produced[0], asm.served[0]));
+        }
+
+        [Fact]
         public void OverloadTriplesMachineSpeedsAndRaisesTheirPowerByHalf()
         {
             Harness.NewGame();
