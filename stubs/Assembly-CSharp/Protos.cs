@@ -173,6 +173,7 @@ public static partial class LDB
         Item(5111, "Space Fighter", EItemType.Fighter, new PrefabDesc { isCraftUnit = true, craftUnitAttackRange0 = 400f, craftUnitAttackRange1 = 800f }, 1000);
         Item(5112, "Space Frigate", EItemType.Fighter, new PrefabDesc { isCraftUnit = true, craftUnitAttackRange0 = 800f, craftUnitAttackRange1 = 1600f }, 8000);
         for (int i = 1; i <= 6; i++) Item(6000 + i, "Matrix " + i, EItemType.Matrix);
+        Item(1601, "Magazine", EItemType.Component);
 
         var veinList = new List<VeinProto>();
         int[] mined = { 1001, 1002, 1003, 1004, 1005, 1006, 1007, 1014 };
