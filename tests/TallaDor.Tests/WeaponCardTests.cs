@@ -42,12 +42,12 @@ namespace TallaDor.Tests
 
         static ref CombatStat StatOf(SkillTarget enemy) => ref Skills.combatStats.buffer[GameMain.data.spaceSector.enemyPool[enemy.id].combatStatId];
 
-        /// <summary>The hp a Dark Fog unit loses to one hit of the given damage from the mecha.</summary>
-        static int HitFromMecha(SkillTarget enemy, int damage)
+        /// <summary>The hp a Dark Fog unit loses to one hit of the given damage from the mecha (or another caster).</summary>
+        static int HitFromMecha(SkillTarget enemy, int damage, ETargetType caster = ETargetType.Player)
         {
             Skills.AddCombatStatHPIncoming(ref enemy, 0);
             int before = StatOf(enemy).hp;
-            Skills.DamageObject(damage, 1, ref enemy, new SkillTarget { type = ETargetType.Player, astroId = enemy.astroId });
+            Skills.DamageObject(damage, 1, ref enemy, new SkillTarget { type = caster, astroId = enemy.astroId });
             return before - StatOf(enemy).hp;
         }
 
@@ -115,7 +115,8 @@ namespace TallaDor.Tests
             SkillTarget enemy = SpaceEnemy(3);
             Assert.Equal(700, HitFromMecha(enemy, 1000));
             Harness.TakeCard("penetrate");
-            Assert.Equal(1000, HitFromMecha(enemy, 1000));
+            Assert.Equal((1000, 1000), (HitFromMecha(enemy, 1000), HitFromMecha(enemy, 1000, ETargetType.Craft)));
+            Assert.Equal(700, HitFromMecha(enemy, 1000, ETargetType.Enemy));
             RemoveCard("penetrate");
             Assert.Equal(700, HitFromMecha(enemy, 1000));
         }
@@ -144,8 +145,9 @@ namespace TallaDor.Tests
             Harness.Frames(119 * 60);
             Assert.Equal(2000, HitFromMecha(enemy, 1000));
             Harness.Frames(61);
-            Assert.Equal(1000, HitFromMecha(enemy, 1000));
             Assert.False(Effects.KillBuffActive());
+            Effects.ActivateKillBuff(); // refused: the 600 s cooldown still runs
+            Assert.Equal(1000, HitFromMecha(enemy, 1000));
         }
 
         [Fact]
