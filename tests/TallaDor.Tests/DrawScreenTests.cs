@@ -147,7 +147,7 @@ namespace TallaDor.Tests
         public void WithAllSlotsFullAPickShowsTheNoticeAndTakesNothing()
         {
             Harness.NewGame();
-            string[] ten = { "weapon_all", "stack_boost", "crit_def", "drone_all", "power_cut", "never_stop_guide", "vein", "shield_from_hp", "zealot", "move_all" };
+            string[] ten = { "weapon_all", "stack_boost", "crit_def", "drone_all", "never_stop_guide", "vein", "shield_from_hp", "kinetic_to_blast", "blast_to_energy", "move_all" };
             HexState.Owned.AddRange(ten);
             Harness.Frames(30);
             OpenOn("turret", "purist", "regen_ocean");
@@ -185,8 +185,7 @@ namespace TallaDor.Tests
             Harness.Frames(20);
             ClickHeaderClose();
             Assert.False(HexState.Drawing);
-            Harness.Press(KeyCode.F8);
-            Harness.Frames(20);
+            OpenOn("zealot", "vein", "stack_boost");
             Harness.ClickCard(2);
             Assert.Equal(new[] { "vh_open", "vh_refresh", "vh_remove", "vh_close", "vh_open", "vh_pick" },
                 Played.Skip(mark).Where(n => n != "vh_hover"));
