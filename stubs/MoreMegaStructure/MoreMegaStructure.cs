@@ -109,7 +109,7 @@ namespace MoreMegaStructure
         public static bool EjectorUpdatePatch(ref uint __result)
         {
             int star = GameMain.localPlanet?.star != null ? GameMain.localPlanet.star.index : -1;
-            if (star < 0 || star >= StarMegaStructureType.Length) return true;
+            if (star < 0 || star >= GameMain.galaxy.starCount) return true;
             if (StarMegaStructureType[star] == (int)EMegaType.DysonSphere) return true;
             __result = 0u;
             return false;
@@ -128,7 +128,7 @@ namespace MoreMegaStructure
             if (type == (int)EMegaType.DysonSphere) return true;
             __instance.warmup = energy > 0 ? Math.Min(1f, __instance.warmup + 0.01f) : Math.Max(0f, __instance.warmup - 0.01f);
             int mega;
-            if (__instance.productId <= 0 || __instance.productHeat <= 0) return false;
+            if (__instance.productId <= 0) return false;
             if (!ReceiverPatchers.ProductId2MegaType.TryGetValue(__instance.productId, out mega) || mega != type) return false;
             ref float stock = ref __instance.productCount;
             stock += (float)(energy * __instance.warmup / (double)__instance.productHeat);
