@@ -108,6 +108,7 @@ namespace MoreMegaStructure
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static bool EjectorUpdatePatch(ref uint __result)
         {
+            EnsureBound();
             int star = GameMain.localPlanet?.star != null ? GameMain.localPlanet.star.index : -1;
             if (star < 0 || star >= GameMain.galaxy.starCount) return true;
             if (StarMegaStructureType[star] == (int)EMegaType.DysonSphere) return true;

@@ -79,8 +79,10 @@ namespace TallaDor.Tests
             Harness.Frames(30);
             Assert.True(Compat.Mms);
             Assert.True(Catalog.CanOffer(goliath));
-            Assert.True(Harness.Logged("mms bridge installed"));
+            Assert.True(Harness.Logged("mms bridge installed, hooks=17"));
+            Assert.True(Harness.Logged("compat: MMS detected late"));
             Assert.False(Harness.LoggedSince(mark, "mms bridge failed"));
+            Assert.False(Harness.LoggedSince(mark, "mms bridge: patch"));
             Harness.TakeCard("goliath");
             Assert.True(MmsBridge.Active);
         }
