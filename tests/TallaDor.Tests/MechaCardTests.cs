@@ -43,9 +43,10 @@ namespace TallaDor.Tests
         static SkillSystem Skills()
         {
             PlanetFactory f = Factory;
+            SpaceSector sector = f.skillSystem?.sector ?? (GameMain.data.spaceSector = new SpaceSector());
+            if (sector.dfHivesByAstro.Length < 2)
+                sector.dfHivesByAstro = new[] { new EnemyDFHiveSystem { starData = GameMain.localStar }, new EnemyDFHiveSystem { starData = new StarData { id = 2, index = 1 } } };
             if (f.skillSystem != null) return f.skillSystem;
-            var sector = GameMain.data.spaceSector = new SpaceSector();
-            sector.dfHivesByAstro = new[] { new EnemyDFHiveSystem { starData = GameMain.localStar }, new EnemyDFHiveSystem { starData = new StarData { id = 2, index = 1 } } };
             f.skillSystem = sector.skillSystem = new SkillSystem { history = H, sector = sector, astroFactories = new PlanetFactory[f.planetId + 1] };
             f.skillSystem.astroFactories[f.planetId] = f;
             return f.skillSystem;
