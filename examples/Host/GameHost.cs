@@ -61,7 +61,9 @@ namespace Host
         {
             ManualLogSource.LogEvent += (level, source, text) => Console.WriteLine($"[{level,-7}:{source}] {text}");
             var host = new GameHost(Path.Combine(Path.GetTempPath(), "TallaDorHost"));
-            host.LoadPlugins(typeof(crecheng.DSPModSave.IModCanSave).Assembly, typeof(TallaDor.Plugin).Assembly);
+            // Companion plug-ins are given as paths to their assemblies, as BepInEx finds them in its plugins folder.
+            var companions = args.Where(a => a.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)).Select(a => Assembly.LoadFrom(Path.GetFullPath(a)));
+            host.LoadPlugins(new[] { typeof(crecheng.DSPModSave.IModCanSave).Assembly }.Concat(companions).Append(typeof(TallaDor.Plugin).Assembly).ToArray());
             host.NewGame();
             int frames = args.Length > 0 && int.TryParse(args[0], out int n) ? n : 300;
             for (int i = 0; i < frames; i++) host.Frame();
