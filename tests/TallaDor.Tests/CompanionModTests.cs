@@ -1,0 +1,232 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace TallaDor.Tests
+{
+    /// <summary>
+    /// Loads the five companion stand-ins once for this class, after the mod's Awake (as BepInEx would
+    /// load plug-ins found later). DropletPool attaches by itself on AppDomain.AssemblyLoad; what the mod
+    /// decides only at Awake is redone with its own methods, as on a later load: Compat.Detect,
+    /// GameplayHooks.BindCondensedProduction, FleetBonus.Install and the three relic hooks of
+    /// GameplayHooks.Install. Dispose takes the stand-ins out again so later test classes run without them.
+    /// </summary>
+    public sealed class CompanionMods : IDisposable
+    {
+        internal static readonly string[] Assemblies = { "DSP_Battle", "VoidFleetCap", "CondensedProduction", "ProjectOrbitalRing", "ProjectGenesis" };
+        static readonly string[] PatchIds = { "com.ckcz123.DSP_Battle", "com.mandao.CondensedProduction" };
+        readonly List<string> guids = new List<string>();
+
+        public CompanionMods()
+        {
+            Harness.Boot();
+            var before = new HashSet<string>(Chainloader.PluginInfos.Keys);
+            // Assembly.Load by name, so that no stand-in type is touched before the mod has booted.
+            Harness.Host.LoadPlugins(Assemblies.Select(Assembly.Load).ToArray());
+            guids.AddRange(Chainloader.PluginInfos.Keys.Where(k => !before.Contains(k)));
+            Compat.Detect();
+            typeof(GameplayHooks).GetMethod("BindCondensedProduction", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            var harmony = new Harmony("mirovik.TallaDor");
+            Type relic = Assembly.Load("DSP_Battle").GetType("DSP_Battle.RelicFunctionPatcher", true);
+            foreach (string name in new[] { "DamageObjectPrePatch", "DamageGroundObjectByLocalCasterPrePatch", "DamageGroundObjectByRemoteCastPrePatch" })
+                GameplayHooks.Patch(harmony, relic, name, "ResolveBattleReduction");
+            FleetBonus.Install(harmony);
+        }
+
+        public void Dispose()
+        {
+            foreach (string guid in guids)
+            {
+                UnityEngine.Object.Destroy(Chainloader.PluginInfos[guid].Instance.gameObject);
+                Chainloader.PluginInfos.Remove(guid);
+            }
+            foreach (string id in PatchIds) new Harmony(id).UnpatchAll(id);
+            Compat.OrbitalRing = Compat.GenesisBook = Compat.Tcfv = false;
+            foreach (string field in new[] { "resolveAssembler", "resolveLab" })
+                typeof(GameplayHooks).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+        }
+    }
+
+    /// <summary>Issue 14: the mod with its companion mods loaded.</summary>
+    public class CompanionModTests : IClassFixture<CompanionMods>
+    {
+        static PlanetFactory Factory => GameMain.data.factories[0];
+
+        /// <summary>The mecha's space module as the game sets it up: eight launch poses, eight fleets of fighters.</summary>
+        static CombatModuleComponent SpaceModule()
+        {
+            var module = new CombatModuleComponent { isSpace = true, launchTemplates = Enumerable.Range(0, 8).Select(i => new GameObject("launch " + i).transform).ToArray() };
+            module.Setup(8, GameMain.data);
+            for (int i = 0; i < module.moduleFleets.Length; i++) module.moduleFleets[i] = ModuleFleet.Create(2);
+            GameMain.mainPlayer.mecha.spaceCombatModule = module;
+            return module;
+        }
+
+        [Fact]
+        public void WithDspBattleFleetBaronGivesThreeDropletsPerSpaceFleetAndASaveKeepsThem()
+        {
+            Harness.NewGame();
+            Assert.True(Harness.Logged("TheyComeFromVoid droplet pool and save compatibility installed."));
+            CombatModuleComponent module = SpaceModule();
+            Harness.TakeCard("fleet_baron");
+            Harness.Frames(30);
+            Assert.Equal(16, module.moduleFleets.Length);
+            Assert.Equal(48, DSP_Battle.Droplets.dropletPool.Length);
+            Assert.Equal(48, DSP_Battle.Droplets.dropletArrayLength);
+            Assert.Equal(48, DSP_Battle.Droplets.warpRushCharge.Count);
+
+            DSP_Battle.Droplets.dropletPool[40].bulletIds[0] = 77;
+            Assert.True(GameSave.SaveCurrentGame("droplets"));
+            DSP_Battle.Droplets.Init();
+            Assert.True(GameSave.LoadCurrentGame("droplets"));
+            Harness.Frame();
+            Assert.Equal(48, DSP_Battle.Droplets.dropletPool.Length);
+            Assert.Equal(77, DSP_Battle.Droplets.dropletPool[40].bulletIds[0]);
+        }
+
+        [Fact]
+        public void WithDspBattlePenetrateHalvesARelicsDamageReduction()
+        {
+            Assert.False(Harness.Logged("gameplay hook failed (ResolveBattleReduction)"));
+            Harness.NewGame();
+            int[] hpMax = SkillSystem.HpMaxByModelIndex;
+            try
+            {
+                SkillSystem.HpMaxByModelIndex = new[] { 0, 100000 };
+                PlanetFactory factory = Factory;
+                factory.enemyPool[1] = new EnemyData { id = 1, modelIndex = 1, astroId = factory.planetId };
+                factory.enemyCursor = Math.Max(factory.enemyCursor, 2);
+                var skills = new SkillSystem();
+                int Hit()
+                {
+                    var target = new SkillTargetLocal { id = 1, type = ETargetType.Enemy };
+                    int before = factory.enemyPool[1].combatStatId > 0 ? skills.combatStats.buffer[factory.enemyPool[1].combatStatId].hp : 100000;
+                    skills.DamageGroundObjectByLocalCaster(factory, 1000, 1, ref target, new SkillTargetLocal { type = ETargetType.Player });
+                    return before - skills.combatStats.buffer[factory.enemyPool[1].combatStatId].hp;
+                }
+                Assert.Equal(600, Hit());
+                Harness.TakeCard("penetrate");
+                Assert.Equal(800, Hit());
+            }
+            finally { SkillSystem.HpMaxByModelIndex = hpMax; }
+        }
+
+        [Fact]
+        public void WithVoidFleetCapFleetBaronAddsFourFleetsToItsFleetSync()
+        {
+            Harness.NewGame();
+            CombatModuleComponent module = SpaceModule();
+            Harness.Frame();
+            Assert.Equal(10, module.fleetCount);
+            Harness.TakeCard("fleet_baron");
+            Harness.Frame();
+            Assert.Equal(14, module.fleetCount);
+            Assert.True(module.moduleFleets.Length >= 14);
+        }
+
+        static int BuildAssembler(int recipeId)
+        {
+            int asm = PowerCardTests.Build(2303);
+            RecipeProto recipe = LDB.recipes.Select(recipeId);
+            ref AssemblerComponent a = ref Factory.factorySystem.assemblerPool[asm];
+            a.recipeId = recipeId;
+            a.recipeType = recipe.Type;
+            a.recipeExecuteData = new RecipeExecuteData(recipe);
+            a.served = new int[recipe.Items.Length];
+            a.incServed = new int[recipe.Items.Length];
+            a.needs = new int[recipe.Items.Length];
+            a.produced = new int[recipe.Results.Length];
+            return asm;
+        }
+
+        [Fact]
+        public void WithCondensedProductionSprayedMinerOutputGoesThroughItsBatchInsert()
+        {
+            Assert.True(Harness.Logged("CondensedProduction free batch integration active"));
+            Harness.NewGame();
+            int stack = CondensedProduction.BeltStack.MaxStack;
+            try
+            {
+                CondensedProduction.BeltStack.MaxStack = 8;
+                FactorySystem fs = Factory.factorySystem;
+                int asm = BuildAssembler(1);
+                int target = fs.assemblerPool[asm].entityId;
+                fs.minerPool[1] = new MinerComponent { id = 1, type = EMinerType.Vein, speed = 10000, period = 600000, veins = new int[0], productId = 1001, productCount = 10, insertTarget = target };
+                fs.minerCursor = Math.Max(fs.minerCursor, 2);
+                Harness.TakeCard("spray_heavy");
+                fs.minerPool[1].InternalUpdate(Factory, Factory.veinPool, 0f, 1f, 1f, null);
+                Assert.Equal(8, fs.assemblerPool[asm].served[0]);
+                Assert.Equal(4 * 8, fs.assemblerPool[asm].incServed[0]);
+                Assert.Equal(2, fs.minerPool[1].productCount);
+            }
+            finally { CondensedProduction.BeltStack.MaxStack = stack; }
+        }
+
+        [Fact]
+        public void WithCondensedProductionEndlessRecursionsFreeCycleGoesThroughItsBatchEngine()
+        {
+            Harness.NewGame();
+            FactorySystem fs = Factory.factorySystem;
+            int asm = BuildAssembler(7);
+            fs.assemblerPool[asm].served[0] = 2;
+            Harness.TakeCard("endless_recursion");
+            long cycles = CondensedProduction.MultEngine.Cycles;
+            int[] produced = new int[12000], consumed = new int[12000];
+            fs.assemblerPool[asm].InternalUpdate(1f, produced, consumed);
+            Assert.True(fs.assemblerPool[asm].replicating);
+            Assert.Equal(2, fs.assemblerPool[asm].served[0]);
+            Assert.True(CondensedProduction.MultEngine.Cycles > cycles);
+        }
+
+        [Fact]
+        public void WithOrbitalRingStationMineCollectsFromASulfurVeinAsAnOilStyleVein()
+        {
+            Harness.NewGame();
+            PlanetFactory factory = Factory;
+            factory.veinPool[1] = ProjectOrbitalRing.ProjectOrbitalRing.NewSulfurVein(1, 100000);
+            factory.veinCursor = Math.Max(factory.veinCursor, 2);
+            factory.transport.stationPool[1] = new StationComponent { id = 1, planetId = factory.planetId, storage = new[] { new StationStore { itemId = 6202, max = 10000 } } };
+            factory.transport.stationCursor = Math.Max(factory.transport.stationCursor, 2);
+            Harness.TakeCard("station_mine");
+            Harness.Frames(60 * 3 + 1);
+            int collected = factory.transport.stationPool[1].storage[0].count;
+            // Pumped: 5 × 0.00004 × 100000 = 20 per 60 ticks (a solid vein gives 1).
+            Assert.InRange(collected, 40, 60);
+            Assert.Equal(100000 - collected, factory.veinPool[1].amount);
+        }
+
+        [Fact]
+        public void WithGenesisBookAColliderBuiltAfterPowerCutIsAdoptedWithinSixtyPasses()
+        {
+            Harness.NewGame();
+            FieldInfo counter = typeof(Effects).GetField("globalPassCounter", BindingFlags.NonPublic | BindingFlags.Static);
+            // Start well away from the 600-pass boundary, so only the ten times faster cadence can help.
+            while (Convert.ToInt64(counter.GetValue(null)) % 600 is 0 or > 400) Harness.Frames(30);
+            Harness.TakeCard("power_cut");
+            int collider = PowerCardTests.Build(2310);
+            int pc = Factory.factorySystem.assemblerPool[collider].pcId;
+            Harness.Frames(60 * 30);
+            PowerCardTests.RemoveCard("power_cut");
+            Assert.Equal(200000, Factory.powerSystem.consumerPool[pc].workEnergyPerTick);
+
+            Compat.GenesisBook = false;
+            try
+            {
+                while (Convert.ToInt64(counter.GetValue(null)) % 600 is 0 or > 400) Harness.Frames(30);
+                Harness.TakeCard("power_cut");
+                collider = PowerCardTests.Build(2310);
+                pc = Factory.factorySystem.assemblerPool[collider].pcId;
+                Harness.Frames(60 * 30);
+                PowerCardTests.RemoveCard("power_cut");
+                Assert.Equal(20000, Factory.powerSystem.consumerPool[pc].workEnergyPerTick);
+            }
+            finally { Compat.GenesisBook = true; }
+        }
+    }
+}
