@@ -1,8 +1,7 @@
 // Stand-in for the DSP_Battle mod: a BepInEx plug-in under the mod's GUID that saves through DSPModSave,
-// a pool of 25 water droplets that tick with the game and
-// are saved with it, and relic prefixes on the game's damage methods that reduce the damage Dark Fog
-// takes. Only the types, members and method shapes TallaDor uses; written from TallaDor's calls only,
-// it is not the mod.
+// a pool of 25 water droplets that tick with the game and are saved with it, the fleet command handlers,
+// and relic prefixes on the game's damage methods that reduce the damage Dark Fog takes. Only the types,
+// members and method shapes TallaDor uses; written from TallaDor's calls only, it is not the mod.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -146,7 +146,7 @@ namespace TallaDor.Tests
         }
 
         [Fact]
-        public void WithCondensedProductionSprayedMinerOutputGoesThroughItsBatchInsert()
+        public void WithCondensedProductionSprayedMinerAndFractionatorOutputGoesThroughItsBatchCalls()
         {
             Assert.True(Harness.Logged("CondensedProduction free batch integration active"));
             Harness.NewGame();
@@ -164,6 +164,19 @@ namespace TallaDor.Tests
                 Assert.Equal(8, fs.assemblerPool[asm].served[0]);
                 Assert.Equal(4 * 8, fs.assemblerPool[asm].incServed[0]);
                 Assert.Equal(2, fs.minerPool[1].productCount);
+
+                CargoTraffic traffic = Factory.cargoTraffic;
+                var path = new CargoPath { id = 1, pathLength = 100 };
+                traffic.pathPool[1] = path;
+                traffic.pathCursor = Math.Max(traffic.pathCursor, 2);
+                traffic.beltPool[1] = new BeltComponent { id = 1, segPathId = 1 };
+                traffic.beltCursor = Math.Max(traffic.beltCursor, 2);
+                fs.fractionatorPool[1] = new FractionatorComponent { id = 1, productId = 1802, productOutputCount = 10, productOutputMax = 30, belt2 = 1 };
+                fs.fractionatorCursor = Math.Max(fs.fractionatorCursor, 2);
+                fs.fractionatorPool[1].InternalUpdate(Factory, 1f, null, new int[12000], new int[12000]);
+                Assert.Equal(1, path.cargoCount);
+                Assert.Equal((8, 4 * 8), (path.cargos[0].stack, path.cargos[0].inc));
+                Assert.Equal(2, fs.fractionatorPool[1].productOutputCount);
             }
             finally { CondensedProduction.BeltStack.MaxStack = stack; }
         }
