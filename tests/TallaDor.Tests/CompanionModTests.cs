@@ -225,7 +225,7 @@ namespace TallaDor.Tests
             int collider = PowerCardTests.Build(2310);
             int pc = Factory.factorySystem.assemblerPool[collider].pcId;
             Harness.Frames(60 * 30);
-            PowerCardTests.RemoveCard("power_cut");
+            Harness.RemoveCard("power_cut");
             Assert.Equal(200000, Factory.powerSystem.consumerPool[pc].workEnergyPerTick);
 
             Compat.GenesisBook = false;
@@ -236,7 +236,7 @@ namespace TallaDor.Tests
                 collider = PowerCardTests.Build(2310);
                 pc = Factory.factorySystem.assemblerPool[collider].pcId;
                 Harness.Frames(60 * 30);
-                PowerCardTests.RemoveCard("power_cut");
+                Harness.RemoveCard("power_cut");
                 Assert.Equal(20000, Factory.powerSystem.consumerPool[pc].workEnergyPerTick);
             }
             finally { Compat.GenesisBook = true; }

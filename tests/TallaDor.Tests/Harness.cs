@@ -75,6 +75,22 @@ namespace TallaDor.Tests
             Assert.Contains(id, HexState.Owned.Concat(HexState.OnceDone));
         }
 
+        /// <summary>Removes an owned card as a player does: F8 opens the draw screen, "remove" opens the list, a click on its row.</summary>
+        public static void RemoveCard(string id)
+        {
+            int row = HexState.Owned.IndexOf(id);
+            Assert.True(row >= 0, id + " is not owned");
+            if (HexState.Pending <= 0) HexState.Pending = 1;
+            if (!HexState.Drawing) Press(KeyCode.F8);
+            Frames(20);
+            ClickCanvas(214f, 669f);
+            Frame();
+            ClickCanvas(629f, 196f + 42f * row);
+            Assert.DoesNotContain(id, HexState.Owned);
+            if (HexState.Drawing) DrawUI.Close();
+            Frame();
+        }
+
         public static bool Logged(string text) { lock (Log) return Log.Any(l => l != null && l.Contains(text)); }
         public static int LogMark() { lock (Log) return Log.Count; }
         public static bool LoggedSince(int mark, string text) { lock (Log) return Log.Skip(mark).Any(l => l != null && l.Contains(text)); }

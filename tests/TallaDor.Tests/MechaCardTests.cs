@@ -22,20 +22,6 @@ namespace TallaDor.Tests
         /// <summary>Enough live frames for one effects pass.</summary>
         static void Tick() => Harness.Frames(30);
 
-        static void Remove(string id) { HexState.Owned.Remove(id); Effects.Tick(); }
-
-        /// <summary>Removes an owned card with the draw screen's remove button and its row in the list.</summary>
-        static void RemoveOnDrawScreen(string id)
-        {
-            if (HexState.Pending <= 0) HexState.Pending = 1;
-            if (!HexState.Drawing) Harness.Press(KeyCode.F8);
-            Harness.Frames(20);
-            Harness.ClickCanvas(214f, 669f);
-            int row = HexState.Owned.IndexOf(id);
-            Harness.ClickCanvas(616f, 178f + 42f * row + 18f);
-            Assert.DoesNotContain(id, HexState.Owned);
-            DrawUI.Close();
-        }
 
         const int LocalHive = 1000000, FarHive = 1000001;
 
@@ -91,7 +77,7 @@ namespace TallaDor.Tests
             Harness.TakeCard("hp_big");
             Assert.Equal((int)Math.Round(hp0 * 1.1 + 50000 * U), M.hpMaxApplied);
             AssertScaled(new[] { 1f, 1f, 1f, 1f }, DamageScales(), 0.9);
-            Remove("hp_big");
+            Harness.RemoveCard("hp_big");
             Assert.Equal(hp0, M.hpMaxApplied);
             AssertScaled(new[] { 1f, 1f, 1f, 1f }, DamageScales(), 1);
         }
@@ -105,7 +91,7 @@ namespace TallaDor.Tests
             long add = 2L * M.hpMaxApplied * M.energyShieldEnergyRate;
             Assert.Equal(cap0 + add, M.energyShieldCapacity);
             Assert.Equal(energy0 + add, M.energyShieldEnergy);
-            Remove("shield_from_hp");
+            Harness.RemoveCard("shield_from_hp");
             Assert.Equal(cap0, M.energyShieldCapacity);
             Assert.Equal(cap0, M.energyShieldEnergy);
         }
@@ -118,7 +104,7 @@ namespace TallaDor.Tests
             Harness.TakeCard("move_all");
             Assert.Equal(s0[0], M.walkSpeed);
             AssertScaled(s0.Skip(1).ToArray(), Speeds().Skip(1).ToArray(), 2);
-            Remove("move_all");
+            Harness.RemoveCard("move_all");
             AssertScaled(s0, Speeds(), 1);
         }
 
@@ -133,7 +119,7 @@ namespace TallaDor.Tests
             M.UpdateCombatStats(1.0);
             Assert.Equal(hp + M.hpMaxApplied / 100, M.hp);
             Assert.Equal(M.energyShieldCapacity / 1000 + M.energyShieldRechargeSpeed, M.energyShieldEnergy);
-            Remove("regen_ocean");
+            Harness.RemoveCard("regen_ocean");
             hp = M.hp; long energy = M.energyShieldEnergy;
             M.UpdateCombatStats(1.0);
             Assert.Equal(hp, M.hp);
@@ -171,7 +157,7 @@ namespace TallaDor.Tests
             long cap0 = M.energyShieldCapacity;
             M.TakeDamage(M.hp - 50000);
             Assert.Equal(cap0 + 1_000_000, M.energyShieldCapacity);
-            Remove("escape_plan");
+            Harness.RemoveCard("escape_plan");
             Assert.Equal(cap0, M.energyShieldCapacity);
             AssertScaled(s0, Speeds(), 1);
         }
@@ -198,7 +184,7 @@ namespace TallaDor.Tests
             Assert.Equal(hp, M.hp);
             Assert.Equal(energy, M.energyShieldEnergy);
 
-            Remove("crit_def");
+            Harness.RemoveCard("crit_def");
             M.TakeDamage(1000);
             Assert.Equal(hp - 1000, M.hp);
         }
@@ -217,7 +203,7 @@ namespace TallaDor.Tests
             Assert.Equal(hp0 + 6 * 5 * U, M.hpMaxApplied);
             Harness.TakeCard("stack_boost");
             Assert.Equal(hp0 + 6 * 5 * 2 * U, M.hpMaxApplied);
-            Remove("kill_hp");
+            Harness.RemoveCard("kill_hp");
             Assert.Equal(hp0, M.hpMaxApplied);
         }
 
@@ -246,7 +232,7 @@ namespace TallaDor.Tests
             AssertLayers(3);
             M.Kill();
             AssertLayers(1);
-            Remove("crown_weight");
+            Harness.RemoveCard("crown_weight");
             AssertLayers(0);
         }
 
@@ -275,7 +261,7 @@ namespace TallaDor.Tests
             Tick();
             Assert.True(HexState.QuestDone);
             AssertMul(2);
-            Remove("kill_quest");
+            Harness.RemoveCard("kill_quest");
             AssertMul(1);
         }
 
@@ -296,7 +282,7 @@ namespace TallaDor.Tests
             float[] now = DroneRatios();
             AssertScaled(new[] { drones0[0], drones0[3] }, new[] { now[0], now[3] }, 1);
             AssertScaled(new[] { drones0[1], drones0[2], drones0[4], drones0[5] }, new[] { now[1], now[2], now[4], now[5] }, 1.0006);
-            Remove("lonely_warrior");
+            Harness.RemoveCard("lonely_warrior");
             Tick();
             AssertScaled(drones0, DroneRatios(), 1);
         }
@@ -322,7 +308,7 @@ namespace TallaDor.Tests
             Tick(); Tick();
             Assert.True(HexNew.WizardDone());
             AssertScaled(new[] { 1f, 1f, 1f, 1f }, DamageScales(), 1.5);
-            RemoveOnDrawScreen("wizard_hat");
+            Harness.RemoveCard("wizard_hat");
             AssertScaled(new[] { 1f, 1f, 1f, 1f }, DamageScales(), 1.25);
         }
     }

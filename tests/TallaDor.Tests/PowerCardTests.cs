@@ -50,19 +50,6 @@ namespace TallaDor.Tests
             return gen > 0 ? gen : pc;
         }
 
-        /// <summary>Removes an owned card as a player does: F8 opens the draw screen, "remove" opens the list, a click on its row.</summary>
-        internal static void RemoveCard(string id)
-        {
-            if (HexState.Pending <= 0) HexState.Pending = 1;
-            HexState.DeleteUsed = false;
-            if (!HexState.Drawing) Harness.Press(KeyCode.F8);
-            Harness.Frames(20);
-            Harness.ClickCanvas(214f, 669f);
-            Harness.Frame();
-            Harness.ClickCanvas(600f, 178f + 42f * HexState.Owned.IndexOf(id) + 18f);
-            Assert.DoesNotContain(id, HexState.Owned);
-            if (HexState.Drawing) Harness.Press(KeyCode.F8);
-        }
 
         static long Consumer(int pcId) => Power.consumerPool[pcId].workEnergyPerTick;
 
@@ -83,7 +70,7 @@ namespace TallaDor.Tests
             Harness.Frame();
             Assert.Equal(20000 + 30000, Power.energyRequired);
 
-            RemoveCard("power_cut");
+            Harness.RemoveCard("power_cut");
             Assert.Equal(200000, Prefab(2310).workEnergyPerTick);
             Assert.Equal(200000, Consumer(fs.assemblerPool[collider].pcId));
             Assert.Equal(300000, Consumer(fs.siloPool[silo].pcId));
@@ -98,7 +85,7 @@ namespace TallaDor.Tests
             int pc = Factory.factorySystem.assemblerPool[collider].pcId;
             Assert.Equal(20000, Consumer(pc));
             Harness.Frames(600 * 30);
-            RemoveCard("power_cut");
+            Harness.RemoveCard("power_cut");
             Assert.Equal(200000, Consumer(pc));
         }
 
@@ -115,7 +102,7 @@ namespace TallaDor.Tests
             Assert.Equal(180000, Power.genPool[plant].capacityCurrentTick);
             Assert.Equal(6000, Power.genPool[solar].capacityCurrentTick);
 
-            RemoveCard("zealot");
+            Harness.RemoveCard("zealot");
             Harness.Frame();
             Assert.Equal(36000, Prefab(2204).genEnergyPerTick);
             Assert.Equal(36000, Power.genPool[plant].capacityCurrentTick);
@@ -137,7 +124,7 @@ namespace TallaDor.Tests
             detail.OnPlanetDataSet();
             Assert.Equal(new[] { "1100 %", "1100 %" }, Rows(detail));
 
-            RemoveCard("wind");
+            Harness.RemoveCard("wind");
             Harness.Frame();
             Assert.Equal(1f, planet.windStrength, 3);
             Assert.Equal(1f, planet.luminosity, 3);
@@ -164,7 +151,7 @@ namespace TallaDor.Tests
             fresh.Init(GameMain.data, star);
             Assert.Equal(1500, fresh.energyGenPerNode);
 
-            RemoveCard("star_lum");
+            Harness.RemoveCard("star_lum");
             Harness.Frame();
             Assert.Equal(1f, star.luminosity, 3);
             Assert.Equal(15000, sphere.energyGenCurrentTick);
@@ -197,7 +184,7 @@ namespace TallaDor.Tests
             Assert.Equal(17, Launches(600, p => fs.siloPool[silo].InternalUpdate(p, null), () => fs.siloPool[silo].launchCount));
             Assert.Equal(80000, sphere.energyGenCurrentTick);
 
-            RemoveCard("ejector");
+            Harness.RemoveCard("ejector");
             Harness.Frames(30);
             Assert.Equal(10, Launches(600, p => fs.ejectorPool[ejector].InternalUpdate(p, null), () => fs.ejectorPool[ejector].launchCount));
             Assert.Equal(3, Launches(600, p => fs.siloPool[silo].InternalUpdate(p, null), () => fs.siloPool[silo].launchCount));
@@ -225,7 +212,7 @@ namespace TallaDor.Tests
             window._OnUpdate();
             Assert.Equal("720,000 W", window.powerText.text);
 
-            RemoveCard("electric_field");
+            Harness.RemoveCard("electric_field");
             Harness.Frame();
             Assert.Equal(6000, Power.genPool[solar].capacityCurrentTick);
             Assert.Equal(250000, Power.genPool[receiver].capacityCurrentTick);

@@ -16,10 +16,6 @@ namespace TallaDor.Tests
 
         static void Take(params string[] ids) { foreach (string id in ids) Harness.TakeCard(id); }
 
-        /// <summary>Removes an owned card the way the draw screen's removal list does.</summary>
-        static void Remove(string id) =>
-            typeof(DrawUI).GetMethod("Delete", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { HexState.Owned.IndexOf(id) });
-
         static RecipeExecuteData Recipe(int[] items, int product, int ticks) => new RecipeExecuteData
         {
             requires = items, requireCounts = items.Select(_ => 1).ToArray(), products = new[] { product }, productCounts = new[] { 1 },
@@ -149,7 +145,7 @@ namespace TallaDor.Tests
             ref PowerConsumerComponent pc = ref F.powerSystem.consumerPool[Fs.assemblerPool[a].pcId];
             Assert.Equal((6750L, 300L), (pc.workEnergyPerTick, pc.idleEnergyPerTick));
 
-            Remove("overload");
+            Harness.RemoveCard("overload");
             Assert.Equal(10000, Fs.assemblerPool[a].speed);
             Assert.Equal((4500L, 200L), (pc.workEnergyPerTick, pc.idleEnergyPerTick));
         }
@@ -348,7 +344,7 @@ namespace TallaDor.Tests
             Fs.inserterPool[ins].InternalUpdate(F, 1f);
             Assert.Equal((10, 20000), (path.cargos[0].pos, Fs.inserterPool[ins].time));
 
-            Remove("never_stop_guide");
+            Harness.RemoveCard("never_stop_guide");
             path.Update();
             Fs.inserterPool[ins].InternalUpdateNoAnim(F, 1f);
             Assert.Equal((15, 30000), (path.cargos[0].pos, Fs.inserterPool[ins].time));

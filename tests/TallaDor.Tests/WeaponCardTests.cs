@@ -14,20 +14,6 @@ namespace TallaDor.Tests
         static Mecha Mecha => GameMain.mainPlayer.mecha;
         static SkillSystem Skills => GameMain.data.spaceSector.skillSystem;
 
-        /// <summary>Removes an owned card as a player does: F8, the remove button, then the card's row.</summary>
-        static void RemoveCard(string id)
-        {
-            int row = HexState.Owned.IndexOf(id);
-            Assert.True(row >= 0, id + " is not owned");
-            if (HexState.Pending <= 0) HexState.Pending = 1;
-            if (!HexState.Drawing) Harness.Press(KeyCode.F8);
-            Harness.Frames(20);
-            Harness.ClickCanvas(214f, 669f);
-            Harness.Frame();
-            Harness.ClickCanvas(629f, 196.5f + 42f * row);
-            Assert.DoesNotContain(id, HexState.Owned);
-            if (HexState.Drawing) Harness.Press(KeyCode.F8);
-        }
 
         /// <summary>A Dark Fog unit in space, from a hive of the given evolve level (100 hp units of armour per level).</summary>
         static SkillTarget SpaceEnemy(int level)
@@ -68,7 +54,7 @@ namespace TallaDor.Tests
             Harness.NewGame();
             Harness.TakeCard("weapon_all");
             Assert.Equal(new[] { 1.25f, 1.25f, 1.25f, 1.25f }, DamageScales);
-            RemoveCard("weapon_all");
+            Harness.RemoveCard("weapon_all");
             Assert.Equal(new[] { 1f, 1f, 1f, 1f }, DamageScales);
         }
         [Fact]
@@ -77,7 +63,7 @@ namespace TallaDor.Tests
             Harness.NewGame();
             Harness.TakeCard("kinetic_to_blast");
             Assert.Equal(new[] { 0f, 1f, 2.2f, 1f }, DamageScales);
-            RemoveCard("kinetic_to_blast");
+            Harness.RemoveCard("kinetic_to_blast");
             Assert.Equal(new[] { 1f, 1f, 1f, 1f }, DamageScales);
         }
 
@@ -87,7 +73,7 @@ namespace TallaDor.Tests
             Harness.NewGame();
             Harness.TakeCard("blast_to_energy");
             Assert.Equal(new[] { 1f, 2.2f, 0f, 1f }, DamageScales);
-            RemoveCard("blast_to_energy");
+            Harness.RemoveCard("blast_to_energy");
             Assert.Equal(new[] { 1f, 1f, 1f, 1f }, DamageScales);
         }
 
@@ -104,7 +90,7 @@ namespace TallaDor.Tests
             Assert.Equal(0, Mecha.ammoBulletCount);
             Assert.Equal(1.005f, History.kineticDamageScale, 5);
             Assert.Equal(1f, History.energyDamageScale);
-            RemoveCard("wicked");
+            Harness.RemoveCard("wicked");
             Assert.Equal(1f, History.kineticDamageScale);
         }
 
@@ -117,7 +103,7 @@ namespace TallaDor.Tests
             Harness.TakeCard("penetrate");
             Assert.Equal((1000, 1000), (HitFromMecha(enemy, 1000), HitFromMecha(enemy, 1000, ETargetType.Craft)));
             Assert.Equal(700, HitFromMecha(enemy, 1000, ETargetType.Enemy));
-            RemoveCard("penetrate");
+            Harness.RemoveCard("penetrate");
             Assert.Equal(700, HitFromMecha(enemy, 1000));
         }
 
@@ -130,7 +116,7 @@ namespace TallaDor.Tests
             Harness.TakeCard("crit_dmg");
             SkillTarget enemy = SpaceEnemy(0);
             Assert.Equal(2000, HitFromMecha(enemy, 1000));
-            RemoveCard("crit_dmg");
+            Harness.RemoveCard("crit_dmg");
             Assert.Equal(1000, HitFromMecha(enemy, 1000));
         }
 
@@ -168,7 +154,7 @@ namespace TallaDor.Tests
             combat.GameTick();
             Assert.Equal((0, 1), (Mecha.ammoBulletCount, Mecha.ammoStorage.grids[0].count));
 
-            RemoveCard("laser_only");
+            Harness.RemoveCard("laser_only");
             Assert.Equal((100, 100, 40f, 400f), (Mecha.laserLocalDamage, Mecha.laserSpaceDamage, Mecha.laserLocalAttackRange, Mecha.laserSpaceAttackRange));
             Assert.Equal(1f, History.combatShipDamageRatio, 5);
             Assert.Equal(8, Mecha.groundCombatModule.fleetCount);
@@ -184,7 +170,7 @@ namespace TallaDor.Tests
             Harness.TakeCard("lightning_strikes");
             Assert.Equal((1800, 360, 900, 180), (Mecha.bulletROF, Mecha.cannonROF, Mecha.plasmaROF, Mecha.missileROF));
             Assert.Equal(new[] { 64f, 640f, 80f, 800f, 96f, 960f, 80f, 800f }, Ranges(), new Near());
-            RemoveCard("lightning_strikes");
+            Harness.RemoveCard("lightning_strikes");
             Assert.Equal((600, 120, 300, 60), (Mecha.bulletROF, Mecha.cannonROF, Mecha.plasmaROF, Mecha.missileROF));
             Assert.Equal(new[] { 40f, 400f, 50f, 500f, 60f, 600f, 50f, 500f }, Ranges(), new Near());
         }
@@ -213,7 +199,7 @@ namespace TallaDor.Tests
             Assert.Equal((1, 1), (Mecha.ammoStorage.grids[0].count, Mecha.ammoStorage.grids[1].count));
             Assert.Equal(200, hp - StatOf(enemy).hp);
             Assert.Equal(1, Mecha.ammoSelectSlot);
-            RemoveCard("ammo_all");
+            Harness.RemoveCard("ammo_all");
             Assert.Equal(600, Mecha.bulletROF);
         }
 
@@ -229,7 +215,7 @@ namespace TallaDor.Tests
             drone.RunBehavior_Engage_AttackPlasma_Ground(factory, 80);
             Assert.Equal((3, 3), (Skills.fighterLasers.cursor - lasers, Skills.fighterPlasmas.cursor - plasmas));
             Assert.All(Skills.fighterLasers.buffer.Skip(lasers).Take(3), shot => Assert.Equal((50, UnitComponent.LaserLife), (shot.damage, shot.life)));
-            RemoveCard("double_shot");
+            Harness.RemoveCard("double_shot");
             lasers = Skills.fighterLasers.cursor;
             drone.RunBehavior_Engage_AttackLaser_Ground(factory, 50);
             Assert.Equal(1, Skills.fighterLasers.cursor - lasers);
@@ -241,7 +227,7 @@ namespace TallaDor.Tests
             Harness.NewGame();
             Harness.TakeCard("drone_all");
             Assert.Equal(new[] { 1.5f, 1.5f, 1.6f, 1.6f, 2f, 2f }, DroneRatios(), new Near());
-            RemoveCard("drone_all");
+            Harness.RemoveCard("drone_all");
             Assert.Equal(new[] { 1f, 1f, 1f, 1f, 1f, 1f }, DroneRatios(), new Near());
         }
 
@@ -261,7 +247,7 @@ namespace TallaDor.Tests
             Assert.Equal(new[] { 1.25f, 1.25f }, new[] { History.combatDroneDamageRatio, History.combatShipDamageRatio }, new Near());
             panel.RefreshCompletely();
             Assert.Equal((12, 12), (UIZS_FleetPanel.gFleetEntries.Count(e => e.gameObject.activeSelf), UIZS_FleetPanel.sFleetEntries.Count(e => e.gameObject.activeSelf)));
-            RemoveCard("fleet_baron");
+            Harness.RemoveCard("fleet_baron");
             Assert.Equal((8, 8), (ground.fleetCount, space.fleetCount));
             Assert.Equal(1f, History.combatDroneDamageRatio, 5);
             panel.RefreshCompletely();
@@ -302,7 +288,7 @@ namespace TallaDor.Tests
             PrefabDesc groundFleet = LDB.fleets.Select(1).prefabDesc, fighter = LDB.items.Select(5101).prefabDesc;
             Harness.TakeCard("range");
             Assert.Equal(new[] { 70f, 140f, 52.5f, 105f }, new[] { groundFleet.craftUnitAttackRange0, groundFleet.craftUnitAttackRange1, fighter.craftUnitAttackRange0, fighter.craftUnitAttackRange1 }, new Near());
-            RemoveCard("range");
+            Harness.RemoveCard("range");
             Assert.Equal(new[] { 40f, 80f, 30f, 60f }, new[] { groundFleet.craftUnitAttackRange0, groundFleet.craftUnitAttackRange1, fighter.craftUnitAttackRange0, fighter.craftUnitAttackRange1 }, new Near());
         }
 
@@ -316,7 +302,7 @@ namespace TallaDor.Tests
             Assert.Equal((120f, 20), (prefab.turretMaxAttackRange, prefab.turretROF));
             Assert.Equal((24000, 24000), (gun.HpMax, SkillSystem.HpMaxByModelIndex[gun.ModelIndex]));
             Assert.Equal(2 * ((int)(120f / TurretComponent.GaussSpeed) + 1), ShootGauss(prefab).lifemax);
-            RemoveCard("turret");
+            Harness.RemoveCard("turret");
             Assert.Equal((60f, 10), (prefab.turretMaxAttackRange, prefab.turretROF));
             Assert.Equal((4000, 4000), (gun.HpMax, SkillSystem.HpMaxByModelIndex[gun.ModelIndex]));
             Assert.Equal((int)(60f / TurretComponent.GaussSpeed) + 1, ShootGauss(prefab).lifemax);
@@ -341,7 +327,7 @@ namespace TallaDor.Tests
             Assert.Equal(41f, History.enemyDropScale);
             Assert.Equal((21000, 2100), (SkillSystem.HpMaxByModelIndex[model], SkillSystem.HpUpgradeByModelIndex[model]));
             Assert.Equal((21000, 21000), (StatOf(enemy).hpMax, StatOf(enemy).hp));
-            RemoveCard("drop");
+            Harness.RemoveCard("drop");
             Assert.Equal(1f, History.enemyDropScale);
             Assert.Equal((12000, 12000), (SkillSystem.HpMaxByModelIndex[model], StatOf(enemy).hpMax));
         }
