@@ -41,6 +41,8 @@ namespace MoreMegaStructure
         /// <summary>Each star's storage: inputs are taken from it and products put into it.</summary>
         public static Dictionary<int, Dictionary<int, int>> productStorage = new Dictionary<int, Dictionary<int, int>>();
         public static Dictionary<int, Dictionary<int, int>> productStorageInc = new Dictionary<int, Dictionary<int, int>>();
+        /// <summary>Set when the battle mod supplies recipe 208: that mod receives its products, not the star's storage.</summary>
+        public static bool r208ByTCFV;
 
         static StarAssembly()
         {
@@ -124,8 +126,9 @@ namespace MoreMegaStructure
 
         /// <summary>
         /// One tick of a star's assembler: each unlocked slot with a recipe gains progress by its
-        /// weight's share of the speed, and every full recipe time crafts one cycle from storage
-        /// into storage; products may then be sent to the player.
+        /// weight's share of the speed, and every full recipe time plans one cycle; its inputs are
+        /// taken from the star's storage (TakeItemForFactory) and its products put there; products
+        /// may then be sent to the player.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void InternalUpdate(DysonSphere sphere)
@@ -138,35 +141,46 @@ namespace MoreMegaStructure
             Dictionary<int, int> storage = productStorage[star];
             List<int> slots = recipeIds[star];
             double totalWeight = 0;
-            for (int slot = 0; slot <= maxSlot && slot < slots.Count; slot++)
-                if (slots[slot] > 0) totalWeight += weights[star][slot];
+            for (int s = 0; s <= maxSlot && s < slots.Count; s++)
+                if (slots[s] > 0) totalWeight += weights[star][s];
+            // The mod's update holds its whole tick in locals; these unused ones keep the slot loop's
+            // slot, planned cycles and shortfall at locals 43, 47 and 48, where its patchers find them.
+            int l8, l9, l10, l11, l12, l13, l14, l15, l16, l17, l18, l19, l20, l21, l22, l23, l24, l25,
+                l26, l27, l28, l29, l30, l31, l32, l33, l34, l35, l36, l37, l38, l39, l40, l41, l42;
             for (int slot = 0; slot <= maxSlot && slot < slots.Count; slot++)
             {
                 RecipeProto recipe = slots[slot] > 0 ? LDB.recipes.Select(slots[slot]) : null;
                 if (recipe == null || totalWeight <= 0) continue;
-                List<int> ins = items[star][slot], inCounts = itemCounts[star][slot];
-                List<int> outs = products[star][slot], outCounts = productCounts[star][slot];
                 double time = Math.Max(1, recipe.TimeSpend);
+                List<int> ins = items[star][slot];
                 progress[star][slot] = Math.Min(progress[star][slot] + speed * weights[star][slot] / totalWeight, time * 100);
                 int cycles = (int)(progress[star][slot] / time);
-                for (int k = 0; k < ins.Count && MoreMegaStructure.NoWasteResources; k++)
-                {
-                    storage.TryGetValue(ins[k], out int have);
-                    cycles = Math.Min(cycles, have / Math.Max(1, inCounts[k]));
-                }
-                if (cycles <= 0) continue;
-                progress[star][slot] -= cycles * time;
+                int shortfall = 0;
+                if (MoreMegaStructure.NoWasteResources)
+                    for (int k = 0; k < ins.Count; k++)
+                    {
+                        int count = Math.Max(1, itemCounts[star][slot][k]);
+                        int covered = TakeItemForFactory(storage, ins[k], cycles * count, false) / count;
+                        if (covered < cycles) { shortfall += cycles - covered; cycles = covered; }
+                    }
+                List<int> inCounts = itemCounts[star][slot];
                 for (int k = 0; k < ins.Count; k++)
+                    TakeItemForFactory(storage, ins[k], cycles * inCounts[k], true);
+                bool produce = cycles > 0;
+                if (produce)
                 {
-                    storage.TryGetValue(ins[k], out int have);
-                    storage[ins[k]] = Math.Max(0, have - cycles * inCounts[k]);
+                    List<int> outs = products[star][slot], outCounts = productCounts[star][slot];
+                    for (int k = 0; k < outs.Count; k++)
+                    {
+                        if (r208ByTCFV && recipe.ID == 208) continue;
+                        storage.TryGetValue(outs[k], out int had);
+                        storage[outs[k]] = had + cycles * outCounts[k];
+                        if (productRegister != null) productRegister[outs[k]] += cycles * outCounts[k];
+                    }
+                    progress[star][slot] = progress[star][slot] - cycles * time;
                 }
-                for (int k = 0; k < outs.Count; k++)
-                {
-                    storage.TryGetValue(outs[k], out int had);
-                    storage[outs[k]] = had + cycles * outCounts[k];
-                    if (productRegister != null) productRegister[outs[k]] += cycles * outCounts[k];
-                }
+                // A slot short of inputs banks no more than one cycle of progress.
+                if (shortfall > 0) progress[star][slot] = Math.Min(progress[star][slot], time);
             }
             if (MoreMegaStructure.isRemoteReceiveingGear && GameMain.mainPlayer != null)
             {
@@ -181,6 +195,18 @@ namespace MoreMegaStructure
                         productStorageInc[star][item] = 0;
                     }
             }
+        }
+
+        /// <summary>
+        /// Takes up to count of an item from the storage a star's assembler draws from and returns
+        /// how many it took; with take false it only returns how many it could take.
+        /// </summary>
+        public static int TakeItemForFactory(Dictionary<int, int> storage, int itemId, int count, bool take)
+        {
+            storage.TryGetValue(itemId, out int have);
+            int taken = Math.Max(0, Math.Min(have, count));
+            if (take && taken > 0) storage[itemId] = have - taken;
+            return taken;
         }
 
         static int[] ProductRegisterOf(int star)

@@ -214,6 +214,28 @@ namespace TallaDor.Tests
             Assert.Equal(2, storage[6001]);
             Assert.Equal(before + 2, register[6001]);
         }
+
+        [Fact]
+        public void WithEndlessRecursionAStarAssemblerOneInputRecipeUsesNone()
+        {
+            NewGame(EMegaType.StarAssembly);
+            Harness.TakeCard("goliath");
+            StarAssembly.currentStarIndex = 0;
+            StarAssembly.pickedRecipeId = 1;
+            StarAssembly.OnRecipeSelectClick(0);
+            Dictionary<int, int> storage = StarAssembly.productStorage[0];
+            storage[1001] = 2;
+            Harness.Frames(5);
+            Assert.Equal(0, storage[1001]);
+            Assert.Equal(1, storage[6001]);
+            Harness.TakeCard("endless_recursion");
+            int made = storage[6001];
+            storage[1001] = 2;
+            Harness.Frames(5);
+            Assert.Equal(2, storage[1001]);
+            Assert.True(storage[6001] > made);
+            Assert.False(Harness.Logged("free recipe cycles unavailable"));
+        }
     }
 
     /// <summary>
