@@ -44,23 +44,6 @@ namespace TallaDor.Tests
             return sphere;
         }
 
-        /// <summary>Removes an owned card as a player does: the draw screen's Remove button, then its row.</summary>
-        static void RemoveCard(string id)
-        {
-            int row = HexState.Owned.IndexOf(id);
-            if (HexState.Pending <= 0) HexState.Pending = 1;
-            HexState.Options = Catalog.All.Select(c => c.Id).Where(c => !HexState.Owned.Contains(c) && c != "goliath").Take(3).ToArray();
-            HexState.NeedRoll = false;
-            if (!HexState.Drawing) Harness.Press(KeyCode.F8);
-            Harness.Frames(20);
-            Harness.ClickCanvas(214f, 669f);
-            Harness.Frame();
-            Harness.ClickCanvas(629f, 178f + 42f * row + 18.5f);
-            DrawUI.Close();
-            Harness.Frame();
-            Assert.DoesNotContain(id, HexState.Owned);
-        }
-
         [Fact]
         public void GoliathIsOfferedOnlyWithTheMod()
         {
@@ -111,7 +94,7 @@ namespace TallaDor.Tests
             sphere = GameMain.data.dysonSpheres[0];
             sphere.nodeCount = 10000;
             sphere.needRecalculatePower = true;
-            RemoveCard("goliath");
+            Harness.RemoveCard("goliath");
             Assert.Equal(16, StarAssembly.CalcMaxSlotIndex(sphere) + 1);
         }
 
@@ -151,7 +134,7 @@ namespace TallaDor.Tests
             Assert.True(StarCannon.Fire());
             Harness.Frames(StarCannon.chargingTimeNeed + 300 + 1);
             Assert.Equal(0, StarCannon.state);
-            RemoveCard("goliath");
+            Harness.RemoveCard("goliath");
             Assert.Equal(600, StarCannon.cooldownTimeNeed);
         }
 
