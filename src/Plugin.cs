@@ -25,7 +25,7 @@ namespace TallaDor
     // Soft dependencies only affect load ordering.
     [BepInDependency("Gnimaerd.DSP.plugin.MoreMegaStructure", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency(Compat.BattleGuid, BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("mirovik.VoidFleetCap", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("aimod.VoidFleetCap", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency(Compat.OrbitalRingGuid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency(Compat.GenesisBookGuid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("com.mandao.CondensedProduction", BepInDependency.DependencyFlags.SoftDependency)]

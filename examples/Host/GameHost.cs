@@ -22,12 +22,13 @@ namespace Host
             Directory.CreateDirectory(GameConfig.gameSaveFolder);
         }
 
-        /// <summary>Loads every plug-in class of these assemblies, hard dependencies first, as BepInEx's chainloader does.</summary>
+        /// <summary>Loads every plug-in class of these assemblies, each after the plug-ins it depends on, as BepInEx's chainloader does.</summary>
         public void LoadPlugins(params Assembly[] assemblies)
         {
-            var types = assemblies.SelectMany(a => a.GetTypes())
-                .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract && t.GetCustomAttribute<BepInPlugin>() != null)
-                .OrderBy(t => t.GetCustomAttributes<BepInDependency>().Count(d => d.Flags == BepInDependency.DependencyFlags.HardDependency));
+            var plugins = assemblies.SelectMany(a => a.GetTypes())
+                .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract && t.GetCustomAttribute<BepInPlugin>() != null).ToList();
+            var guids = plugins.Select(t => t.GetCustomAttribute<BepInPlugin>().GUID).ToHashSet();
+            var types = plugins.OrderBy(t => t.GetCustomAttributes<BepInDependency>().Count(d => guids.Contains(d.DependencyGUID)));
             foreach (Type t in types) Chainloader.Load(t);
             if (UIRoot.instance == null) UIRoot.Create();
         }
