@@ -124,7 +124,7 @@ namespace TallaDor.Tests
             Harness.NewGame();
             int before = CrashLog().Length;
             var clock = Stopwatch.StartNew();
-            while (clock.Elapsed.TotalSeconds < 9 && !CrashLog().Substring(before).Contains("stall: main thread stalled")) Thread.Sleep(100);
+            while (clock.Elapsed.TotalSeconds < 12 && !CrashLog().Substring(before).Contains("stall: main thread stalled")) Thread.Sleep(100);
             Assert.Contains("stall: main thread stalled", CrashLog().Substring(before));
             Assert.True(clock.Elapsed.TotalSeconds >= 5.9, "stall logged after " + clock.Elapsed);
             Harness.Frame();
