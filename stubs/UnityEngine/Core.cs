@@ -19,7 +19,6 @@ namespace UnityEngine
             GameObject copy = c.gameObject.Clone(parent);
             return copy.Components[c.gameObject.IndexOf(c)] as T;
         }
-        public static implicit operator bool(Object o) => !ReferenceEquals(o, null);
     }
 
     public partial class GameObject : Object
@@ -29,7 +28,6 @@ namespace UnityEngine
         bool active = true;
         bool destroyed;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -85,7 +83,6 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) { foreach (var c in components) if (type.IsInstanceOfType(c)) return c; return null; }
         public T GetComponent<T>() { foreach (var c in components) if (c is T t) return t; return default; }
-        public T[] GetComponents<T>() { var l = new List<T>(); foreach (var c in components) if (c is T t) l.Add(t); return l.ToArray(); }
 
         internal int IndexOf(Component c) => components.IndexOf(c);
         internal void RemoveComponent(Component c)
@@ -128,7 +125,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject?.transform;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         internal void SendAwake() { if (this is MonoBehaviour mb) mb.Send("Awake"); }
         internal Component Copy() => (Component)MemberwiseClone();
     }
@@ -179,8 +175,6 @@ namespace UnityEngine
             parentT.children.Remove(this);
             parentT.children.Insert(Math.Max(0, Math.Min(index, parentT.children.Count)), this);
         }
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         /// <summary>Finds a descendant by a slash-separated path of names, or null.</summary>
         public Transform Find(string path)
         {
@@ -197,11 +191,6 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
-        public Vector3 position
-        {
-            get => parentT == null ? Origin : parentT.TransformPoint(Origin);
-            set => localPosition = parentT == null ? value : parentT.InverseTransformPoint(value);
-        }
         public Quaternion rotation
         {
             get => parentT == null ? localRotation : parentT.rotation * localRotation;
