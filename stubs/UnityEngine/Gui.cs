@@ -119,8 +119,6 @@ namespace UnityEngine
     {
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
-        /// <summary>Host side (also Unity's call): sets the size the GUI sees.</summary>
-        public static void SetResolution(int width, int height, bool fullscreen) { Screen.width = width; Screen.height = height; }
     }
 
     public partial class Font : Object
