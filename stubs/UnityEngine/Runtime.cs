@@ -55,9 +55,7 @@ namespace UnityEngine
     public static partial class Debug
     {
         public static void Log(object message) => Application.RaiseLog(message?.ToString() ?? "Null", Environment.StackTrace, LogType.Log);
-        public static void LogWarning(object message) => Application.RaiseLog(message?.ToString() ?? "Null", Environment.StackTrace, LogType.Warning);
         public static void LogError(object message) => Application.RaiseLog(message?.ToString() ?? "Null", Environment.StackTrace, LogType.Error);
-        public static void LogAssertion(object message) => Application.RaiseLog(message?.ToString() ?? "Null", Environment.StackTrace, LogType.Assert);
         public static void LogException(Exception exception) => Application.RaiseLog(exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "", LogType.Exception);
     }
 
@@ -103,7 +101,6 @@ namespace UnityEngine
                 if (!(info.Properties[i].AttributeProvider is FieldInfo f) || f.IsDefined(typeof(NonSerializedAttribute), false)) info.Properties.RemoveAt(i);
         }
         public static T FromJson<T>(string json) => JsonSerializer.Deserialize<T>(json, options);
-        public static string ToJson(object obj) => ToJson(obj, false);
         public static string ToJson(object obj, bool prettyPrint) => obj == null ? "" : JsonSerializer.Serialize(obj, obj.GetType(), prettyPrint ? pretty : options);
     }
 
