@@ -88,7 +88,7 @@ namespace UnityEngine.EventSystems
 
     public partial class PointerEventData
     {
-        public enum InputButton { Left, Right, Middle }
+        public enum InputButton { Left, Right }
         public PointerEventData(EventSystem eventSystem) { }
         public InputButton button { get; set; }
     }
