@@ -60,8 +60,6 @@ namespace BepInEx.Bootstrap
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
 
         /// <summary>Creates a plug-in's component on a new GameObject, as BepInEx's loader does, and registers it.</summary>
-        public static T Load<T>() where T : BaseUnityPlugin => (T)Load(typeof(T));
-
         public static BaseUnityPlugin Load(Type type)
         {
             var go = new UnityEngine.GameObject(type.Name);
@@ -75,7 +73,7 @@ namespace BepInEx.Bootstrap
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32 }
+    public enum LogLevel { Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32 }
 
     /// <summary>A log source; every line goes to the listeners (the host prints them).</summary>
     public class ManualLogSource
@@ -88,6 +86,5 @@ namespace BepInEx.Logging
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
     }
 }
