@@ -17,7 +17,7 @@ namespace crecheng.DSPModSave
         void IntoOtherSave();
     }
 
-    public enum LoadOrder { PreLoad, Normal, LateLoad }
+    public enum LoadOrder { Normal, LateLoad }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class ModSaveSettingsAttribute : Attribute
