@@ -5,7 +5,7 @@ using UnityEngine;
 
 public enum EAmmoType { Bullet, Cannon, Plasma, Missile, EMCapsule }
 public enum ETargetType { None, Player, Craft, Enemy }
-public enum EObjectType { Entity = 0, Enemy = 4, Vein = 5 }
+public enum EObjectType { Enemy = 4, Vein = 5 }
 public enum ECraftSize { ECS_Small, ECS_Large }
 
 // Pool with slot 0 unused; Add hands out the next slot by reference and stamps its id.
