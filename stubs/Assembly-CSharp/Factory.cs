@@ -101,14 +101,12 @@ public partial struct PrebuildData
 public partial struct SignData
 {
     public uint signType;
-    public int iconType;
     public int iconId0;
 }
 
 // Items handed to the player in one take-out.
 public partial class ItemBundle
 {
-    public Dictionary<int, int> items = new Dictionary<int, int>();
 }
 
 public partial struct AnimData
@@ -597,20 +595,6 @@ public partial class FactorySystem
             if (mined && !others) return true;
         }
         return false;
-    }
-
-    public void Export(BinaryWriter w)
-    {
-        w.Write(inserterCursor);
-        for (int i = 1; i < inserterCursor; i++)
-        {
-            ref InserterComponent ins = ref inserterPool[i];
-            w.Write(ins.id); w.Write(ins.entityId); w.Write(ins.pickTarget); w.Write(ins.insertTarget);
-            w.Write(ins.pickOffset); w.Write(ins.insertOffset); w.Write(ins.filter); w.Write(ins.stt); w.Write(ins.time);
-            w.Write((int)ins.stage); w.Write(ins.itemId); w.Write(ins.itemCount); w.Write(ins.itemInc);
-            Vector3 p = inserterPosePool[i].pos2;
-            w.Write(p.x); w.Write(p.y); w.Write(p.z);
-        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
