@@ -47,7 +47,6 @@ public partial class VeinProto
 
 public partial struct ColliderData
 {
-    public int id;
     public Vector3 pos;
     public Vector3 ext;
     public Quaternion q;
@@ -369,7 +368,6 @@ public partial struct ShipData
     public int warperCnt;
     public int itemId;
     public int itemCount;
-    public int inc;
 }
 
 public partial class StationComponent
@@ -378,7 +376,6 @@ public partial class StationComponent
     public const double PlanetTrip = 40000.0, StarTrip = 2400000.0;
     public int id;
     public int gid;
-    public int entityId;
     public int planetId;
     public bool isStellar;
     public bool isCollector;
