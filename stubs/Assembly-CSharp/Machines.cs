@@ -338,7 +338,6 @@ public partial struct FractionatorComponent
     public int id;
     public int entityId;
     public int pcId;
-    public int belt0;
     public int belt1;
     public int belt2;
     public int fluidId;
