@@ -219,18 +219,6 @@ public partial class PowerSystem
         return id;
     }
 
-    public int NewExchangerComponent(int entityId, PrefabDesc desc)
-    {
-        if (excCursor >= excPool.Length) Array.Resize(ref excPool, excPool.Length * 2);
-        int id = excCursor++;
-        excPool[id] = new PowerExchangerComponent
-        {
-            id = id, entityId = entityId, energyPerTick = desc.exchangeEnergyPerTick, maxPoolEnergy = desc.maxAcuEnergy,
-            emptyId = desc.exchangeEmptyId, fullId = desc.exchangeFullId
-        };
-        return id;
-    }
-
     // Sums what the generators can give, serves the consumers first, charges or discharges the
     // exchangers with what is left over or missing, then burns fuel for the share actually drawn.
     [MethodImpl(MethodImplOptions.NoInlining)]
