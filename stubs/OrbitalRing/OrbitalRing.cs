@@ -8,8 +8,8 @@ namespace ProjectOrbitalRing
     [BepInPlugin("org.ProfessorCat305.OrbitalRing", "OrbitalRing", "0.0.1")]
     public class ProjectOrbitalRing : BaseUnityPlugin
     {
-        // Sulfur veins (type 16) yield sulfuric acid (item 6202); its sea veins (type 19) yield water.
-        public const int SulfurVein = 16, SulfuricAcid = 6202, SeaVein = 19, Water = 1000;
+        // Sulfur veins (type 16) yield sulfuric acid (item 6202).
+        public const int SulfurVein = 16, SulfuricAcid = 6202;
 
         // A pumped vein: like oil, its output grows with the amount left.
         public static VeinData NewSulfurVein(int id, int amount) =>
