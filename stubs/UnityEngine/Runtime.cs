@@ -9,7 +9,7 @@ using System.Text.Json.Serialization.Metadata;
 namespace UnityEngine
 {
     public enum KeyCode { None, F8, F9, F10 }
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Assert, Log, Exception }
     public enum TextureFormat { RGBA32 }
     public enum FilterMode { Point, Bilinear }
 
@@ -86,7 +86,7 @@ namespace UnityEngine
     /// <summary>Public fields as JSON, through System.Text.Json: properties and [NonSerialized] fields are skipped, unknown keys ignored.</summary>
     public static partial class JsonUtility
     {
-        static readonly JsonSerializerOptions options = Options(false), pretty = Options(true);
+        static readonly JsonSerializerOptions options = Options(false);
         static JsonSerializerOptions Options(bool indented) => new JsonSerializerOptions
         {
             IncludeFields = true,
@@ -101,7 +101,6 @@ namespace UnityEngine
                 if (!(info.Properties[i].AttributeProvider is FieldInfo f) || f.IsDefined(typeof(NonSerializedAttribute), false)) info.Properties.RemoveAt(i);
         }
         public static T FromJson<T>(string json) => JsonSerializer.Deserialize<T>(json, options);
-        public static string ToJson(object obj, bool prettyPrint) => obj == null ? "" : JsonSerializer.Serialize(obj, obj.GetType(), prettyPrint ? pretty : options);
     }
 
     public partial class Texture : Object
