@@ -132,11 +132,10 @@ public partial struct PowerGeneratorComponent
 
 public partial struct PowerExchangerComponent
 {
-    public int id, entityId;
+    public int id;
     // 1 charges empty accumulators from surplus power, -1 discharges full ones into the grid.
     public int state;
     public short emptyCount, fullCount, emptyInc, fullInc;
-    public int emptyId, fullId;
     public long energyPerTick, maxPoolEnergy, currPoolEnergy, currEnergyPerTick;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
