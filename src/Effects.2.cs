@@ -31,12 +31,18 @@ namespace TallaDor
         private static readonly HashSet<string> loggedMissing = new HashSet<string>();
 
         private static long ownKills = 0;
+        private static int killPending = 0;
         private static bool killMig2Done = false;
         private static long lastKills = -1;
         private static readonly Dictionary<long, int> lastWarper = new Dictionary<long, int>();
         private static double lastRegen = -1;
         private static bool dirtyPass = true;
 
+        // own kill counter, bumped from the kill hook and drained once per frame
+        internal static void NoteMechaKill()
+        {
+            try { Interlocked.Increment(ref killPending); } catch (Exception) { }
+        }
 
         // called right after a save is loaded, makes the kill counter pass below run a second migration
         internal static void OnStateLoaded()

@@ -57,13 +57,6 @@ namespace TallaDor {
         /// in the same tick do not share a seed.
         /// </summary>
         [ThreadStatic] private static Random hitRandom;
-        private static int killPending = 0;
-
-        // own kill counter, bumped from the kill hook and drained once per frame
-        internal static void NoteMechaKill()
-        {
-            try { Interlocked.Increment(ref killPending); } catch (Exception) { }
-        }
         private static bool cCritDef; internal static bool WizardTaskOn;
         private static double cCrit;
         /// <summary>

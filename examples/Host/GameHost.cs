@@ -22,7 +22,7 @@ namespace Host
             Directory.CreateDirectory(GameConfig.gameSaveFolder);
         }
 
-        /// <summary>Loads every plug-in class of these assemblies, each after the plug-ins it depends on, as BepInEx's chainloader does.</summary>
+        /// <summary>Loads every plug-in class of these assemblies in order of how many of its dependencies (hard or soft) are among them, fewest first.</summary>
         public void LoadPlugins(params Assembly[] assemblies)
         {
             var plugins = assemblies.SelectMany(a => a.GetTypes())

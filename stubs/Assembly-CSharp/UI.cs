@@ -30,6 +30,8 @@ public partial class UIRoot : MonoBehaviour
         game.mechaWindow._OnCreate();
         game.mechaWindow.gameObject.SetActive(false);
         game.planetDetail = NewChild<UIPlanetDetail>(game.transform, "Planet Detail");
+        game.fleetPanel = NewChild<UIZS_FleetPanel>(game.transform, "Fleet Panel");
+        game.fleetPanel._OnCreate();
         if (Configs.builtin == null)
         {
             var tipPrefab = new GameObject("Button Tip Prefab", typeof(RectTransform));
@@ -62,6 +64,7 @@ public partial class UIGame : MonoBehaviour
 {
     public UIMechaWindow mechaWindow;
     public UIPlanetDetail planetDetail;
+    public UIZS_FleetPanel fleetPanel;
 }
 
 public partial class UIBlockZone : MonoBehaviour
@@ -577,8 +580,29 @@ public partial class UIZS_FleetPanel : MonoBehaviour
 {
     public static List<UIZS_FleetEntry> gFleetEntries = new List<UIZS_FleetEntry>();
     public static List<UIZS_FleetEntry> sFleetEntries = new List<UIZS_FleetEntry>();
-    public Mecha mecha;
+    public Mecha mecha => GameMain.mainPlayer?.mecha;
     public UIZS_FleetEntry groundFleetEntry, SpaceFleetEntry;
+
+    /// <summary>One entry per native fleet slot of each combat module.</summary>
+    public void _OnCreate()
+    {
+        groundFleetEntry = NewEntries(gFleetEntries);
+        SpaceFleetEntry = NewEntries(sFleetEntries);
+    }
+
+    UIZS_FleetEntry NewEntries(List<UIZS_FleetEntry> entries)
+    {
+        entries.Clear();
+        for (int i = 0; i < CombatModuleComponent.LaunchSlots; i++)
+        {
+            var entry = UIRoot.NewChild<UIZS_FleetEntry>(transform, "fleet " + i);
+            entry._Create();
+            entry.fleetIndex = i;
+            entry.fleetPanel = this;
+            entries.Add(entry);
+        }
+        return entries[0];
+    }
 
     /// <summary>Shows one entry per fleet slot of each combat module, with that slot's fleet prototype.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

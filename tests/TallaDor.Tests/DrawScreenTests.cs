@@ -1,4 +1,4 @@
-// Issue 4: the draw screen as a player uses it — earn draws, open, pick, refresh, remove, close.
+// The draw screen as a player uses it — earn draws, open, pick, refresh, remove, close.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

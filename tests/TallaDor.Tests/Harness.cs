@@ -21,7 +21,8 @@ namespace TallaDor.Tests
         public static string Root { get; private set; }
         static readonly object gate = new object();
 
-        public static void Boot()
+        /// <summary>Boots once; companion plug-in assemblies given to the first call load before the mod, as examples/Host loads them.</summary>
+        public static void Boot(params System.Reflection.Assembly[] companions)
         {
             lock (gate)
             {
@@ -31,7 +32,7 @@ namespace TallaDor.Tests
                 ManualLogSource.LogEvent += (level, source, text) => { lock (Log) Log.Add(text); };
                 Root = Path.Combine(Path.GetTempPath(), "TallaDorTests-" + Guid.NewGuid().ToString("N"));
                 Host = new GameHost(Root);
-                Host.LoadPlugins(typeof(crecheng.DSPModSave.IModCanSave).Assembly, typeof(Plugin).Assembly);
+                Host.LoadPlugins(companions.Prepend(typeof(crecheng.DSPModSave.IModCanSave).Assembly).Append(typeof(Plugin).Assembly).ToArray());
             }
         }
 

@@ -8,7 +8,7 @@ namespace TallaDor.Tests
 {
     public class HookTests
     {
-        // Each target of the contract (§3-§9) with the hooks the plug-in puts on it under its own id:
+        // Each game method the plug-in hooks, with the hooks the plug-in puts on it under its own id:
         // P prefixes, O postfixes, T transpilers, F finalizers. A name stands for every overload declared on the type.
         static readonly string[] Table =
         {

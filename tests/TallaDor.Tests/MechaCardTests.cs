@@ -1,4 +1,4 @@
-// Cards that change the mecha (issue 8): each card is taken on the draw screen, the effects pass or
+// Cards that change the mecha: each card is taken on the draw screen, the effects pass or
 // the patched game method changes the mecha, and removing the card brings the values back.
 using System;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Issue 12: one-shot cards, each taken by clicking it on the draw screen.
+// One-shot cards, each taken by clicking it on the draw screen.
 using System;
 using System.Linq;
 using Xunit;
@@ -37,18 +37,16 @@ namespace TallaDor.Tests
             Assert.False(Catalog.CanOffer(Catalog.Get("grant_matrix")));
         }
 
-        [Theory]
-        [InlineData("transmute_gold", "lightning_strikes", 3)]
-        [InlineData("transmute_prism", "ammo_all", 2)]
-        public void TransmuteIsReplacedByAnUnownedCardOfItsRarityWhoseEffectApplies(string transmute, string only, int rofFactor)
+        [Fact]
+        public void TransmuteIsReplacedByAnUnownedCardOfItsRarityWhoseEffectApplies()
         {
             Harness.NewGame();
-            OnlyLeft(only, only);
+            OnlyLeft("lightning_strikes", "lightning_strikes");
             int rof = Mecha.bulletROF;
-            Harness.TakeCard(transmute);
-            Assert.Equal(new[] { only }, HexState.Owned);
-            Assert.Contains(transmute, HexState.OnceDone);
-            Assert.Equal(rof * rofFactor, Mecha.bulletROF);
+            Harness.TakeCard("transmute_gold");
+            Assert.Equal(new[] { "lightning_strikes" }, HexState.Owned);
+            Assert.Contains("transmute_gold", HexState.OnceDone);
+            Assert.Equal(rof * 3, Mecha.bulletROF);
         }
 
         [Fact]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace TallaDor.Tests
 {
-    /// <summary>Issue 11: cards that change power, planets and stars.</summary>
+    /// <summary>Cards that change power, planets and stars.</summary>
     public class PowerCardTests
     {
         static PlanetFactory Factory => GameMain.data.factories[0];

@@ -1,4 +1,4 @@
-// Cards that change production and logistics (issue 10): machines are built plainly in the new game's
+// Cards that change production and logistics: machines are built plainly in the new game's
 // factory, the card is taken on the draw screen, then the patched game methods run as the game runs them.
 using System;
 using System.Linq;

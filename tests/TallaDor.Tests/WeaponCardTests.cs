@@ -238,7 +238,7 @@ namespace TallaDor.Tests
         public void FleetBaronAddsFourFleetsToEachModuleAndTheFleetPanel()
         {
             Harness.NewGame();
-            UIZS_FleetPanel panel = FleetPanel();
+            UIZS_FleetPanel panel = UIRoot.instance.uiGame.fleetPanel;
             Harness.TakeCard("fleet_baron");
             CombatModuleComponent ground = Mecha.groundCombatModule, space = Mecha.spaceCombatModule;
             Assert.Equal((12, 12), (ground.fleetCount, space.fleetCount));
@@ -252,33 +252,6 @@ namespace TallaDor.Tests
             Assert.Equal(1f, History.combatDroneDamageRatio, 5);
             panel.RefreshCompletely();
             Assert.Equal(8, UIZS_FleetPanel.gFleetEntries.Count(e => e.gameObject.activeSelf));
-        }
-
-        /// <summary>The mecha's fleet panel with one entry per native fleet of each module.</summary>
-        static UIZS_FleetPanel FleetPanel()
-        {
-            var panel = new GameObject("fleet panel", typeof(RectTransform)).AddComponent<UIZS_FleetPanel>();
-            panel.mecha = Mecha;
-            UIZS_FleetEntry Entry(List<UIZS_FleetEntry> list, CombatModuleComponent module)
-            {
-                list.Clear();
-                UIZS_FleetEntry first = null;
-                for (int i = 0; i < module.fleetCount; i++)
-                {
-                    var entry = new GameObject("fleet " + i, typeof(RectTransform)).AddComponent<UIZS_FleetEntry>();
-                    entry.transform.SetParent(panel.transform, false);
-                    entry._Create();
-                    entry.fleetIndex = i;
-                    entry.fleetPanel = panel;
-                    list.Add(entry);
-                    first ??= entry;
-                }
-                return first;
-            }
-            panel.groundFleetEntry = Entry(UIZS_FleetPanel.gFleetEntries, Mecha.groundCombatModule);
-            panel.SpaceFleetEntry = Entry(UIZS_FleetPanel.sFleetEntries, Mecha.spaceCombatModule);
-            panel.RefreshCompletely();
-            return panel;
         }
 
         [Fact]

@@ -2,78 +2,37 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using BepInEx;
-using BepInEx.Bootstrap;
-using HarmonyLib;
 using UnityEngine;
 using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace TallaDor.Tests
 {
     /// <summary>
-    /// Loads the five companion stand-ins once for this class, after the mod's Awake (as BepInEx would
-    /// load plug-ins found later). DropletPool attaches by itself on AppDomain.AssemblyLoad; what the mod
-    /// decides only at Awake is redone with its own methods, as on a later load: Compat.Detect,
-    /// GameplayHooks.BindCondensedProduction, FleetBonus.Install and the three relic hooks of
-    /// GameplayHooks.Install. Dispose takes the stand-ins out again so later test classes run without them.
+    /// Boots the host with the five companion stand-ins loaded before the mod, as examples/Host loads
+    /// them, so the mod's Awake wires each one itself. This project runs in its own test process.
     /// </summary>
-    public sealed class CompanionMods : IDisposable
+    public sealed class CompanionMods
     {
-        internal static readonly string[] Assemblies = { "DSP_Battle", "VoidFleetCap", "CondensedProduction", "ProjectOrbitalRing", "ProjectGenesis" };
-        static readonly string[] PatchIds = { "com.ckcz123.DSP_Battle", "com.mandao.CondensedProduction" };
-        readonly List<string> guids = new List<string>();
+        static readonly string[] Assemblies = { "DSP_Battle", "VoidFleetCap", "CondensedProduction", "ProjectOrbitalRing", "ProjectGenesis" };
 
-        public CompanionMods()
-        {
-            Harness.Boot();
-            var before = new HashSet<string>(Chainloader.PluginInfos.Keys);
-            // Assembly.Load by name, so that no stand-in type is touched before the mod has booted.
-            Harness.Host.LoadPlugins(Assemblies.Select(Assembly.Load).ToArray());
-            guids.AddRange(Chainloader.PluginInfos.Keys.Where(k => !before.Contains(k)));
-            Compat.Detect();
-            typeof(GameplayHooks).GetMethod("BindCondensedProduction", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-            var harmony = new Harmony("mirovik.TallaDor");
-            Type relic = Assembly.Load("DSP_Battle").GetType("DSP_Battle.RelicFunctionPatcher", true);
-            foreach (string name in new[] { "DamageObjectPrePatch", "DamageGroundObjectByLocalCasterPrePatch", "DamageGroundObjectByRemoteCastPrePatch" })
-                GameplayHooks.Patch(harmony, relic, name, "ResolveBattleReduction");
-            FleetBonus.Install(harmony);
-        }
-
-        public void Dispose()
-        {
-            foreach (string guid in guids)
-            {
-                UnityEngine.Object.Destroy(Chainloader.PluginInfos[guid].Instance.gameObject);
-                Chainloader.PluginInfos.Remove(guid);
-            }
-            foreach (string id in PatchIds) new Harmony(id).UnpatchAll(id);
-            Compat.OrbitalRing = Compat.GenesisBook = Compat.Tcfv = false;
-            foreach (string field in new[] { "resolveAssembler", "resolveLab" })
-                typeof(GameplayHooks).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-        }
+        public CompanionMods() => Harness.Boot(Assemblies.Select(Assembly.Load).ToArray());
     }
 
-    /// <summary>Issue 14: the mod with its companion mods loaded.</summary>
+    /// <summary>The mod with its companion mods loaded.</summary>
     public class CompanionModTests : IClassFixture<CompanionMods>
     {
         static PlanetFactory Factory => GameMain.data.factories[0];
 
-        /// <summary>The mecha's space module as the game sets it up: eight launch poses, eight fleets of fighters.</summary>
-        static CombatModuleComponent SpaceModule()
-        {
-            var module = new CombatModuleComponent { isSpace = true, launchTemplates = Enumerable.Range(0, 8).Select(i => new GameObject("launch " + i).transform).ToArray() };
-            module.Setup(8, GameMain.data);
-            for (int i = 0; i < module.moduleFleets.Length; i++) module.moduleFleets[i] = ModuleFleet.Create(2);
-            GameMain.mainPlayer.mecha.spaceCombatModule = module;
-            return module;
-        }
+        static CombatModuleComponent SpaceModule => GameMain.mainPlayer.mecha.spaceCombatModule;
 
         [Fact]
         public void WithDspBattleFleetBaronGivesThreeDropletsPerSpaceFleetAndASaveKeepsThem()
         {
             Harness.NewGame();
             Assert.True(Harness.Logged("TheyComeFromVoid droplet pool and save compatibility installed."));
-            CombatModuleComponent module = SpaceModule();
+            CombatModuleComponent module = SpaceModule;
             Harness.TakeCard("fleet_baron");
             Harness.Frames(30);
             Assert.Equal(16, module.moduleFleets.Length);
@@ -121,7 +80,7 @@ namespace TallaDor.Tests
         public void WithVoidFleetCapFleetBaronAddsFourFleetsToItsFleetSync()
         {
             Harness.NewGame();
-            CombatModuleComponent module = SpaceModule();
+            CombatModuleComponent module = SpaceModule;
             Harness.Frame();
             Assert.Equal(10, module.fleetCount);
             Harness.TakeCard("fleet_baron");
