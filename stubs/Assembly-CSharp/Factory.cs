@@ -597,6 +597,20 @@ public partial class FactorySystem
         return false;
     }
 
+    public void Export(BinaryWriter w)
+    {
+        w.Write(inserterCursor);
+        for (int i = 1; i < inserterCursor; i++)
+        {
+            ref InserterComponent ins = ref inserterPool[i];
+            w.Write(ins.id); w.Write(ins.entityId); w.Write(ins.pickTarget); w.Write(ins.insertTarget);
+            w.Write(ins.pickOffset); w.Write(ins.insertOffset); w.Write(ins.filter); w.Write(ins.stt); w.Write(ins.time);
+            w.Write((int)ins.stage); w.Write(ins.itemId); w.Write(ins.itemCount); w.Write(ins.itemInc);
+            Vector3 p = inserterPosePool[i].pos2;
+            w.Write(p.x); w.Write(p.y); w.Write(p.z);
+        }
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Import(BinaryReader r)
     {

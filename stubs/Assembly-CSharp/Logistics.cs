@@ -310,6 +310,33 @@ public partial class CargoTraffic
         return path != null && path.TryInsertCargo(belt.segIndex, new CargoPath.CargoSlot { item = itemId, stack = stack, inc = inc });
     }
 
+    public void Export(BinaryWriter w)
+    {
+        w.Write(beltCursor);
+        for (int i = 1; i < beltCursor; i++)
+        {
+            ref BeltComponent b = ref beltPool[i];
+            w.Write(b.id); w.Write(b.entityId); w.Write(b.speed); w.Write(b.segPathId); w.Write(b.segIndex); w.Write(b.segLength);
+        }
+        w.Write(pathCursor);
+        for (int i = 1; i < pathCursor; i++)
+        {
+            CargoPath p = pathPool[i];
+            w.Write(p != null);
+            if (p == null) continue;
+            w.Write(p.id); w.Write(p.pathLength); w.Write(p.closed); w.Write(p.outputPath?.id ?? 0); w.Write(p.outputIndex);
+            w.Write(p.belts.Count);
+            foreach (int belt in p.belts) w.Write(belt);
+            w.Write(p.chunkCount);
+            for (int c = 0; c < p.chunkCount * 3; c++) w.Write(p.chunks[c]);
+            w.Write(p.cargoCount);
+            for (int c = 0; c < p.cargoCount; c++)
+            {
+                w.Write(p.cargos[c].pos); w.Write(p.cargos[c].item); w.Write(p.cargos[c].stack); w.Write(p.cargos[c].inc);
+            }
+        }
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Import(BinaryReader r)
     {

@@ -169,6 +169,15 @@ public partial class StorageComponent
         if (isNotify) NotifyStorageChange();
     }
 
+    public void Export(BinaryWriter w)
+    {
+        w.Write(size);
+        for (int i = 0; i < size; i++)
+        {
+            w.Write(grids[i].itemId); w.Write(grids[i].filter); w.Write(grids[i].count); w.Write(grids[i].inc); w.Write(grids[i].stackSize);
+        }
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Import(BinaryReader r)
     {

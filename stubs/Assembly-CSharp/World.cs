@@ -795,12 +795,17 @@ public static partial class GameSave
         foreach (var kv in h.techStates) { w.Write(kv.Key); w.Write(kv.Value.unlocked); w.Write(kv.Value.curLevel); w.Write(kv.Value.hashUploaded); w.Write(kv.Value.hashNeeded); }
         w.Write(h.recipeUnlocked.Count);
         foreach (int id in h.recipeUnlocked) w.Write(id);
-        Player player = data.mainPlayer;
-        w.Write(player?.mecha?.coreLevel ?? 0);
-        StorageComponent.GRID[] grids = player?.package?.grids;
-        w.Write(grids?.Length ?? 0);
-        if (grids != null)
-            foreach (StorageComponent.GRID g in grids) { w.Write(g.itemId); w.Write(g.filter); w.Write(g.count); w.Write(g.inc); w.Write(g.stackSize); }
+        PlanetFactory factory = data.localPlanet.factory;
+        w.Write(factory.entityCursor);
+        for (int i = 1; i < factory.entityCursor; i++)
+        {
+            ref EntityData e = ref factory.entityPool[i];
+            w.Write(e.id); w.Write(e.protoId); w.Write(e.pos.x); w.Write(e.pos.y); w.Write(e.pos.z); w.Write(e.beltId);
+        }
+        factory.cargoTraffic.Export(w);
+        factory.factorySystem.Export(w);
+        w.Write(data.mainPlayer.mecha.coreLevel);
+        data.mainPlayer.package.Export(w);
         return true;
     }
 
@@ -830,15 +835,15 @@ public static partial class GameSave
         for (int i = r.ReadInt32(); i > 0; i--) h.techStates[r.ReadInt32()] = new TechState { unlocked = r.ReadBoolean(), curLevel = r.ReadInt32(), hashUploaded = r.ReadInt64(), hashNeeded = r.ReadInt64() };
         h.recipeUnlocked.Clear();
         for (int i = r.ReadInt32(); i > 0; i--) h.recipeUnlocked.Add(r.ReadInt32());
+        PlanetFactory factory = data.localPlanet.factory;
+        factory.entityCursor = r.ReadInt32();
+        factory.entityPool = new EntityData[Math.Max(16, factory.entityCursor)];
+        for (int i = 1; i < factory.entityCursor; i++)
+            factory.entityPool[i] = new EntityData { id = r.ReadInt32(), protoId = r.ReadInt32(), pos = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()), beltId = r.ReadInt32() };
+        factory.cargoTraffic.Import(r);
+        factory.factorySystem.Import(r);
         data.mainPlayer.mecha.coreLevel = r.ReadInt32();
-        StorageComponent package = data.mainPlayer.package;
-        int slots = r.ReadInt32();
-        if (package.grids == null || package.grids.Length < slots) { package.size = slots; package.grids = new StorageComponent.GRID[slots]; }
-        for (int i = 0; i < slots; i++)
-        {
-            ref StorageComponent.GRID g = ref package.grids[i];
-            g.itemId = r.ReadInt32(); g.filter = r.ReadInt32(); g.count = r.ReadInt32(); g.inc = r.ReadInt32(); g.stackSize = r.ReadInt32();
-        }
+        data.mainPlayer.package.Import(r);
         GameMain.SetCurrent(data, tick);
         return true;
     }

@@ -62,6 +62,32 @@ namespace TallaDor.Tests
         }
 
         [Fact]
+        public void ALoadedGameGetsLegacyStackCapsBeltSpeedsAndInserterSpansBackAndNativeValuesUnchanged()
+        {
+            foreach (bool legacy in new[] { true, false })
+            {
+                Harness.NewGame("Factory");
+                PlanetFactory f = GameMain.data.localPlanet.factory;
+                f.entityPool[1] = new EntityData { id = 1, protoId = 2001, pos = new Vector3(2.5f, 200f, 0f), beltId = 1 };
+                f.entityPool[2] = new EntityData { id = 2, protoId = 2011, pos = new Vector3(0f, 200f, 0f), inserterId = 1 };
+                f.entityCursor = 3;
+                var path = new CargoPath { id = 1, pathLength = 100, belts = { 1 } };
+                path.InsertChunk(0, 100, legacy ? 2 : 1);
+                (f.cargoTraffic.pathPool[1], f.cargoTraffic.pathCursor) = (path, 2);
+                (f.cargoTraffic.beltPool[1], f.cargoTraffic.beltCursor) = (new BeltComponent { id = 1, entityId = 1, speed = legacy ? 2 : 1, segPathId = 1, segLength = 100 }, 2);
+                FactorySystem fs = f.factorySystem;
+                (fs.inserterPool[1], fs.inserterPosePool[1].pos2, fs.inserterCursor) = (new InserterComponent { id = 1, entityId = 2, pickTarget = 1, stt = legacy ? 15000 : 60000 }, f.entityPool[1].pos, 2);
+                GameMain.mainPlayer.package.grids[0] = new StorageComponent.GRID { itemId = 1001, count = 5, stackSize = legacy ? 1000000 : 100 };
+                Assert.True(GameSave.SaveCurrentGame("Factory"));
+
+                Load("Factory");
+                f = GameMain.data.localPlanet.factory;
+                Assert.Equal((100, 1, 1, 60000), (GameMain.mainPlayer.package.grids[0].stackSize, f.cargoTraffic.beltPool[1].speed,
+                    f.cargoTraffic.pathPool[1].chunks[2], f.factorySystem.inserterPool[1].stt));
+            }
+        }
+
+        [Fact]
         public void ASaveWithoutTheModsBlockStartsFresh()
         {
             Harness.NewGame("Plain");
