@@ -62,7 +62,7 @@ public partial class EnemyDFHiveSystem
     public EvolveData evolve;
     public long energy;
 
-    // The hive draws 1% of its star's swarm power, plus 0.1% per evolve level.
+    // The hive takes 1% of its star's swarm power, recorded on its sphere, and turns it into energy at a tenth more per evolve level.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DecisionAI()
     {
@@ -71,6 +71,7 @@ public partial class EnemyDFHiveSystem
         long swarm = sphere.energyGenCurrentTick_Swarm;
         long transfer = evolve.level * swarm / 1000 + swarm / 100;
         energy += transfer;
+        sphere.energyDFHivesTaken += swarm / 100;
     }
 }
 
@@ -231,15 +232,17 @@ public partial class PlayerAction_Combat
         if (target.id > 0) player.mecha.TickAmmoFireCondition(AmmoFireProcedure);
     }
 
-    // Fires one round of the chamber at the current target.
+    // Fires one round of the chamber at the current target, scaled by the history's scale for the round's damage type.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AmmoFireProcedure()
     {
         Mecha mecha = player.mecha;
         if (mecha.ammoBulletCount <= 0) return;
         mecha.ammoBulletCount--;
+        GameHistoryData h = GameMain.history;
+        float scale = mecha.activeAmmoType switch { EAmmoType.Plasma => h.energyDamageScale, EAmmoType.Missile => h.blastDamageScale, EAmmoType.EMCapsule => h.magneticDamageScale, _ => h.kineticDamageScale };
         SkillTarget caster = new SkillTarget { type = ETargetType.Player, astroId = target.astroId };
-        skillSystem?.DamageObject(roundDamage, 1, ref target, caster);
+        skillSystem?.DamageObject((int)(roundDamage * scale), 1, ref target, caster);
     }
 }
 
@@ -278,10 +281,10 @@ public partial struct UnitComponent
     }
 }
 
-// A defence turret; projectile life is its attack range over the projectile speed.
+// A defence turret; each kind of shot has its own projectile life.
 public partial struct TurretComponent
 {
-    public const float GaussSpeed = 40f, PlasmaSpeed = 20f;
+    public const int GaussLife = 30, PlasmaLife = 120, LocalPlasmaLife = 60;
     public int id, entityId;
     public SkillTarget target;
 
@@ -292,9 +295,7 @@ public partial struct TurretComponent
         shot.astroId = factory.planetId;
         shot.target = new SkillTargetLocal { id = target.id, type = target.type };
         shot.damage = damage;
-        int life = (int)(pdesc.turretMaxAttackRange / GaussSpeed) + 1;
-        shot.life = life;
-        shot.lifemax = life;
+        shot.life = shot.lifemax = GaussLife;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -303,9 +304,7 @@ public partial struct TurretComponent
         ref GeneralProjectile shot = ref factory.skillSystem.turretPlasmaProjectiles.Add();
         shot.target = target;
         shot.damage = damage;
-        int life = (int)(pdesc.turretSpaceAttackRange / PlasmaSpeed) + 1;
-        shot.life = life;
-        shot.lifemax = life;
+        shot.life = shot.lifemax = PlasmaLife;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -314,9 +313,7 @@ public partial struct TurretComponent
         ref GeneralProjectile shot = ref factory.skillSystem.turretPlasmaProjectiles.Add();
         shot.target = new SkillTarget { id = target.id, type = target.type, astroId = factory.planetId };
         shot.damage = damage;
-        int life = (int)(pdesc.turretMaxAttackRange / PlasmaSpeed) + 1;
-        shot.life = life;
-        shot.lifemax = life;
+        shot.life = shot.lifemax = LocalPlasmaLife;
     }
 }
 

@@ -412,6 +412,7 @@ public partial class DysonSphere
         }
         energyGenOriginalCurrentTick = energyGenStructure + energyGenCurrentTick_Swarm;
         energyGenCurrentTick = (long)(energyGenOriginalCurrentTick * energyDFHivesDebuffCoef);
+        energyDFHivesTaken = 0;
         energyReqCurrentTick = 0;
     }
 
@@ -563,6 +564,8 @@ public partial class GameData
 
     public void GameTick(long time)
     {
+        if (spaceSector != null)
+            foreach (EnemyDFHiveSystem hive in spaceSector.dfHivesByAstro) hive?.DecisionAI();
         if (dysonSpheres != null)
             foreach (DysonSphere sphere in dysonSpheres) sphere?.GameTick(time);
         for (int i = 0; i < factoryCount; i++) factories[i]?.powerSystem?.GameTick(time);

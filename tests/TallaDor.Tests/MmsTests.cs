@@ -144,12 +144,15 @@ namespace TallaDor.Tests
             DysonSphere sphere = NewGame(EMegaType.StarCannon);
             sphere.swarm.sailCount = 1000;
             var hive = new EnemyDFHiveSystem { starData = sphere.starData, dysonSphere = sphere };
-            hive.DecisionAI();
-            long taken = hive.energy;
-            Assert.True(taken > 0);
+            GameMain.data.spaceSector.dfHivesByAstro = new[] { hive };
+            Harness.Frame();
+            Assert.True(hive.energy > 0);
+            Assert.True(sphere.energyGenCurrentTick < sphere.energyGenOriginalCurrentTick);
             Harness.TakeCard("goliath");
-            hive.DecisionAI();
+            long taken = hive.energy;
+            Harness.Frame();
             Assert.Equal(taken, hive.energy);
+            Assert.Equal(sphere.energyGenOriginalCurrentTick, sphere.energyGenCurrentTick);
         }
 
         [Fact]

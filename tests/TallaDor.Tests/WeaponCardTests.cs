@@ -54,6 +54,12 @@ namespace TallaDor.Tests
             Harness.NewGame();
             Harness.TakeCard("weapon_all");
             Assert.Equal(new[] { 1.25f, 1.25f, 1.25f, 1.25f }, DamageScales);
+            LoadBay(1, 1);
+            SkillTarget enemy = SpaceEnemy(0);
+            Skills.AddCombatStatHPIncoming(ref enemy, 0);
+            int hp = StatOf(enemy).hp;
+            Combat(enemy).GameTick();
+            Assert.Equal(125, hp - StatOf(enemy).hp);
             Harness.RemoveCard("weapon_all");
             Assert.Equal(new[] { 1f, 1f, 1f, 1f }, DamageScales);
         }
@@ -301,11 +307,11 @@ namespace TallaDor.Tests
             Harness.TakeCard("turret");
             Assert.Equal((120f, 20), (prefab.turretMaxAttackRange, prefab.turretROF));
             Assert.Equal((24000, 24000), (gun.HpMax, SkillSystem.HpMaxByModelIndex[gun.ModelIndex]));
-            Assert.Equal(2 * ((int)(120f / TurretComponent.GaussSpeed) + 1), ShootGauss(prefab).lifemax);
+            Assert.Equal(2 * TurretComponent.GaussLife, ShootGauss(prefab).lifemax);
             Harness.RemoveCard("turret");
             Assert.Equal((60f, 10), (prefab.turretMaxAttackRange, prefab.turretROF));
             Assert.Equal((4000, 4000), (gun.HpMax, SkillSystem.HpMaxByModelIndex[gun.ModelIndex]));
-            Assert.Equal((int)(60f / TurretComponent.GaussSpeed) + 1, ShootGauss(prefab).lifemax);
+            Assert.Equal(TurretComponent.GaussLife, ShootGauss(prefab).lifemax);
         }
 
         static LocalGeneralProjectile ShootGauss(PrefabDesc prefab)
