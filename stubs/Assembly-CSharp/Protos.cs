@@ -207,6 +207,8 @@ public static partial class LDB
         }
         for (int i = 1; i <= 6; i++) Recipe(i, ERecipeType.Research, new[] { 1000 + i }, new[] { 2 }, 6000 + i, 180 * i);
         Recipe(7, ERecipeType.Particle, new[] { 1801 }, new[] { 2 }, 1802, 120);
+        Recipe(8, ERecipeType.Fractionate, new[] { 1000 }, new[] { 100 }, 1001, 60);
+        Recipe(9, ERecipeType.Fractionate, new[] { 1007 }, new[] { 10 }, 1006, 60);
 
         var techList = new List<TechProto>();
         void Tech(int id, string name, int[] pre, int[] matrices, int[] points, int[] recipes, int[] functions, double[] values)
@@ -226,6 +228,7 @@ public static partial class LDB
         enemies = new ProtoSet<EnemyProto>(enemyList.ToArray(), p => p.ID);
         fleets = new ProtoSet<FleetProto>(fleetList.ToArray(), p => p.ID);
         recipes = new ProtoSet<RecipeProto>(recipeList.ToArray(), p => p.ID);
+        RecipeProto.fractionatorRecipes = recipeList.FindAll(r => r.Type == ERecipeType.Fractionate).ToArray();
         techs = new ProtoSet<TechProto>(techList.ToArray(), p => p.ID);
         foreach (RecipeProto recipe in recipeList)
             foreach (int result in recipe.Results) items.Select(result)?.recipes.Add(recipe);

@@ -310,23 +310,13 @@ namespace TallaDor.Tests
         public void FractionatorCardRaisesSuccessFiftyfoldUpToCertain()
         {
             Harness.NewGame();
-            RecipeProto[] native = RecipeProto.fractionatorRecipes;
-            try
-            {
-                RecipeProto.fractionatorRecipes = new[]
-                {
-                    new RecipeProto { ID = 100, Type = ERecipeType.Fractionate, Items = new[] { 1000 }, ItemCounts = new[] { 100 }, Results = new[] { 1001 }, ResultCounts = new[] { 1 } },
-                    new RecipeProto { ID = 101, Type = ERecipeType.Fractionate, Items = new[] { 1007 }, ItemCounts = new[] { 10 }, Results = new[] { 1006 }, ResultCounts = new[] { 1 } }
-                };
-                int half = Fractionator(1000, 1001, 0.01f), sure = Fractionator(1007, 1006, 0.1f);
-                Take("fractionator");
-                Assert.Equal(0.5f, Fs.fractionatorPool[half].produceProb, 4);
-                Assert.Equal(1f, Fs.fractionatorPool[sure].produceProb);
-                ref FractionatorComponent f = ref Fs.fractionatorPool[sure];
-                for (int t = 0; t < 600; t++) f.InternalUpdate(F, 1f, F.entitySignPool, Made, Used);
-                Assert.Equal((10, 0), (f.productOutputCount, f.fluidOutputCount));
-            }
-            finally { RecipeProto.fractionatorRecipes = native; }
+            int half = Fractionator(1000, 1001, 0.01f), sure = Fractionator(1007, 1006, 0.1f);
+            Take("fractionator");
+            Assert.Equal(0.5f, Fs.fractionatorPool[half].produceProb, 4);
+            Assert.Equal(1f, Fs.fractionatorPool[sure].produceProb);
+            ref FractionatorComponent f = ref Fs.fractionatorPool[sure];
+            for (int t = 0; t < 600; t++) f.InternalUpdate(F, 1f, F.entitySignPool, Made, Used);
+            Assert.Equal((10, 0), (f.productOutputCount, f.fluidOutputCount));
         }
 
         [Fact]
