@@ -52,9 +52,9 @@ namespace Host
             Gui(EventType.Repaint, Vector2.zero);
         }
 
-        public void Gui(EventType type, Vector2 screenMouse)
+        public void Gui(EventType type, Vector2 screenMouse, Vector2 delta = default)
         {
-            Event.Begin(type, screenMouse);
+            Event.Begin(type, screenMouse, delta);
             GameObject.SendToAll("OnGUI");
         }
 

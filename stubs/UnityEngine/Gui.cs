@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown, MouseUp, Repaint, Layout, Used }
+    public enum EventType { MouseDown, MouseUp, Repaint, Layout, Used, ScrollWheel }
     public enum TextAnchor { MiddleLeft, MiddleCenter }
     public enum FontStyle { Normal, Bold }
     public enum TextClipping { Overflow, Clip }
@@ -201,15 +201,17 @@ namespace UnityEngine
         Vector2 screenMouse;
         public static Event current { get; set; } = new Event { type = EventType.Layout };
         public EventType type { get; set; }
+        /// <summary>The wheel's movement (ScrollWheel), in lines; positive y scrolls down.</summary>
+        public Vector2 delta { get; set; }
         /// <summary>The mouse in the current GUI space: the screen point through GUI.matrix's inverse, less every open scroll view's offset.</summary>
         public Vector2 mousePosition => GUI.ToGuiSpace(screenMouse, out _);
         public void Use() => type = EventType.Used;
 
         /// <summary>Host side: starts one OnGUI pass with this event (screen point, origin top-left, y down):
         /// GUI.matrix back to identity, no scroll view open, the recorded labels cleared.</summary>
-        public static void Begin(EventType type, Vector2 screenMousePosition)
+        public static void Begin(EventType type, Vector2 screenMousePosition, Vector2 delta = default)
         {
-            current = new Event { type = type, screenMouse = screenMousePosition };
+            current = new Event { type = type, screenMouse = screenMousePosition, delta = delta };
             GUI.BeginPass();
         }
         internal Vector2 ScreenMouse => screenMouse;
@@ -256,8 +258,16 @@ namespace UnityEngine
             return true;
         }
 
+        /// <summary>A wheel event over the view moves the scroll position 20 units a line, within the content (the event is then used).</summary>
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
         {
+            Event e = Event.current;
+            if (e != null && e.type == EventType.ScrollWheel && position.Contains(ToGuiSpace(e.ScreenMouse, out bool visible)) && visible)
+            {
+                scrollPosition.x = Math.Max(0f, Math.Min(scrollPosition.x + e.delta.x * 20f, viewRect.width - position.width));
+                scrollPosition.y = Math.Max(0f, Math.Min(scrollPosition.y + e.delta.y * 20f, viewRect.height - position.height));
+                e.Use();
+            }
             scrolls.Add((position, position.position - scrollPosition));
             return scrollPosition;
         }

@@ -144,19 +144,21 @@ namespace TallaDor.Tests
         }
 
         [Fact]
-        public void WithAllSlotsFullAPickShowsTheNoticeAndTakesNothing()
+        public void WithAllElevenSlotsFullAPickTakesNothingAndTheListRemovesTheLast()
         {
             Harness.NewGame();
-            string[] ten = { "weapon_all", "stack_boost", "crit_def", "drone_all", "never_stop_guide", "vein", "shield_from_hp", "kinetic_to_blast", "blast_to_energy", "move_all" };
-            HexState.Owned.AddRange(ten);
+            string[] eleven = { "crown_me", "weapon_all", "stack_boost", "crit_def", "drone_all", "never_stop_guide", "vein", "shield_from_hp", "kinetic_to_blast", "blast_to_energy", "move_all" };
+            HexState.Owned.AddRange(eleven);
             Harness.Frames(30);
             OpenOn("turret", "purist", "regen_ocean");
             Harness.ClickCard(0);
             Assert.Contains(SlotsFull, ShownLabels());
-            Assert.Equal(ten, HexState.Owned);
+            Assert.Equal(eleven, HexState.Owned);
             Assert.Equal(1, HexState.Pending);
             Assert.True(HexState.Drawing);
             Assert.True(DrawUI.CancelMode);
+            Harness.RemoveCard("move_all");
+            Assert.Equal(eleven.Take(10), HexState.Owned);
         }
 
         [Fact]

@@ -53,10 +53,15 @@ namespace TallaDor.Tests
         /// <summary>Clicks a point of the draw screen's 1280x720 canvas, as the mouse would on a 1920x1080 screen.</summary>
         public static void ClickCanvas(float x, float y)
         {
-            float s = Math.Min(1.5f, Math.Min(Screen.width / 1304f, Screen.height / 744f));
-            var p = new Vector2((Screen.width - 1280f * s) / 2f + s * x, (Screen.height - 720f * s) / 2f + s * y);
+            Vector2 p = OnScreen(x, y);
             Host.Gui(EventType.MouseDown, p);
             Host.Gui(EventType.MouseUp, p);
+        }
+
+        static Vector2 OnScreen(float x, float y)
+        {
+            float s = Math.Min(1.5f, Math.Min(Screen.width / 1304f, Screen.height / 744f));
+            return new Vector2((Screen.width - 1280f * s) / 2f + s * x, (Screen.height - 720f * s) / 2f + s * y);
         }
 
         /// <summary>Card i's centre on the canvas.</summary>
@@ -75,7 +80,8 @@ namespace TallaDor.Tests
             Assert.Contains(id, HexState.Owned.Concat(HexState.OnceDone));
         }
 
-        /// <summary>Removes an owned card as a player does: F8 opens the draw screen, "remove" opens the list, a click on its row.</summary>
+        /// <summary>Removes an owned card as a player does: F8 opens the draw screen, "remove" opens the list, the wheel brings
+        /// a row below the ninth into view, a click on its row.</summary>
         public static void RemoveCard(string id)
         {
             int row = HexState.Owned.IndexOf(id);
@@ -85,7 +91,9 @@ namespace TallaDor.Tests
             Frames(20);
             ClickCanvas(214f, 669f);
             Frame();
-            ClickCanvas(629f, 196f + 42f * row);
+            int shown = Math.Min(row, 8);
+            if (row > shown) Host.Gui(EventType.ScrollWheel, OnScreen(629f, 196f + 42f * shown), new Vector2(0f, (row - shown) * 42f / 20f));
+            ClickCanvas(629f, 196f + 42f * shown);
             Assert.DoesNotContain(id, HexState.Owned);
             if (HexState.Drawing) DrawUI.Close();
             Frame();
