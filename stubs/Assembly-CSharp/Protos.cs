@@ -27,17 +27,12 @@ public partial class PrefabDesc
     // Power
     public bool isPowerGen, windForcedPower, photovoltaic, geothermal, gammaRayReceiver;
     public long genEnergyPerTick;
-    public int fuelMask;
     public bool isPowerConsumer;
     public long workEnergyPerTick, idleEnergyPerTick;
-    public bool isPowerExchanger;
-    public long exchangeEnergyPerTick, maxAcuEnergy;
-    public int exchangeEmptyId, exchangeFullId;
     // Production
     public bool isAssembler;
     public int assemblerSpeed;
     public ERecipeType assemblerRecipeType;
-    public bool isLab;
     public int labAssembleSpeed;
     public bool isEjector, isSilo;
     public int ejectorChargeFrame, ejectorColdFrame, siloChargeFrame, siloColdFrame;
@@ -154,12 +149,9 @@ public static partial class LDB
         Item(2001, "Belt", EItemType.Building, new PrefabDesc { beltSpeed = 1 }, 150);
         Item(2011, "Inserter", EItemType.Building, new PrefabDesc { inserterSTT = 30000, isPowerConsumer = true, workEnergyPerTick = 300, idleEnergyPerTick = 10 }, 150);
         Item(2203, "Wind Turbine", EItemType.Building, new PrefabDesc { isPowerGen = true, windForcedPower = true, genEnergyPerTick = 5000 }, 300);
-        Item(2204, "Thermal Plant", EItemType.Building, new PrefabDesc { isPowerGen = true, fuelMask = 1, genEnergyPerTick = 36000 }, 500);
+        Item(2204, "Thermal Plant", EItemType.Building, new PrefabDesc { isPowerGen = true, genEnergyPerTick = 36000 }, 500);
         Item(2205, "Solar Panel", EItemType.Building, new PrefabDesc { isPowerGen = true, photovoltaic = true, genEnergyPerTick = 6000 }, 200);
-        Item(2206, "Accumulator", EItemType.Building);
-        Item(2207, "Full Accumulator", EItemType.Building);
         Item(2208, "Ray Receiver", EItemType.Building, new PrefabDesc { isPowerGen = true, gammaRayReceiver = true, genEnergyPerTick = 250000 }, 500);
-        Item(2209, "Energy Exchanger", EItemType.Building, new PrefabDesc { isPowerExchanger = true, exchangeEnergyPerTick = 75000, maxAcuEnergy = 180_000_000, exchangeEmptyId = 2206, exchangeFullId = 2207 }, 500);
         Item(2301, "Mining Machine", EItemType.Building, new PrefabDesc { minerType = EMinerType.Vein, minerPeriod = 600000, isPowerConsumer = true, workEnergyPerTick = 7000, idleEnergyPerTick = 400 }, 300);
         Item(2303, "Assembler", EItemType.Building, new PrefabDesc { isAssembler = true, assemblerSpeed = 10000, isPowerConsumer = true, workEnergyPerTick = 4500, idleEnergyPerTick = 200 }, 300);
         Item(2306, "Water Pump", EItemType.Building, new PrefabDesc { minerType = EMinerType.Water, minerPeriod = 1200000, isPowerConsumer = true, workEnergyPerTick = 5000, idleEnergyPerTick = 200 }, 300);
@@ -167,7 +159,7 @@ public static partial class LDB
         Item(2310, "Particle Collider", EItemType.Building, new PrefabDesc { isAssembler = true, assemblerSpeed = 10000, assemblerRecipeType = ERecipeType.Particle, isPowerConsumer = true, workEnergyPerTick = 200000, idleEnergyPerTick = 2000 }, 500);
         Item(2311, "Sail Ejector", EItemType.Building, new PrefabDesc { isEjector = true, ejectorChargeFrame = 40, ejectorColdFrame = 20, isPowerConsumer = true, workEnergyPerTick = 20000, idleEnergyPerTick = 500 }, 500);
         Item(2312, "Rocket Silo", EItemType.Building, new PrefabDesc { isSilo = true, siloChargeFrame = 120, siloColdFrame = 60, isPowerConsumer = true, workEnergyPerTick = 300000, idleEnergyPerTick = 5000 }, 1000);
-        Item(2901, "Lab", EItemType.Building, new PrefabDesc { isLab = true, labAssembleSpeed = 10000, isPowerConsumer = true, workEnergyPerTick = 8000, idleEnergyPerTick = 200 }, 300);
+        Item(2901, "Lab", EItemType.Building, new PrefabDesc { labAssembleSpeed = 10000, isPowerConsumer = true, workEnergyPerTick = 8000, idleEnergyPerTick = 200 }, 300);
         Item(3001, "Gun Turret", EItemType.Turret, new PrefabDesc { isTurret = true, turretMaxAttackRange = 60f, turretROF = 10, turretMuzzleInterval = 6, turretRoundInterval = 30 }, 4000);
         Item(5101, "Ground Fighter", EItemType.Fighter, new PrefabDesc { isCraftUnit = true, craftUnitAttackRange0 = 30f, craftUnitAttackRange1 = 60f }, 500);
         Item(5111, "Space Fighter", EItemType.Fighter, new PrefabDesc { isCraftUnit = true, craftUnitAttackRange0 = 400f, craftUnitAttackRange1 = 800f }, 1000);

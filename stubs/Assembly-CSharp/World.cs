@@ -187,9 +187,8 @@ public partial class PowerSystem
     public int consumerCursor = 1;
     public PowerExchangerComponent[] excPool = new PowerExchangerComponent[8];
     public int excCursor = 1;
-    // Results of the last tick; totalEnergyGenerated keeps counting across ticks.
-    public double consumerRatio = 1.0;
-    public long nominalGeneration, energyCapacity, energyRequired, energyServed, energyGenerated, totalEnergyGenerated;
+    // Results of the last tick.
+    public long nominalGeneration, energyRequired;
 
     public PowerSystem(PlanetFactory factory)
     {
@@ -271,13 +270,11 @@ public partial class PowerSystem
         double genRatio = generation > 0 ? (double)fromGenerators / generation : 0.0;
         double chargeRatio = chargeDemand > 0 ? (double)toCharge / chargeDemand : 0.0;
         double dischargeRatio = dischargeCap > 0 ? (double)fromExchangers / dischargeCap : 0.0;
-        long generated = 0;
         for (int i = 1; i < count; i++)
         {
             ref PowerGeneratorComponent generator = ref genPool[i];
             if (generator.id != i) continue;
             generator.generateCurrentTick = (long)(generator.capacityCurrentTick * genRatio);
-            generated += generator.generateCurrentTick;
             if (!generator.wind && !generator.photovoltaic && !generator.geothermal && !generator.gamma)
                 generator.GenEnergyByFuel(generator.generateCurrentTick);
         }
@@ -286,15 +283,10 @@ public partial class PowerSystem
             ref PowerExchangerComponent exchanger = ref excPool[i];
             if (exchanger.id != i || exchanger.currEnergyPerTick <= 0) continue;
             if (exchanger.state > 0) exchanger.InputUpdate((long)(exchanger.currEnergyPerTick * chargeRatio));
-            else if (exchanger.state < 0) generated += exchanger.OutputUpdate((long)(exchanger.currEnergyPerTick * dischargeRatio));
+            else if (exchanger.state < 0) exchanger.OutputUpdate((long)(exchanger.currEnergyPerTick * dischargeRatio));
         }
-        consumerRatio = demand > 0 ? (double)toConsumers / demand : 1.0;
         nominalGeneration = nominal;
-        energyCapacity = supply;
         energyRequired = demand + chargeDemand;
-        energyServed = toConsumers;
-        energyGenerated = generated;
-        totalEnergyGenerated += generated;
     }
 }
 
@@ -314,7 +306,6 @@ public partial class StarData
     public GalaxyData galaxy;
     public float luminosity = 1f;
     public PlanetData[] planets;
-    public int planetCount;
 
     // The luminosity a Dyson sphere works with: luminosity^0.33, rounded to three decimals.
     public float dysonLumino => (float)Math.Round((float)Math.Pow(luminosity, 0.33) * 1000f) / 1000f;
@@ -511,7 +502,6 @@ public partial class GameData
             factoryModel = new FactoryModel(), runtimeVeinGroups = new VeinGroup[0]
         };
         star.planets = new[] { planet };
-        star.planetCount = 1;
         data.galaxy = new GalaxyData { seed = desc.galaxySeed, stars = new[] { star }, starCount = 1 };
         star.galaxy = data.galaxy;
         planet.aux = new PlanetAuxData(planet);
