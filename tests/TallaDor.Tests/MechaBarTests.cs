@@ -12,7 +12,7 @@ namespace TallaDor.Tests
         static UIMechaWindow Window => UIRoot.instance.uiGame.mechaWindow;
 
         /// <summary>Opens the mecha window and lets the bar build and refresh (the slots repaint at most every 0.12 s).</summary>
-        static Transform OpenBar()
+        internal static Transform OpenBar()
         {
             Window._Open();
             Harness.Frame(0.13f);
@@ -25,7 +25,7 @@ namespace TallaDor.Tests
         static Button ButtonAt(Transform bar, string path) => bar.Find(path).GetComponent<Button>();
         static HexSlotPointer Slot(Transform bar, int col) => bar.Find("hex-slots/hex-slot-" + col).GetComponent<HexSlotPointer>();
 
-        static void Click(Transform bar, int col, PointerEventData.InputButton button) =>
+        internal static void Click(Transform bar, int col, PointerEventData.InputButton button) =>
             bar.Find("hex-slots/hex-slot-" + col).GetComponent<IPointerClickHandler>().OnPointerClick(new PointerEventData(null) { button = button });
 
         static void GiveMatrices(int count)
