@@ -149,6 +149,7 @@ namespace TallaDor {
           HexState.Owned.RemoveAt(i);
           // Flags are pruned before Tick so the recomputed effects no longer see the removed hex.
           Effects.PruneOrphanFlags(removed);
+          if (HexState.DeleteUsed) HexState.Bases["delFree"] = (HexState.Bases.ContainsKey("delFree") ? HexState.Bases["delFree"] : 0) + 1;
           HexState.DeleteUsed = true;
           CancelMode = false;
           HexState.Save();
@@ -236,7 +237,7 @@ namespace TallaDor {
       int c = 50;
       // Cost doubles from 50 for each refresh past the third: n=3 gives 50, n=4 gives 100, n=5
       // gives 200, and n=11 gives 12800, which is capped to 10000.
-      for (int i = 3; i < n; i++) c *= 2;
+      for (int i = 3; i < n && c < 10000; i++) c *= 2;
       return Math.Min(c, 10000);
     }
 
@@ -271,7 +272,6 @@ namespace TallaDor {
         // to 0.
         int used = HexState.Bases.ContainsKey("delFree") ? (int)HexState.Bases["delFree"] : 0;
         if (fd <= 0 || used >= fd) return;
-        HexState.Bases["delFree"] = used + 1;
         if (HexState.Owned.Count <= 0) { Plugin.Log.LogInfo("delete clicked but no hex owned"); return; }
         CancelMode = !CancelMode;
         return;

@@ -693,6 +693,7 @@ namespace TallaDor
         }
 
         private static readonly Dictionary<int, int> baseMinerSpeed = new Dictionary<int, int>();
+        private const int StockMinerSpeed = 10000;
         private static void MinerSpeedPass(bool veinOn, bool overOn)
         {
             double mul = (veinOn ? (1.0 + 1.0 * HexNew.WizMul()) : 1.0) * (overOn ? (1.0 + Sum(HexKind.AssemblerSpeed)) : 1.0);
@@ -710,7 +711,7 @@ namespace TallaDor
                     ItemProto proto = ProtoOf(f, pool[k].entityId);
                     if (proto == null || proto.prefabDesc == null) continue;
                     int baseSpeed;
-                    if (!baseMinerSpeed.TryGetValue(proto.ID, out baseSpeed)) { baseSpeed = pool[k].speed; baseMinerSpeed[proto.ID] = baseSpeed; }
+                    if (!baseMinerSpeed.TryGetValue(proto.ID, out baseSpeed)) { baseSpeed = StockMinerSpeed; baseMinerSpeed[proto.ID] = baseSpeed; }
                     int v = (int)Math.Round(baseSpeed * mul);
                     if (v < 1) v = 1;
                     if (pool[k].speed != v) pool[k].speed = v;
@@ -1140,9 +1141,9 @@ namespace TallaDor
 
         private static void StationMinePass()
         {
-            List<StationComponent> spList = new List<StationComponent>();
-            try { if (GameMain.data.galacticTransport != null && GameMain.data.galacticTransport.stationPool != null) spList.AddRange(GameMain.data.galacticTransport.stationPool); } catch (Exception) { }
-            try { if (GameMain.data.factories != null) foreach (PlanetFactory f in GameMain.data.factories) if (f != null && f.transport != null && f.transport.stationPool != null) spList.AddRange(f.transport.stationPool); } catch (Exception) { } // planetary stations live on the factory
+            HashSet<StationComponent> spList = new HashSet<StationComponent>();
+            try { if (GameMain.data.galacticTransport != null && GameMain.data.galacticTransport.stationPool != null) spList.UnionWith(GameMain.data.galacticTransport.stationPool); } catch (Exception) { }
+            try { if (GameMain.data.factories != null) foreach (PlanetFactory f in GameMain.data.factories) if (f != null && f.transport != null && f.transport.stationPool != null) spList.UnionWith(f.transport.stationPool); } catch (Exception) { } // planetary stations live on the factory
             if (spList.Count == 0) return;
             ForEachFactory(delegate(PlanetFactory f)
             {

@@ -1635,9 +1635,10 @@ namespace TallaDor {
             if (!kbLoaded) { kbLoaded = true; buffEnd = BGet("kbEnd", 0); nextBuffAllowed = BGet("kbNext", 0); if (buffEnd > GameMain.gameTime) ApplyKillBuff(true); }
             cCacheOk=false;
             double migBase = BGet("hpLegacyBase", -1);
-            // An HP base left by migration becomes the flat part of the old HP layer, so
-            // ApplyHpLayer can unwind it on its legacy path. The key is then removed.
-            if (migBase >= 0) { double adu = m.hpMax - migBase; BSet("hp#f", adu > 0 ? adu : 0); HexState.Bases.Remove("hpLegacyBase"); }
+            // An HP base left by migration becomes the flat part of the old HP layer, with a
+            // multiplier of 1, so ApplyHpLayer can unwind it on its legacy path. The key is then
+            // removed.
+            if (migBase >= 0) { double adu = m.hpMax - migBase; BSet("hp#f", adu > 0 ? adu : 0); BSet("hp#m", 1); HexState.Bases.Remove("hpLegacyBase"); }
             double qMul = CollectAllStatsMultiplier();
             double legMul = qMul / HexNew.CrownStatMul() * HexNew.CrownSpeedMul() * HexNew.TempSpeedMul();
 

@@ -711,10 +711,10 @@ namespace TallaDor {
 
     /// <summary>
     /// A speed of 10000 with a multiplier of 1.5 gives 15000; the product is truncated and clamped
-    /// to int.MaxValue.
+    /// to int.MaxValue. Under HardOff the speed passes through.
     /// </summary>
     static int LabAssemblySpeed(int speed)
-      => (int)Math.Min(int.MaxValue, speed * Effects.LabSpeedMultiplier);
+      => (int)Math.Min(int.MaxValue, speed * (Effects.HardOff ? 1 : Effects.LabSpeedMultiplier));
 
     /// <summary>
     /// Prefix writing back the second argument, the research speed, so vanilla researches at the

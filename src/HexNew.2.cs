@@ -909,13 +909,13 @@ namespace TallaDor
                 // The field is looked up once, then read as static or instance. -1 signals
                 // failure.
                 if (ammoStackField == null)
-                    ammoStackField = typeof(StorageComponent).GetField("itemStackCount",
+                    ammoStackField = typeof(StorageComponent).GetField("grids",
                         System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static);
                 if (ammoStackField == null) return -1;
-                var arr = (int[])ammoStackField.GetValue(ammoStackField.IsStatic ? null : st);
+                var arr = (StorageComponent.GRID[])ammoStackField.GetValue(ammoStackField.IsStatic ? null : st);
                 if (arr == null) return -1;
                 int total = 0;
-                for (int i = 0; i < arr.Length; i++) total += arr[i];
+                for (int i = 0; i < arr.Length; i++) total += arr[i].count;
                 return total;
             }
             catch (Exception) { return -1; }

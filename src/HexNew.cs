@@ -877,7 +877,7 @@ namespace TallaDor
             catch (Exception e) { Warn("crit heal", e); }
             // every fourth tick, reassert combat hp while a multiplier is active
             if ((++combatHpTick & 3) == 0 && (TurretHpMultiplier != 1.0 ||
-                Effects.DropEnemyHpMul() != 1.0))
+                (1.0 - Effects.Sum(HexKind.ErodeEnemyHp)) * Effects.DropEnemyHpMul() != 1.0))
                 try { CombatHpPass(); }
                 catch (Exception e) { Warn("combat hp tick", e); }
         }

@@ -14,6 +14,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
+using System.Threading;
 using HarmonyLib;
 
 internal static class HexResearch {
@@ -41,6 +42,11 @@ internal static class HexResearch {
   /// native length changes.
   /// </summary>
   [ThreadStatic] private static int[] workMatrixPoints;
+  /// <summary>
+  /// LabComponent.matrixPoints is shared by every thread, so one routed tick at a time swaps it:
+  /// the prefix takes this lock and the finalizer releases it.
+  /// </summary>
+  private static readonly object laneLock = new();
 
   internal static void Install(Harmony harmony) {
     var method = AccessTools.Method(typeof(FactorySystem), "GameTickLabResearchMode");
@@ -154,6 +160,7 @@ internal static class HexResearch {
     targetTech = candidates[(int)((__0 + __instance.factory.index) % count)];
     // Native code using LabComponent.matrixPoints during this call sees the work array; the
     // original waits in __state.
+    Monitor.Enter(laneLock);
     __state = LabComponent.matrixPoints;
     if (workMatrixPoints == null || workMatrixPoints.Length != __state.Length)
       workMatrixPoints = new int[__state.Length];
@@ -170,6 +177,7 @@ internal static class HexResearch {
     LabComponent.matrixPoints = __state;
     __instance.researchTechId = -1;
     targetTech = 0;
+    Monitor.Exit(laneLock);
   }
 
   private static int ResearchTarget(GameHistoryData history) =>

@@ -19,7 +19,7 @@ namespace TallaDor
             try
             {
                 Assembly assembly = Assembly.GetExecutingAssembly();
-                Stream stream = assembly.GetManifestResourceStream("TallaDor.icons." + id + ".png");
+                using Stream stream = assembly.GetManifestResourceStream("TallaDor.icons." + id + ".png");
                 if (stream == null) return null;
                 byte[] data = new byte[stream.Length];
                 stream.Read(data, 0, data.Length);

@@ -31,7 +31,7 @@ namespace TallaDor
             try
             {
                 var asm = System.Reflection.Assembly.GetExecutingAssembly();
-                Stream s = asm.GetManifestResourceStream("TallaDor.icons." + id + ".png");
+                using Stream s = asm.GetManifestResourceStream("TallaDor.icons." + id + ".png");
                 if (s == null) return null;
                 byte[] buf = new byte[s.Length];
                 s.Read(buf, 0, buf.Length);

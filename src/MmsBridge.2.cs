@@ -271,9 +271,10 @@ namespace TallaDor
                 else if (mega == megaCrystal)
                 {
                     if (!ReadyOreIds() || rareIds.Length == 0) return;
-                    // Three of every four inserts are replaced. With 8 rare ids, turn 5 picks
-                    // rareIds[5], and turn 8 keeps the original item.
-                    if (turn % 4 != 0) __2 = rareIds[turn % rareIds.Length];
+                    // Three of every four inserts are replaced, each by the next rare id in turn,
+                    // so all of them come up. With 8 rare ids, turn 5 picks rareIds[3], and turn 8
+                    // keeps the original item.
+                    if (turn % 4 != 0) __2 = rareIds[(turn - turn / 4 - 1) % rareIds.Length];
                 }
             }
             catch { }
@@ -360,9 +361,10 @@ namespace TallaDor
                 FieldInfo f = tCannon.GetField("cooldownTimeNeed", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
                 if (f == null) return;
                 int current = (int)f.GetValue(null);
-                // The first value seen is kept as the base, and halving always starts from that
-                // base. Repeated refreshes therefore stay at, for example, 600 to 300, not 150.
-                if (cannonBase <= 0) cannonBase = current;
+                // Any value other than the half written here is a new base (the first one seen, or
+                // an upgrade's), and halving always starts from that base. Repeated refreshes
+                // therefore stay at, for example, 600 to 300, not 150.
+                if (cannonBase <= 0 || current != Math.Max(1, cannonBase / 2)) cannonBase = current;
                 int half = Math.Max(1, cannonBase / 2);
                 if (current != half) f.SetValue(null, half);
             }

@@ -258,6 +258,7 @@ namespace TallaDor {
         /// at least 1000 that appears in RareOres.
         /// </summary>
         private static bool AddedProduct(int mode, int item) {
+            if (mode < 0) return false;
             if (mode == megaDecomp)
                 return item == 1005 || item == 1006;
             return mode == megaCrystal && item >= 1000 &&

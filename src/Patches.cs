@@ -138,7 +138,8 @@ namespace TallaDor
     }
 
     /// <summary>Spray paint: picked items are handed to the paint effect.</summary>
-    [HarmonyPatch(typeof(CargoTraffic), "TryInsertItem", new System.Type[] { typeof(int), typeof(int), typeof(int), typeof(byte), typeof(byte) })]
+    [HarmonyPatch(typeof(PlanetFactory), "PickFrom", new System.Type[] { typeof(uint), typeof(int), typeof(int), typeof(int[]), typeof(byte), typeof(byte) },
+        new ArgumentType[] { ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Normal, ArgumentType.Out, ArgumentType.Out })]
     public static class SprayPickPatch
     {
         // InstallPatches adds this as a postfix on PlanetFactory.PickFrom. A zero result returns

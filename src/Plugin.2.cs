@@ -81,10 +81,12 @@ namespace TallaDor
                 if (pickFrom == null)
                 {
                     Log.LogWarning("PickFrom(uint,...) not found, spray disabled");
-                    return;
                 }
-                harmony.Patch(pickFrom, postfix: new HarmonyMethod(typeof(SprayPickPatch).GetMethod("Post")));
-                Log.LogInfo("spray patch installed on PlanetFactory.PickFrom");
+                else
+                {
+                    harmony.Patch(pickFrom, postfix: new HarmonyMethod(typeof(SprayPickPatch).GetMethod("Post")));
+                    Log.LogInfo("spray patch installed on PlanetFactory.PickFrom");
+                }
             }
             catch (Exception ex)
             {

@@ -369,9 +369,9 @@ namespace TallaDor
             try
             {
                 __instance.TickAmmoFireCondition(fireCallback);
-                // The main chamber is read again after its own tick, so the finally block writes
-                // back what the fire tick left.
-                main = Chamber.Read(__instance);
+                // The main chamber and the slot state are read again after its own tick, so the
+                // finally block writes back what the fire tick left.
+                main = Chamber.Read(__instance); state = __instance.ammoSelectSlotState;
                 for (int slot = 1; slot <= slots; slot++)
                 {
                     // This skips the selected slot and any slot with no stored bullets and no

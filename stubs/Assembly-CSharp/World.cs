@@ -798,6 +798,7 @@ public static partial class GameSave
         factory.cargoTraffic.Export(w);
         factory.factorySystem.Export(w);
         w.Write(data.mainPlayer.mecha.coreLevel);
+        w.Write(data.mainPlayer.mecha.hpMax);
         data.mainPlayer.package.Export(w);
         return true;
     }
@@ -836,6 +837,7 @@ public static partial class GameSave
         factory.cargoTraffic.Import(r);
         factory.factorySystem.Import(r);
         data.mainPlayer.mecha.coreLevel = r.ReadInt32();
+        data.mainPlayer.mecha.hpMax = r.ReadInt32();
         data.mainPlayer.package.Import(r);
         GameMain.SetCurrent(data, tick);
         return true;

@@ -450,5 +450,29 @@ namespace TallaDor.Tests
             Assert.Single(HexState.Owned);
             Assert.Equal(Rarity.Gold, Catalog.All.First(c => c.Id == HexState.Owned[0]).R);
         }
+
+        [Fact]
+        public void SuperBrainLanesOnFactoriesTickingAtOnceLeaveTheSharedMatrixCostsInPlace()
+        {
+            Harness.NewGame();
+            GameHistoryData history = GameMain.history;
+            history.UnlockTech(1);
+            history.techQueue[0] = 2; history.techQueue[1] = 3; history.techQueue[2] = 4;
+            Take("super_brain");
+            int[] shared = LabComponent.matrixPoints;
+            // The game ticks each planet's factory on its own worker thread.
+            FactorySystem[] systems = { Fs, new PlanetFactory { index = 1 }.factorySystem };
+            var errors = new System.Collections.Concurrent.ConcurrentQueue<Exception>();
+            var start = new System.Threading.Barrier(systems.Length);
+            var threads = systems.Select(fs => new System.Threading.Thread(() =>
+            {
+                start.SignalAndWait();
+                try { for (long t = 0; t < 200000; t++) fs.GameTickLabResearchMode(t, true); } catch (Exception e) { errors.Enqueue(e); }
+            })).ToList();
+            threads.ForEach(t => t.Start());
+            threads.ForEach(t => t.Join());
+            Assert.Empty(errors);
+            Assert.Same(shared, LabComponent.matrixPoints);
+        }
     }
 }

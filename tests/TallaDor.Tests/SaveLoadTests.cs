@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
@@ -106,14 +107,17 @@ namespace TallaDor.Tests
         public void AnOldJsonProgressFileIsMigratedOnTheFirstLoadOnly()
         {
             Harness.NewGame("Old");
+            Mecha mecha = GameMain.mainPlayer.mecha;
+            int clean = mecha.hpMaxApplied;
+            mecha.hpMax += 80000;
             Assert.True(GameSave.SaveCurrentGame("Old"));
             File.Delete(ModFile("Old"));
             string dir = Path.Combine(BepInEx.Paths.ConfigPath, "TallaDor");
             Directory.CreateDirectory(dir);
             string json = Path.Combine(dir, "Old_" + GameMain.data.gameDesc.galaxySeed + ".json");
-            File.WriteAllText(json, "{\n  \"awardedSteps\": 1,\n  \"pending\": 2,\n  \"owned\": [\"weapon_all\", \"move_all\"],\n" +
+            File.WriteAllText(json, "{\n  \"awardedSteps\": 1,\n  \"pending\": 2,\n  \"owned\": [\"weapon_all\", \"move_all\", \"hp_big\"],\n" +
                 "  \"options\": [\"\", \"\", \"\"],\n  \"needRoll\": true,\n  \"deleteUsed\": false,\n  \"inited\": true,\n  \"questDone\": false,\n" +
-                "  \"refreshCount\": 2,\n  \"killProgress\": 5,\n  \"onceDone\": [],\n  \"baseKeys\": [],\n  \"baseVals\": [],\n" +
+                "  \"refreshCount\": 2,\n  \"killProgress\": 5,\n  \"onceDone\": [],\n  \"baseKeys\": [\"hpBase\"],\n  \"baseVals\": [300000],\n" +
                 "  \"appliedKeys\": [],\n  \"appliedVals\": []\n}");
 
             int mark = Harness.LogMark();
@@ -124,6 +128,8 @@ namespace TallaDor.Tests
             Assert.Equal(2, HexState.Pending);
             Assert.Equal(2, HexState.RefreshCount);
             Assert.Equal(5, HexState.KillProgress);
+            Harness.Frames(31);
+            Assert.Equal((int)Math.Round(clean * 1.1 + 50000 * Effects.DurabilityUnitsPerPoint), GameMain.mainPlayer.mecha.hpMaxApplied);
             Assert.StartsWith(GameMain.data.gameDesc.creationTime.Ticks + "|", File.ReadAllText(json + ".migrated"));
 
             Assert.True(GameSave.SaveCurrentGame("Old"));

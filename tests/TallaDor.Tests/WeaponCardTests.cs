@@ -204,7 +204,7 @@ namespace TallaDor.Tests
             Combat(enemy).GameTick();
             Assert.Equal((1, 1), (Mecha.ammoStorage.grids[0].count, Mecha.ammoStorage.grids[1].count));
             Assert.Equal(200, hp - StatOf(enemy).hp);
-            Assert.Equal(1, Mecha.ammoSelectSlot);
+            Assert.Equal((1, 1), (Mecha.ammoSelectSlot, Mecha.ammoSelectSlotState));
             Harness.RemoveCard("ammo_all");
             Assert.Equal(600, Mecha.bulletROF);
         }
