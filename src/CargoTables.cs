@@ -9,8 +9,8 @@ namespace TallaDor
         /// These are the vanilla values. Apply writes each one times the factor, e.g. 1100 × 1.5 =
         /// 1650, and Reset copies them back unchanged.
         /// </summary>
-        private static readonly int[] tPow = new int[] { 0, 300, 700, 1100, 1500, 1900, 2300, 2700, 3100, 3500, 3900 };
-        private static double lastPow = 1d;
+        private static readonly int[] vanillaPower = new int[] { 0, 300, 700, 1100, 1500, 1900, 2300, 2700, 3100, 3500, 3900 };
+        private static double lastFactor = 1d;
         private static bool applied;
 
         private static double Clamp(double f)
@@ -27,13 +27,13 @@ namespace TallaDor
         /// Only the last entry is checked, e.g. factor 2 needs 3900 × 2 = 7800. Any other value
         /// means the table is rebuilt.
         /// </summary>
-        private static bool LooksRight(double powF)
+        private static bool LooksRight(double factor)
         {
             try
             {
                 int[] table = Cargo.powerTable;
-                if (table == null || table.Length != tPow.Length) return false;
-                return table[tPow.Length - 1] == (int)Math.Round(tPow[tPow.Length - 1] * powF);
+                if (table == null || table.Length != vanillaPower.Length) return false;
+                return table[vanillaPower.Length - 1] == (int)Math.Round(vanillaPower[vanillaPower.Length - 1] * factor);
             }
             catch (Exception)
             {
@@ -41,32 +41,32 @@ namespace TallaDor
             }
         }
 
-        internal static void Apply(double powF)
+        internal static void Apply(double factor)
         {
             try
             {
                 // In safe mode the table is left alone. The watchdog has already reset it on
                 // entering safe mode.
                 if (Effects.SafeMode) return;
-                powF = Clamp(powF);
+                factor = Clamp(factor);
                 // Skips the rebuild when the live table already holds this factor.
-                if (applied && Near(powF, lastPow) && LooksRight(powF)) return;
+                if (applied && Near(factor, lastFactor) && LooksRight(factor)) return;
                 // At factor 1 with an untouched table there is nothing to write. A table scaled
                 // earlier fails the check and is rewritten at factor 1.
-                if (Near(powF, 1d) && LooksRight(1d))
+                if (Near(factor, 1d) && LooksRight(1d))
                 {
                     applied = true;
-                    lastPow = 1d;
+                    lastFactor = 1d;
                     return;
                 }
                 int[] table = Cargo.powerTable;
-                if (table != null && table.Length == tPow.Length)
+                if (table != null && table.Length == vanillaPower.Length)
                 {
-                    for (int i = 0; i < tPow.Length; i++) table[i] = (int)Math.Round(tPow[i] * powF);
+                    for (int i = 0; i < vanillaPower.Length; i++) table[i] = (int)Math.Round(vanillaPower[i] * factor);
                 }
                 applied = true;
-                lastPow = powF;
-                Plugin.Log.LogInfo("cargo tables rebuilt: power x" + powF.ToString("0.##"));
+                lastFactor = factor;
+                Plugin.Log.LogInfo("cargo tables rebuilt: power x" + factor.ToString("0.##"));
             }
             catch (Exception ex)
             {
@@ -79,12 +79,12 @@ namespace TallaDor
             try
             {
                 int[] table = Cargo.powerTable;
-                if (table != null && table.Length == tPow.Length)
+                if (table != null && table.Length == vanillaPower.Length)
                 {
-                    for (int i = 0; i < tPow.Length; i++) table[i] = tPow[i];
+                    for (int i = 0; i < vanillaPower.Length; i++) table[i] = vanillaPower[i];
                 }
                 applied = true;
-                lastPow = 1d;
+                lastFactor = 1d;
                 Plugin.Log.LogWarning("cargo tables restored to vanilla");
             }
             catch (Exception) { }

@@ -82,13 +82,13 @@ namespace TallaDor
             // nothing and logs a count of 0.
             foreach (HexDef d in All)
             {
-                var bad = new List<string>(); bool allOk = true;
+                var kinds = new List<string>(); bool allOk = true;
                 // Every kind on the card is collected, and the ones missing from Wired get a "(!)"
                 // suffix, so the warning shows the card's whole effect list with the bad entries
                 // marked.
-                foreach (var m in d.Mods) { bool ok = Wired.Contains(m.Key); if (!ok) allOk = false; bad.Add(m.Key + (ok ? "" : "(!)")); }
+                foreach (var m in d.Mods) { bool ok = Wired.Contains(m.Key); if (!ok) allOk = false; kinds.Add(m.Key + (ok ? "" : "(!)")); }
                 // A card with no effects at all, or only wired ones, produces no warning.
-                if (!allOk) Plugin.Log.LogWarning("hex NOT wired: " + d.Name + " [" + d.Id + "] " + string.Join(", ", bad.ToArray()));
+                if (!allOk) Plugin.Log.LogWarning("hex NOT wired: " + d.Name + " [" + d.Id + "] " + string.Join(", ", kinds.ToArray()));
             }
             // This summary is logged even when warnings were logged above.
             Plugin.Log.LogInfo("verify done, hexes=" + All.Count);

@@ -19,9 +19,9 @@ namespace TallaDor
         /// </summary>
         internal static void Detect()
         {
-            OrbitalRing = HasGuid("org.modauthor1.OrbitalRing") || Has("ProjectOrbitalRing");
-            GenesisBook = HasGuid("org.modauthor2.GenesisBook") || Has("ProjectGenesis");
-            Tcfv = HasGuid("modauthor3.DSP_Battle") || Has("DSP_Battle");
+            OrbitalRing = HasGuid("org.ProfessorCat305.OrbitalRing") || HasAssembly("ProjectOrbitalRing");
+            GenesisBook = HasGuid("org.LoShin.GenesisBook") || HasAssembly("ProjectGenesis");
+            Tcfv = HasGuid("com.ckcz123.DSP_Battle") || HasAssembly("DSP_Battle");
             Mms = DetectMms();
             Plugin.Log.LogInfo("compat: OrbitalRing=" + OrbitalRing + " GenesisBook=" + GenesisBook + " TCFV=" + Tcfv + " MMS=" + Mms);
         }
@@ -47,8 +47,8 @@ namespace TallaDor
         /// </summary>
         private static bool DetectMms()
         {
-            if (HasGuid("modauthor4.DSP.plugin.MoreMegaStructure") || HasGuid("MoreMegaStructure")) return true;
-            if (Has("MoreMegaStructure")) return true;
+            if (HasGuid("Gnimaerd.DSP.plugin.MoreMegaStructure") || HasGuid("MoreMegaStructure")) return true;
+            if (HasAssembly("MoreMegaStructure")) return true;
             return HasType("MoreMegaStructure.StarAssembly");
         }
 
@@ -74,7 +74,7 @@ namespace TallaDor
                 if (Chainloader.PluginInfos == null) return false;
                 foreach (KeyValuePair<string, PluginInfo> entry in Chainloader.PluginInfos)
                 {
-                    // GUIDs compare without case, while Has compares assembly names exactly.
+                    // GUIDs compare without case, while HasAssembly compares assembly names exactly.
                     if (entry.Key != null && entry.Key.ToLowerInvariant() == guid.ToLowerInvariant()) return true;
                 }
             }
@@ -82,7 +82,7 @@ namespace TallaDor
             return false;
         }
 
-        private static bool Has(string assemblyName)
+        private static bool HasAssembly(string assemblyName)
         {
             try
             {

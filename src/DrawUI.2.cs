@@ -92,10 +92,10 @@ namespace TallaDor {
       Fill(pend, new Color(0.10f, 0.14f, 0.22f, 0.95f));
       Outline(pend, new Color(0.42f, 0.66f, 1f, 0.6f));
       GUI.Label(pend, $"待抽 {HexState.Pending} 次", statusBig);
-      var holdr = new Rect(panel.x + 1024f, by, 186f, 46f);
-      Fill(holdr, new Color(0.10f, 0.14f, 0.22f, 0.95f));
-      Outline(holdr, new Color(0.80f, 0.65f, 0.30f, 0.7f));
-      GUI.Label(holdr, $"已拥有 {HexState.Owned.Count}/{Effects.Slots()}", statusBig);
+      var ownedRect = new Rect(panel.x + 1024f, by, 186f, 46f);
+      Fill(ownedRect, new Color(0.10f, 0.14f, 0.22f, 0.95f));
+      Outline(ownedRect, new Color(0.80f, 0.65f, 0.30f, 0.7f));
+      GUI.Label(ownedRect, $"已拥有 {HexState.Owned.Count}/{Effects.Slots()}", statusBig);
       GUI.Label(new Rect(panel.x + 40f, by + 56f, W - 82f, 40f), "当前：" + OwnedText(), desc);
 
       // Drawn last so the list sits on top of the third card.

@@ -21,7 +21,7 @@ namespace TallaDor {
         /// </summary>
         const float CardW = 300f, NativeCardW = 312f, NativeTex = 512f, NativeLeft = 100f, TexScale = 300f / 312f;
         const float CardH = NativeTex * TexScale, CardTop = 118f, CardGap = 44f;
-        const string FillSlots = "槽位已满，先移除一张海克斯。";
+        const string SlotsFullNotice = "槽位已满，先移除一张海克斯。";
         const string MissingMatrices = "宇宙矩阵不足，无法刷新。";
         static readonly Color TextColor = new Color(0.94f, 0.96f, 1f), Muted = new Color(0.62f, 0.70f, 0.78f);
         static readonly Color Danger = new Color(1f, 0.66f, 0.58f), GoldLine = new Color(0.82f, 0.69f, 0.43f);
@@ -520,7 +520,7 @@ namespace TallaDor {
             // allowed.
             if (HexState.Owned.Count >= Effects.Slots()) {
                 Plugin.Log.LogInfo("slots full, delete one first");
-                notice = FillSlots;
+                notice = SlotsFullNotice;
                 if (CanDelete()) ToggleDelete();
                 return;
             }

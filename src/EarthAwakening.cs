@@ -392,14 +392,14 @@ namespace TallaDor
                     // 4.8 east and -3.6 to 3.6 north.
                     Vector3 unit = (center + east * ((column - 2f) * NodeSpacing)
                         + north * ((row - 1.5f) * NodeSpacing)).normalized;
-                    float rowHeight = planet.data.QueryModifiedHeight(unit);
+                    float sampleHeight = planet.data.QueryModifiedHeight(unit);
                     // Any sample under water or more than 2 units from the centre height rejects
                     // the whole patch.
-                    if (!DryLand(planet, rowHeight)
-                        || Mathf.Abs(rowHeight - height) > 2f) return false;
+                    if (!DryLand(planet, sampleHeight)
+                        || Mathf.Abs(sampleHeight - height) > 2f) return false;
                     // Row 2, column 3 is stored at index 13.
                     if (row >= 0 && row < 4 && column >= 0 && column < 5)
-                        positions[row * 5 + column] = unit * rowHeight;
+                        positions[row * 5 + column] = unit * sampleHeight;
                 }
             }
             return true;

@@ -250,15 +250,15 @@ namespace TallaDor
             }
         }
 
-        internal static double CritChanceRaw() { if (cCacheOk) return cCrit; double w = 0; foreach (string id in HexState.Owned) { HexDef d = Catalog.Get(id); if (d == null) continue; foreach (var kv in d.Mods) if (kv.Key == HexKind.CritHex) w += kv.Value * HexNew.WizMul(); } cCrit = Math.Min(1, w); return cCrit; }
+        internal static double CritChanceRaw() { if (cacheValid) return cachedCrit; double w = 0; foreach (string id in HexState.Owned) { HexDef d = Catalog.Get(id); if (d == null) continue; foreach (var kv in d.Mods) if (kv.Key == HexKind.CritHex) w += kv.Value * HexNew.WizMul(); } cachedCrit = Math.Min(1, w); return cachedCrit; }
 
-        internal static double SprayChance() { if (cCacheOk) return cSpray; double soft = Sum(HexKind.SprayLight) + Sum(HexKind.SprayHeavy); if (soft > 1.0) soft = 1.0; cSpray = soft; return soft; }
+        internal static double SprayChance() { if (cacheValid) return cachedSpray; double soft = Sum(HexKind.SprayLight) + Sum(HexKind.SprayHeavy); if (soft > 1.0) soft = 1.0; cachedSpray = soft; return soft; }
 
-        private static double cSprayProb = 0;
+        private static double cachedSprayProb = 0;
         // mirrors whether each paint spray card is held, refreshed in the owned-set pass
         internal static bool SprayLightOn, SprayHeavyOn, SprayProductPctOn, SpraySpeedPctOn;
         internal static bool SprayPowerPctOn;
-        internal static double SprayProb() { if (!cCacheOk) RefreshCache(); return cSprayProb; }
+        internal static double SprayProb() { if (!cacheValid) RefreshCache(); return cachedSprayProb; }
         // emergency kill switch, checked before every effect
         internal static volatile bool HardOff;
         // crash-loop safe mode switch
@@ -268,27 +268,27 @@ namespace TallaDor
         internal static volatile string Phase = "boot";
         internal static volatile bool PaintEnabled = true;
         internal static readonly Dictionary<uint, int> PaintTypes = new Dictionary<uint, int>();
-        private static int cPaintLv = 4;
-        private static readonly Random rng3 = new Random();
+        private static int cachedPaintLevel = 4;
+        private static readonly Random paintRandom = new Random();
         // produced-array snapshot, to tell real completions from unchanged arrays
         private sealed class SeenProd { public int recipe; public int[] v; }
-        private static readonly Random rng2 = new Random();
+        private static readonly Random rng = new Random();
         // identity, not content: a recipe switch that yields an identical array would otherwise be seen as no completion
         private static System.Runtime.CompilerServices.ConditionalWeakTable<int[], SeenProd> seenProduced = new System.Runtime.CompilerServices.ConditionalWeakTable<int[], SeenProd>();
         private static System.Runtime.CompilerServices.ConditionalWeakTable<int[], SeenProd> seenLab = new System.Runtime.CompilerServices.ConditionalWeakTable<int[], SeenProd>();
 
         internal static bool AmmoAllOn, RecipeFreeOn, CritProdOn;
-        private static bool cCritDef, cProducedHook, cWizardTask;
-        private static double cSpray, cCrit;
-        private static bool cCacheOk;
+        private static bool cachedCritDef, cachedProducedHook, cachedWizardTask;
+        private static double cachedSpray, cachedCrit;
+        private static bool cacheValid;
         private static FieldInfo fGrids, fSize, fGridItem, fGridCount;
 
         internal static bool PaintPicked(PlanetFactory factory, uint typedId, int itemId, int count, ref byte inc)
         {
             Phase = "paint";
             if (SafeMode || HardOff || itemId <= 0) return false;
-            if (!cCacheOk) RefreshCache();
-            double prob = cSprayProb;
+            if (!cacheValid) RefreshCache();
+            double prob = cachedSprayProb;
             if (prob <= 0) return false;
             uint ty = typedId & 0xFF000000u;
             NotePaintType(ty);
@@ -333,11 +333,11 @@ namespace TallaDor
         {
             PaintCalls++;
             if (!PaintEnabled || inc > 0 || count <= 0) return false;
-            double prob = cSprayProb;
+            double prob = cachedSprayProb;
             if (prob <= 0) return false;
             double hit = count == 1 ? prob : 1.0 - Math.Pow(1.0 - prob, count);
-            if (rng3.NextDouble() >= hit) return false;
-            long v = (long)cPaintLv * count; if (v > 255) v = 255;
+            if (paintRandom.NextDouble() >= hit) return false;
+            long v = (long)cachedPaintLevel * count; if (v > 255) v = 255;
             inc = (byte)v;
             PaintHits++;
             return true;
@@ -422,7 +422,7 @@ namespace TallaDor
         private static bool legacyMineRestored = false;
         private static bool buffOn = false, dmgSeed = false, dmgInvert = false, turretDone = false, powerCutDone = false, windLogged = false, dropLogged = false, turretLogged = false, genLogged = false;
         private static int globalPassCounter = 0;
-        private static int counter2 = 0;
+        private static int stationMineCounter = 0;
         private static int speedCounter = 0;
         private static int mineCounter = 0;
         internal static void RefreshCache()
@@ -432,25 +432,25 @@ namespace TallaDor
                 AmmoAllOn = Sum(HexKind.AmmoAll) > 0;
                 RecipeFreeOn = Sum(HexKind.RecipeFree) > 0;
                 CritProdOn = Sum(HexKind.CritProd) > 0;
-                cCritDef = HexState.Owned.Contains("crit_def");
+                cachedCritDef = HexState.Owned.Contains("crit_def");
                 double w = 0;
                 foreach (string id in HexState.Owned) { HexDef d = Catalog.Get(id); if (d == null) continue; foreach (var kv in d.Mods) if (kv.Key == HexKind.CritHex) w += kv.Value * HexNew.WizMul(); }
-                cCrit = Math.Min(1, w);
-                cSpray = Math.Min(1.0, Sum(HexKind.SprayLight) + Sum(HexKind.SprayHeavy));
+                cachedCrit = Math.Min(1, w);
+                cachedSpray = Math.Min(1.0, Sum(HexKind.SprayLight) + Sum(HexKind.SprayHeavy));
                 double pl = Math.Min(1.0, Sum(HexKind.SprayLight));
                 double ph = Math.Min(1.0, Sum(HexKind.SprayHeavy));
                 SprayLightOn = pl > 0; SprayHeavyOn = ph > 0; SprayProductPctOn = Sum(HexKind.SprayProductPct) > 0; SpraySpeedPctOn = Sum(HexKind.SpraySpeedPct) > 0; SprayPowerPctOn = Sum(HexKind.SprayPowerPct) != 0;
-                cSprayProb = 1.0 - (1.0 - pl) * (1.0 - ph);
-                cWizardTask = SumRaw(HexKind.WizardAllPct) > 0;
-                cProducedHook = CritProdOn || RecipeFreeOn || SprayLightOn || SprayHeavyOn || SprayProductPctOn || SpraySpeedPctOn || cWizardTask;
-                cPaintLv = 4;
+                cachedSprayProb = 1.0 - (1.0 - pl) * (1.0 - ph);
+                cachedWizardTask = SumRaw(HexKind.WizardAllPct) > 0;
+                cachedProducedHook = CritProdOn || RecipeFreeOn || SprayLightOn || SprayHeavyOn || SprayProductPctOn || SpraySpeedPctOn || cachedWizardTask;
+                cachedPaintLevel = 4;
                 CargoTables.Apply(SprayPowerPctOn ? 1.0 + Sum(HexKind.SprayPowerPct) : 1.0);
-                cCacheOk = true;
+                cacheValid = true;
             }
             catch (Exception) { }
         }
-        internal static bool CritDefOn() { if (!cCacheOk) RefreshCache(); return cCritDef; }
-        internal static double CritProdChance() { if (!cCacheOk) RefreshCache(); return CritProdOn ? cCrit : 0; }
+        internal static bool CritDefOn() { if (!cacheValid) RefreshCache(); return cachedCritDef; }
+        internal static double CritProdChance() { if (!cacheValid) RefreshCache(); return CritProdOn ? cachedCrit : 0; }
 
         // called from the per-frame lab completion loop, a grown produced array means new outputs
         internal static void OnLabProduced(LabComponent lab)
@@ -458,9 +458,9 @@ namespace TallaDor
             try
             {
                 if (lab.produced == null) return;
-                if (!cCacheOk) RefreshCache();
-                if (SafeMode || HardOff || !cProducedHook) return;
-                double prob = CritProdOn ? cCrit : 0;
+                if (!cacheValid) RefreshCache();
+                if (SafeMode || HardOff || !cachedProducedHook) return;
+                double prob = CritProdOn ? cachedCrit : 0;
                 if (SprayProductPctOn) prob += IncExtraOf(lab) * Sum(HexKind.SprayProductPct);
                 if (SpraySpeedPctOn) prob += AccExtraOf(lab) * Sum(HexKind.SpraySpeedPct);
                 if (prob > 1) prob = 1;
@@ -480,7 +480,7 @@ namespace TallaDor
                     if (cur > sp.v[i])
                     {
                         int before = sp.v[i]; int delta = cur - before;
-                        for (int k = before; k < cur; k++) if (prob > 0 && rng2.NextDouble() < prob) key[i]++;
+                        for (int k = before; k < cur; k++) if (prob > 0 && rng.NextDouble() < prob) key[i]++;
                         sp.v[i] = key[i];
                         HexNew.Produced(lab.recipeId, i, delta);
                     }
@@ -553,8 +553,8 @@ namespace TallaDor
             {
                 Phase = "onproduced";
                 if (a.produced == null) return;
-                if (!cCacheOk) RefreshCache();
-                if (SafeMode || HardOff || !cProducedHook) return;
+                if (!cacheValid) RefreshCache();
+                if (SafeMode || HardOff || !cachedProducedHook) return;
                 if (RecipeFreeOn && a.recipeId > 0 && a.served != null)
                 {
                     RecipeProto rp = LDB.recipes.Select(a.recipeId);
@@ -572,7 +572,7 @@ namespace TallaDor
                         }
                     }
                 }
-                double prob = CritProdOn ? cCrit : 0;
+                double prob = CritProdOn ? cachedCrit : 0;
                 if (SprayProductPctOn)
                 {
                     int lv = IncLevelOf(a);
@@ -600,7 +600,7 @@ namespace TallaDor
                     if (cur > sp.v[i])
                     {
                         int before = sp.v[i]; int delta = cur - before;
-                        for (int k = before; k < cur; k++) if (prob > 0 && rng2.NextDouble() < prob) a.produced[i]++;
+                        for (int k = before; k < cur; k++) if (prob > 0 && rng.NextDouble() < prob) a.produced[i]++;
                         sp.v[i] = a.produced[i];
                         HexNew.Produced(a.recipeId, i, delta);
                     }
@@ -619,7 +619,7 @@ namespace TallaDor
                 if (HardOff) return dmg;
                 dmg = HexNew.OnDamage(dmg);
                 if (!CritDefOn()) return dmg;
-                if (rng2.NextDouble() < CritChanceRaw()) return Math.Max(1, dmg / 2);
+                if (rng.NextDouble() < CritChanceRaw()) return Math.Max(1, dmg / 2);
             }
             catch (Exception) { }
             return dmg;
@@ -679,7 +679,7 @@ namespace TallaDor
                     if (vein) VeinKeepPass();
                     if (Sum(HexKind.StarLumPct) > 0 || starsWasOn) ApplyStars();
                 }
-                if (Sum(HexKind.StationMine) > 0 && (counter2++ % 2) == 0) StationMinePass();
+                if (Sum(HexKind.StationMine) > 0 && (stationMineCounter++ % 2) == 0) StationMinePass();
 
                 if (Sum(HexKind.LaserBoost) > 0 && GameMain.mainPlayer != null && GameMain.mainPlayer.mecha != null) ApplyAmmoLock(GameMain.mainPlayer.mecha);
                 dirtyPass = false;
@@ -901,17 +901,17 @@ namespace TallaDor
                             int cl = proto.prefabDesc.ejectorColdFrame * 10000; if (cl > 0 && ep[k].coldSpend != cl) ep[k].coldSpend = cl;
                         }
                     }
-                    SiloComponent[] sp3 = fs.siloPool;
-                    if (sp3 != null)
+                    SiloComponent[] silos = fs.siloPool;
+                    if (silos != null)
                     {
-                        int n = Math.Min(sp3.Length, fs.siloCursor);
+                        int n = Math.Min(silos.Length, fs.siloCursor);
                         for (int k = 1; k < n; k++)
                         {
-                            if (sp3[k].id != k) continue;
-                            ItemProto proto = ProtoOf(f, sp3[k].entityId);
+                            if (silos[k].id != k) continue;
+                            ItemProto proto = ProtoOf(f, silos[k].entityId);
                             if (proto == null || proto.prefabDesc == null) continue;
-                            int cc = proto.prefabDesc.siloChargeFrame * 10000; if (cc > 0 && sp3[k].chargeSpend != cc) sp3[k].chargeSpend = cc;
-                            int cl = proto.prefabDesc.siloColdFrame * 10000; if (cl > 0 && sp3[k].coldSpend != cl) sp3[k].coldSpend = cl;
+                            int cc = proto.prefabDesc.siloChargeFrame * 10000; if (cc > 0 && silos[k].chargeSpend != cc) silos[k].chargeSpend = cc;
+                            int cl = proto.prefabDesc.siloColdFrame * 10000; if (cl > 0 && silos[k].coldSpend != cl) silos[k].coldSpend = cl;
                         }
                     }
                 }
@@ -1556,7 +1556,7 @@ namespace TallaDor
                 pool.Add(p.Id);
             }
             if (pool.Count == 0) return;
-            string pick = pool[rng2.Next(pool.Count)];
+            string pick = pool[rng.Next(pool.Count)];
             if (HexState.Owned.Contains(pick)) return;
             HexState.Owned.Add(pick); HexState.Save();
             Plugin.Log.LogInfo("crown me: granted prism " + pick);
@@ -1742,7 +1742,7 @@ namespace TallaDor
             laserApplied = false;
             lastRegen = -1;
             dirtyPass = true;
-            cCacheOk = false;
+            cacheValid = false;
         }
 
         internal static void InvalidateHard()
@@ -1753,7 +1753,7 @@ namespace TallaDor
             sig = -1;
             laserApplied = false;
             lastRegen = -1;
-            cCacheOk = false;
+            cacheValid = false;
             lastKills = -1;
             lastWarper.Clear();
             hpFrac = 0;
@@ -1850,7 +1850,7 @@ namespace TallaDor
                 nextBuffAllowed = BGet("kbNext", 0);
                 if (buffEnd > GameMain.gameTime) ApplyKillBuff(true);
             }
-            cCacheOk = false;
+            cacheValid = false;
             double legacyHp = BGet("hpLegacyBase", -1);
             if (legacyHp >= 0)
             {
@@ -2236,7 +2236,7 @@ namespace TallaDor
             Migrate();
             dmgInvert = !HexState.Bases.ContainsKey("dmgK") && HexState.Owned.Count > 0;
             if (dmgInvert) Plugin.Log.LogInfo("damage baseline missing (0.9.19 wipe), will recover on first apply");
-            cCacheOk = false;
+            cacheValid = false;
             RefreshCache();
         }
 

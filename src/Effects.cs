@@ -57,13 +57,13 @@ namespace TallaDor {
         /// in the same tick do not share a seed.
         /// </summary>
         [ThreadStatic] private static Random hitRandom;
-        private static bool cCritDef; internal static bool WizardTaskOn;
-        private static double cCrit;
+        private static bool cachedCritDef; internal static bool WizardTaskOn;
+        private static double cachedCrit;
         /// <summary>
         /// Cleared by Invalidate, InvalidateHard and ApplyAll. While it is false, CritChanceRaw
         /// falls back to a live Sum, and CritDefOn and CritProdChance rebuild the cache.
         /// </summary>
-        private static bool cCacheOk;
+        private static bool cacheValid;
         /// <summary>
         /// Both values are in game-time seconds. They are persisted as kbEnd and kbNext so that an
         /// active buff and its cooldown survive a reload.
@@ -140,8 +140,8 @@ namespace TallaDor {
             // Without hp#c, the state is the older flat/multiplier layer. hpMax is unwound as
             // (hpMax − hp#f) / hp#m, falling back to hpMax itself when those keys are missing.
             if (!HexState.Bases.ContainsKey("hp#c")) {
-                double prof = BGet("hp#f", -1), prom = BGet("hp#m", -1);
-                clean = (prof >= 0 && prom > 0.01) ? (hpMax - prof) / prom : hpMax;
+                double prevFlat = BGet("hp#f", -1), prevMul = BGet("hp#m", -1);
+                clean = (prevFlat >= 0 && prevMul > 0.01) ? (hpMax - prevFlat) / prevMul : hpMax;
             } else {
                 double w = BGet("hp#w", -1);
                 // If hpMax still holds the value written last time (within 0.5), the stored clean
@@ -260,10 +260,10 @@ namespace TallaDor {
             double stuck = GameMain.gameTick / 60.0 - hpStallSince;
             if (stuck < 4) return;
             if (GameMain.gameTick / 60.0 - hpStallLogAt > 10) { hpStallLogAt = GameMain.gameTick / 60.0; Plugin.Log.LogWarning("hp stall: hp=" + m.hp + " applied=" + cap + " hpMax=" + m.hpMax + " clean=" + Math.Round(clean) + " recover=" + m.hpRecover + " cd=" + m.hpRecoverCD + " mul=" + HpMulTotal().ToString("0.###") + " shield=" + m.energyShieldEnergy + "/" + m.energyShieldCapacity); }
-            bool fixd = false;
-            if (m.hpRecover <= 0) { m.hpRecover = 50; fixd = true; Plugin.Log.LogWarning("hp stall: hpRecover was <= 0, restored to 50"); }
-            if (m.hpRecoverCD > 360 && stuck > 12) { m.hpRecoverCD = 0; fixd = true; Plugin.Log.LogWarning("hp stall: hpRecoverCD stuck at >0 for " + Math.Round(stuck) + "s, cleared"); }
-            if (fixd) { hpStallLast = -1; hpStallSince = -1; }
+            bool repaired = false;
+            if (m.hpRecover <= 0) { m.hpRecover = 50; repaired = true; Plugin.Log.LogWarning("hp stall: hpRecover was <= 0, restored to 50"); }
+            if (m.hpRecoverCD > 360 && stuck > 12) { m.hpRecoverCD = 0; repaired = true; Plugin.Log.LogWarning("hp stall: hpRecoverCD stuck at >0 for " + Math.Round(stuck) + "s, cleared"); }
+            if (repaired) { hpStallLast = -1; hpStallSince = -1; }
         }
 
         /// <summary>
@@ -421,7 +421,7 @@ namespace TallaDor {
         private static void GrantRandomPrism() {
             var pool = Catalog.Pool(Rarity.Prism);
             pool.RemoveAll(card => card.Id == "transmute_chaos" || card.Id == "crown_me" || !Catalog.Eligible(card) || HexState.Owned.Contains(card.Id));
-            HexDef pick = Catalog.PickWeighted(pool, rng2);
+            HexDef pick = Catalog.PickWeighted(pool, cardRandom);
             if (pick == null) return;
             string grantedId = pick.Id;
             HexState.Owned.Add(grantedId);
@@ -444,8 +444,8 @@ namespace TallaDor {
                     && card.Id != "transmute_chaos" && card.Id != id
                     && Catalog.Eligible(card)
                     && !HexState.Owned.Contains(card.Id));
-                if (!rarity.HasValue) pool = Catalog.ChooseRarity(pool, rng2);
-                HexDef pick = Catalog.PickWeighted(pool, rng2);
+                if (!rarity.HasValue) pool = Catalog.ChooseRarity(pool, cardRandom);
+                HexDef pick = Catalog.PickWeighted(pool, cardRandom);
                 if (pick == null) break;
                 granted.Add(pick.Id);
                 HexState.Owned.Add(pick.Id);
@@ -545,7 +545,7 @@ namespace TallaDor {
             var rerolled = new List<string>(count);
             while (rerolled.Count < count) {
                 List<HexDef> source = pool.Count > 0 ? pool : fallback;
-                HexDef pick = Catalog.PickWeighted(source, rng2);
+                HexDef pick = Catalog.PickWeighted(source, cardRandom);
                 if (pick == null) break;
                 rerolled.Add(pick.Id);
                 source.Remove(pick);
@@ -597,25 +597,25 @@ namespace TallaDor {
             // include the multiplier. The baselines are recovered by division; for example, a
             // kinetic scale of 3.0 under a multiplier of 1.5 gives a base of 2.0.
             if (dmgInvert) { dmgInvert = false; if (mulDmgAll > 0) { BSet("dmgK", h.kineticDamageScale / mulDmgAll); BSet("dmgE", h.energyDamageScale / mulDmgAll); BSet("dmgB", h.blastDamageScale / mulDmgAll); BSet("dmgM", h.magneticDamageScale / mulDmgAll); BSet("dmgK_w", h.kineticDamageScale); BSet("dmgE_w", h.energyDamageScale); BSet("dmgB_w", h.blastDamageScale); BSet("dmgM_w", h.magneticDamageScale); Plugin.Log.LogInfo("damage baseline recovered from 0.9.19 wipe (divided by " + mulDmgAll.ToString("0.###") + ")"); } }
-            double kk = DmgBase("dmgK", h.kineticDamageScale), ee = DmgBase("dmgE", h.energyDamageScale), bb = DmgBase("dmgB", h.blastDamageScale), mm = DmgBase("dmgM", h.magneticDamageScale);
+            double kinetic = DmgBase("dmgK", h.kineticDamageScale), energy = DmgBase("dmgE", h.energyDamageScale), blast = DmgBase("dmgB", h.blastDamageScale), magnetic = DmgBase("dmgM", h.magneticDamageScale);
             // Runs once per load, and only after tech states and the tech table exist. The flag is
             // cleared before the repair.
             if (repairDamageOnLoad && h.techStates != null && LDB.techs?.dataArray != null) {
                 repairDamageOnLoad = false;
-                kk = RepairDamageBaseline(h, "dmgK", 61, kk);
-                ee = RepairDamageBaseline(h, "dmgE", 62, ee);
-                bb = RepairDamageBaseline(h, "dmgB", 63, bb);
-                mm = RepairDamageBaseline(h, "dmgM", 64, mm);
+                kinetic = RepairDamageBaseline(h, "dmgK", 61, kinetic);
+                energy = RepairDamageBaseline(h, "dmgE", 62, energy);
+                blast = RepairDamageBaseline(h, "dmgB", 63, blast);
+                magnetic = RepairDamageBaseline(h, "dmgM", 64, magnetic);
             }
             // Each damage type also gets its own ammo-count bonus on top of the shared multiplier.
-            kk *= mulDmgAll * (1 + GameplayHooks.AmmoBonus(0)); ee *= mulDmgAll * (1 + GameplayHooks.AmmoBonus(1)); bb *= mulDmgAll * (1 + GameplayHooks.AmmoBonus(2)); mm *= mulDmgAll * (1 + GameplayHooks.AmmoBonus(3));
+            kinetic *= mulDmgAll * (1 + GameplayHooks.AmmoBonus(0)); energy *= mulDmgAll * (1 + GameplayHooks.AmmoBonus(1)); blast *= mulDmgAll * (1 + GameplayHooks.AmmoBonus(2)); magnetic *= mulDmgAll * (1 + GameplayHooks.AmmoBonus(3));
             // The conversion bonus is 10% scaled by WizMul. It applies to the already multiplied
             // values, so the bonus compounds with them.
-            ConvertDamage(ref kk, ref ee, ref bb, Sum(HexKind.KineticToBlast) > 0, Sum(HexKind.BlastToEnergy) > 0, 0.1 * HexNew.WizMul());
+            ConvertDamage(ref kinetic, ref energy, ref blast, Sum(HexKind.KineticToBlast) > 0, Sum(HexKind.BlastToEnergy) > 0, 0.1 * HexNew.WizMul());
             // FateIndex doubles exactly one damage type. Any other index leaves all four types
             // unchanged.
-            int fate = HexNew.FateIndex(); if (fate == 0) kk *= 2; else if (fate == 1) ee *= 2; else if (fate == 2) bb *= 2; else if (fate == 3) mm *= 2;
-            h.kineticDamageScale = (float)kk; h.energyDamageScale = (float)ee; h.blastDamageScale = (float)bb; h.magneticDamageScale = (float)mm;
+            int fate = HexNew.FateIndex(); if (fate == 0) kinetic *= 2; else if (fate == 1) energy *= 2; else if (fate == 2) blast *= 2; else if (fate == 3) magnetic *= 2;
+            h.kineticDamageScale = (float)kinetic; h.energyDamageScale = (float)energy; h.blastDamageScale = (float)blast; h.magneticDamageScale = (float)magnetic;
             // The float values written are stored, so DmgBase can next compare against what the
             // game really holds.
             BSet("dmgK_w", h.kineticDamageScale); BSet("dmgE_w", h.energyDamageScale); BSet("dmgB_w", h.blastDamageScale); BSet("dmgM_w", h.magneticDamageScale);
@@ -730,7 +730,7 @@ namespace TallaDor {
             if (HexState.Owned.Contains("wizard_hat")) HexNew.RestoreCompletedWizardTask();
             dmgInvert = !HexState.Bases.ContainsKey("dmgK") && HexState.Owned.Count > 0;
             if (dmgInvert) Plugin.Log.LogInfo("damage baseline missing (0.9.19 wipe), will recover on first apply");
-            cCacheOk = false; RefreshCache();
+            cacheValid = false; RefreshCache();
         }
 
         /// <summary>
@@ -771,7 +771,7 @@ namespace TallaDor {
         /// A soft reset. Clearing sig forces Tick to run ApplyAll, and dirtyPass forces MiscTick to
         /// run every global and factory pass.
         /// </summary>
-        internal static void Invalidate() { sig = -1; laserApplied = false; dirtyPass = true; cCacheOk = false; }
+        internal static void Invalidate() { sig = -1; laserApplied = false; dirtyPass = true; cacheValid = false; }
 
         /// <summary>
         /// A full reset for a new session. It forgets the per-building write records, the stellar
@@ -782,7 +782,7 @@ namespace TallaDor {
             pcWrote.Clear(); genWrote.Clear();
             legacyMineRestored = false; legacyMinerComponentsRestored = false;
             ResetStellarBaselines();
-            sig=-1; laserApplied=false; cCacheOk=false;
+            sig=-1; laserApplied=false; cacheValid=false;
             recoveryMecha=null; hpFrac=0; shFrac=0;
             buffOn=false; buffEnd=0; nextBuffAllowed=0; kbLoaded=false;
             dirtyPass = true;
@@ -861,7 +861,7 @@ namespace TallaDor {
         /// </summary>
         internal static void ApplyOceanRecovery(Mecha mecha, double seconds) {
             if (HardOff || seconds <= 0 || double.IsNaN(seconds) || double.IsInfinity(seconds)) return;
-            if (!cCacheOk) RefreshCache();
+            if (!cacheValid) RefreshCache();
             if (recoveryMecha != mecha || mecha.hp <= 0) { recoveryMecha = mecha; hpFrac = shFrac = 0; }
             if (mecha.hp <= 0) return;
             if (oceanHpRate > 0) {
@@ -1011,13 +1011,13 @@ namespace TallaDor {
         /// </summary>
         internal static int ProductionCritBonus=1;
         internal static double ActiveDamageMultiplier=1;
-        private static readonly Random rng2 = new Random();
+        private static readonly Random cardRandom = new Random();
         /// <summary>
         /// Snapshots produced counts, keyed by the produced array instance. ConditionalWeakTable
         /// drops an entry once its array is collected.
         /// </summary>
         private static readonly ConditionalWeakTable<int[], int[]> productionBefore = new ConditionalWeakTable<int[], int[]>();
-        internal static double CritChanceRaw() { return cCacheOk ? cCrit : Math.Min(1, Sum(HexKind.CritHex)); }
+        internal static double CritChanceRaw() { return cacheValid ? cachedCrit : Math.Min(1, Sum(HexKind.CritHex)); }
         internal static void SetPhase(string p){ Phase=p; }
         internal static void NotePaintType(uint type){ PaintTypes.AddOrUpdate(type,1,(key,count)=>Math.Min(1000000,count+1)); }
         internal static void NoteIncInsert(){ Interlocked.Increment(ref IncInserts); }
@@ -1028,7 +1028,7 @@ namespace TallaDor {
         /// </summary>
         internal static bool Roll(double chance) { if(chance<=0)return false; if(chance>=1)return true; if(hitRandom==null)hitRandom=new Random(Guid.NewGuid().GetHashCode()); return hitRandom.NextDouble()<chance; }
         /// <summary>
-        /// Rebuilds every cached flag and rate from Sum. If anything throws, cCacheOk stays false,
+        /// Rebuilds every cached flag and rate from Sum. If anything throws, cacheValid stays false,
         /// so the next reader retries.
         /// </summary>
         internal static void RefreshCache() {
@@ -1059,22 +1059,22 @@ namespace TallaDor {
                 double critEffect = (Sum(HexKind.CritEffectDouble) > 0 ? 2 : 1) * HexNew.WizMul();
                 OutgoingCritExtra = SumRaw(HexKind.CritDmg) > 0 && !HardOff ? 2 * critEffect - 1 : 0;
                 ProductionCritBonus=(int)(2*critEffect)-1;
-                cCritDef = !HardOff && HexState.Owned.Contains("crit_def");
+                cachedCritDef = !HardOff && HexState.Owned.Contains("crit_def");
                 oceanHpRate = Sum(HexKind.RegenHpPct);
                 oceanShieldRate = Sum(HexKind.RegenShieldPct);
                 // Crit defense removes half the damage per unit of critEffect, capped at 100%.
-                CritDefenseReduction = cCritDef ? Math.Min(1, 0.5 * critEffect) : 0;
-                cCrit = Math.Min(1, Sum(HexKind.CritHex));
+                CritDefenseReduction = cachedCritDef ? Math.Min(1, 0.5 * critEffect) : 0;
+                cachedCrit = Math.Min(1, Sum(HexKind.CritHex));
                 SprayHeavyOn=Sum(HexKind.SprayHeavy)>0;
                 ProliferatorOutputMultiplier=1+Sum(HexKind.SprayProductPct);
                 ProliferatorSpeedMultiplier=1+Sum(HexKind.SpraySpeedPct);
                 SprayPowerKeep=Math.Max(0,1+Sum(HexKind.SprayPowerPct));
                 WizardTaskOn=Sum(HexKind.WizardAllPct)>0 && !HexNew.WizardDone();
-                cCacheOk = true;
+                cacheValid = true;
             } catch (Exception) { }
         }
-        internal static bool CritDefOn() { if(!cCacheOk)RefreshCache(); return cCritDef; }
-        internal static double CritProdChance() { if(!cCacheOk)RefreshCache(); return CritProdOn && !SafeMode && !HardOff ? cCrit : 0; }
+        internal static bool CritDefOn() { if(!cacheValid)RefreshCache(); return cachedCritDef; }
+        internal static double CritProdChance() { if(!cacheValid)RefreshCache(); return CritProdOn && !SafeMode && !HardOff ? cachedCrit : 0; }
 
         /// <summary>
         /// Snapshots the produced counts, but only when some effect can change outputs: spraying,
@@ -1175,7 +1175,7 @@ namespace TallaDor {
         /// The cut targets are assemblers with a Particle recipe type and silos. The set is built
         /// once and logged.
         /// </summary>
-        private static void BuildPowerCutIds(){ pcIdsReady=true; try{ foreach(var p in LDB.items.dataArray){ if(p==null||p.prefabDesc==null)continue; var d=p.prefabDesc; bool akt=d.isAssembler&&d.assemblerRecipeType==ERecipeType.Particle||d.isSilo; if(akt)pcIds.Add(p.ID);} Plugin.Log.LogInfo("power cut targets: "+pcIds.Count+" ids ["+string.Join(",",new List<int>(pcIds).ConvertAll(x=>x.ToString()).ToArray())+"]"); }catch(Exception ex){Plugin.Log.LogWarning("power cut ids: "+ex.Message);} }
+        private static void BuildPowerCutIds(){ pcIdsReady=true; try{ foreach(var p in LDB.items.dataArray){ if(p==null||p.prefabDesc==null)continue; var d=p.prefabDesc; bool isTarget=d.isAssembler&&d.assemblerRecipeType==ERecipeType.Particle||d.isSilo; if(isTarget)pcIds.Add(p.ID);} Plugin.Log.LogInfo("power cut targets: "+pcIds.Count+" ids ["+string.Join(",",new List<int>(pcIds).ConvertAll(x=>x.ToString()).ToArray())+"]"); }catch(Exception ex){Plugin.Log.LogWarning("power cut ids: "+ex.Message);} }
         /// <summary>
         /// Runs once per loaded game. Miner components whose speed equals exactly the stock speed ×
         /// the old combined rate go back to stock; for example, vein guard with WizMul 1 gives rate
@@ -1216,7 +1216,7 @@ namespace TallaDor {
         private static bool legacyMinerComponentsRestored;
         private const int StockMinerSpeed = 10000;
         private static int globalPassCounter, speedCounter;
-        private static double ammoBonusCache;
+        private static double lastAmmoCount;
         private static bool asmWasOn, fracWasOn, ejWasOn;
 
         /// <summary>
@@ -1229,12 +1229,12 @@ namespace TallaDor {
             try {
                 if (GameMain.data == null) return;
                 globalPassCounter++;
-                bool mineDirty=dirtyPass;
-                bool globalPass=mineDirty || globalPassCounter%(Compat.GenesisBook?60:600)==0;
-                double bonus=GameplayHooks.AmmoCount();
+                bool dirty=dirtyPass;
+                bool globalPass=dirty || globalPassCounter%(Compat.GenesisBook?60:600)==0;
+                double ammoCount=GameplayHooks.AmmoCount();
                 // A change in the fired-ammo count shifts the per-type ammo bonus, so the damage
                 // scales are rebuilt.
-                if(Math.Abs(bonus-ammoBonusCache)>0.000000001){ammoBonusCache=bonus;ApplyDamageScales();}
+                if(Math.Abs(ammoCount-lastAmmoCount)>0.000000001){lastAmmoCount=ammoCount;ApplyDamageScales();}
                 HexBelts.UpdateBonus();
                 bool veinOn=Sum(HexKind.VeinGuard)>0;
                 bool overOn=Sum(HexKind.AssemblerSpeed)>0;
@@ -1251,7 +1251,7 @@ namespace TallaDor {
                 bool factorySpeedOn=overOn||sprayOn||fracOn||ejOn;
                 // The counter advances only on calls that reach this check. A remainder of 1 makes
                 // the first such call run at once.
-                if (factorySpeedOn || asmWasOn || fracWasOn || ejWasOn) { if (mineDirty || (speedCounter = speedCounter + 1) % 10 == 1) FactorySpeedPass(overOn,fracOn,ejOn); }
+                if (factorySpeedOn || asmWasOn || fracWasOn || ejWasOn) { if (dirty || (speedCounter = speedCounter + 1) % 10 == 1) FactorySpeedPass(overOn,fracOn,ejOn); }
                 if (globalPass) {
                     if (turOn || turretDone) TurretPass(turOn);
                     if (pcOn || pcWasOn || Sum(HexKind.PowerDrainPct)>0) PowerCutPass(pcOn);
@@ -1435,17 +1435,17 @@ namespace TallaDor {
                 if(proto==null||proto.prefabDesc==null)continue;PrefabDesc d=proto.prefabDesc;if(!HexNew.IsPlayerTurret(d))continue;float baseline;
                 if(!baseRange.TryGetValue(proto.ID,out baseline)){baseline=d.turretMaxAttackRange;baseRange[proto.ID]=baseline;}
                 float spaceBase;if(!baseSpaceRange.TryGetValue(proto.ID,out spaceBase)){spaceBase=d.turretSpaceAttackRange;baseSpaceRange[proto.ID]=spaceBase;}
-                int ratBase;if(!baseRof.TryGetValue(proto.ID,out ratBase)){ratBase=d.turretROF;baseRof[proto.ID]=ratBase;}
+                int rofBase;if(!baseRof.TryGetValue(proto.ID,out rofBase)){rofBase=d.turretROF;baseRof[proto.ID]=rofBase;}
                 int muzzleBase;if(!baseMuzzleIv.TryGetValue(proto.ID,out muzzleBase)){muzzleBase=d.turretMuzzleInterval;baseMuzzleIv[proto.ID]=muzzleBase;}
                 int roundBase;if(!baseRoundIv.TryGetValue(proto.ID,out roundBase)){roundBase=d.turretRoundInterval;baseRoundIv[proto.ID]=roundBase;}
                 float want=on?(float)(baseline*m):baseline;
                 float wantSpace=on&&spaceBase>0?(float)(spaceBase*m):spaceBase;
-                int wantRoundInterval=on&&ratBase>0?(int)Math.Round(ratBase*m):ratBase;
+                int wantRof=on&&rofBase>0?(int)Math.Round(rofBase*m):rofBase;
                 if(d.turretMaxAttackRange!=want)d.turretMaxAttackRange=want;
                 if(d.turretSpaceAttackRange!=wantSpace)d.turretSpaceAttackRange=wantSpace;
                 if(d.turretMuzzleInterval!=muzzleBase)d.turretMuzzleInterval=muzzleBase;
                 if(d.turretRoundInterval!=roundBase)d.turretRoundInterval=roundBase;
-                if(d.turretROF!=wantRoundInterval)d.turretROF=wantRoundInterval;
+                if(d.turretROF!=wantRof)d.turretROF=wantRof;
                 seen++;}
             if(!turretLogged){turretLogged=true;Plugin.Log.LogInfo("turret prefab scan: "+seen+" turrets");}
         }
@@ -1471,24 +1471,24 @@ namespace TallaDor {
                     int entityId=ps.consumerPool[i].entityId;
                     ItemProto proto=ProtoOf(f,entityId);if(proto==null||proto.prefabDesc==null)continue;
                     if(!IsPowerCutTarget(proto.ID))continue;
-                    long origW=proto.prefabDesc.workEnergyPerTick,origI=proto.prefabDesc.idleEnergyPerTick;
+                    long prefabWork=proto.prefabDesc.workEnergyPerTick,prefabIdle=proto.prefabDesc.idleEnergyPerTick;
                     // Shifting the planet ID up by 40 bits keeps keys unique across planets for
                     // any non-negative entity ID.
                     long key=((long)pn<<40)+(uint)entityId;long[] wrote;
                     if(pcWrote.TryGetValue(key,out wrote)){
                         if(ps.consumerPool[i].workEnergyPerTick==wrote[0]){
-                            if(ps.consumerPool[i].workEnergyPerTick!=origW)ps.consumerPool[i].workEnergyPerTick=origW;
-                            if(ps.consumerPool[i].idleEnergyPerTick==wrote[1]&&ps.consumerPool[i].idleEnergyPerTick!=origI)ps.consumerPool[i].idleEnergyPerTick=origI;
-                            wrote[0]=origW;wrote[1]=origI;built++;continue;
+                            if(ps.consumerPool[i].workEnergyPerTick!=prefabWork)ps.consumerPool[i].workEnergyPerTick=prefabWork;
+                            if(ps.consumerPool[i].idleEnergyPerTick==wrote[1]&&ps.consumerPool[i].idleEnergyPerTick!=prefabIdle)ps.consumerPool[i].idleEnergyPerTick=prefabIdle;
+                            wrote[0]=prefabWork;wrote[1]=prefabIdle;built++;continue;
                         }
                         pcWrote.Remove(key);continue;
                     }
                     long bw;if(!baseWork.TryGetValue(proto.ID,out bw))continue;
-                    long bi;if(!baseIdle.TryGetValue(proto.ID,out bi))bi=origI;
-                    if(ps.consumerPool[i].workEnergyPerTick==bw||ps.consumerPool[i].workEnergyPerTick==origW){
-                        ps.consumerPool[i].workEnergyPerTick=origW;
-                        long wantI=(long)Math.Round(bi*overload*cut);if(ps.consumerPool[i].idleEnergyPerTick==bi||ps.consumerPool[i].idleEnergyPerTick==wantI)ps.consumerPool[i].idleEnergyPerTick=origI;
-                        pcWrote[key]=new long[]{origW,origI};built++;}
+                    long bi;if(!baseIdle.TryGetValue(proto.ID,out bi))bi=prefabIdle;
+                    if(ps.consumerPool[i].workEnergyPerTick==bw||ps.consumerPool[i].workEnergyPerTick==prefabWork){
+                        ps.consumerPool[i].workEnergyPerTick=prefabWork;
+                        long wantI=(long)Math.Round(bi*overload*cut);if(ps.consumerPool[i].idleEnergyPerTick==bi||ps.consumerPool[i].idleEnergyPerTick==wantI)ps.consumerPool[i].idleEnergyPerTick=prefabIdle;
+                        pcWrote[key]=new long[]{prefabWork,prefabIdle};built++;}
                 }});
             if(!powerCutDone){powerCutDone=true;Plugin.Log.LogInfo("power cut: "+pN+" prefabs, "+built+" built consumers");}
         }
@@ -1633,12 +1633,12 @@ namespace TallaDor {
             // Once per session, the stored buff times are read back, and a buff still running in
             // game time is switched on again.
             if (!kbLoaded) { kbLoaded = true; buffEnd = BGet("kbEnd", 0); nextBuffAllowed = BGet("kbNext", 0); if (buffEnd > GameMain.gameTime) ApplyKillBuff(true); }
-            cCacheOk=false;
+            cacheValid=false;
             double migBase = BGet("hpLegacyBase", -1);
             // An HP base left by migration becomes the flat part of the old HP layer, with a
             // multiplier of 1, so ApplyHpLayer can unwind it on its legacy path. The key is then
             // removed.
-            if (migBase >= 0) { double adu = m.hpMax - migBase; BSet("hp#f", adu > 0 ? adu : 0); BSet("hp#m", 1); HexState.Bases.Remove("hpLegacyBase"); }
+            if (migBase >= 0) { double legacyFlat = m.hpMax - migBase; BSet("hp#f", legacyFlat > 0 ? legacyFlat : 0); BSet("hp#m", 1); HexState.Bases.Remove("hpLegacyBase"); }
             double qMul = CollectAllStatsMultiplier();
             double legMul = qMul / HexNew.CrownStatMul() * HexNew.CrownSpeedMul() * HexNew.TempSpeedMul();
 
@@ -1662,38 +1662,38 @@ namespace TallaDor {
             ApplyStars();
 
             // 枪炮系
-            double ror = 1 + Sum(HexKind.AmmoRofPct); if (ror < .1) ror = .1;
+            double rofMul = 1 + Sum(HexKind.AmmoRofPct); if (rofMul < .1) rofMul = .1;
             // The fire-rate factor is floored at 0.1 before this call, and each layered rate stays
             // at least 1.
-            SetMechaIntLayer(m, "bulletROF", "rof_bulletROF", 0, ror, 1);
-            foreach (string fn in new[] { "cannonROF", "plasmaROF", "missileROF" }) SetMechaIntLayer(m, fn, "rof_" + fn, 0, ror, 1);
+            SetMechaIntLayer(m, "bulletROF", "rof_bulletROF", 0, rofMul, 1);
+            foreach (string fn in new[] { "cannonROF", "plasmaROF", "missileROF" }) SetMechaIntLayer(m, fn, "rof_" + fn, 0, rofMul, 1);
             // Muzzle counts are layered with a multiplier of 1, which divides out any multiplier
             // stored earlier and keeps them at the clean value.
             SetMechaIntLayer(m, "bulletMuzzleCount", "muz_bullet", 0, 1, 1);
             foreach (string fn in new[] { "cannonMuzzleCount", "plasmaMuzzleCount", "missileMuzzleCount" }) SetMechaIntLayer(m, fn, "muz_" + fn, 0, 1, 1);
-            double rm = 1 + Sum(HexKind.RangePct);
+            double rangeMul = 1 + Sum(HexKind.RangePct);
             // A missing or non-positive record counts as 1. Only the ratio between the new and the
             // old range multiplier is applied, and only when it changed.
-            double prv; applied.TryGetValue(HexKind.RangePct, out prv); if (prv <= 0) prv = 1;
-            if (Math.Abs(rm - prv) > .000001) { ApplyMechaRange(m, rm / prv); SetApplied(HexKind.RangePct, rm); }
+            double prevRangeMul; applied.TryGetValue(HexKind.RangePct, out prevRangeMul); if (prevRangeMul <= 0) prevRangeMul = 1;
+            if (Math.Abs(rangeMul - prevRangeMul) > .000001) { ApplyMechaRange(m, rangeMul / prevRangeMul); SetApplied(HexKind.RangePct, rangeMul); }
 
-            double laserR = Sum(HexKind.LaserBoost);
-            double bc = laserR > 0 ? HexNew.WizMul() : 1;
-            double lD = 1 + 10 * bc, lR = 1 + 5 * bc;
+            double laserBoost = Sum(HexKind.LaserBoost);
+            double laserWizFactor = laserBoost > 0 ? HexNew.WizMul() : 1;
+            double laserDamageMul = 1 + 10 * laserWizFactor, laserRangeMul = 1 + 5 * laserWizFactor;
             if (GameMain.mainPlayer != null && GameMain.mainPlayer.mecha != null) {
                 Mecha mm = GameMain.mainPlayer.mecha;
                 bool laserOn = HexState.Bases.ContainsKey("laserOn");
                 // When WizMul changed since the boost was cached, the baselines and intervals are
                 // restored, the laser keys are cleared, and the boost is rebuilt below with the
                 // new factor.
-                if (laserR > 0 && laserOn && Math.Abs(BGet("laserW", 1.0) - bc) > 1e-9) {
+                if (laserBoost > 0 && laserOn && Math.Abs(BGet("laserW", 1.0) - laserWizFactor) > 1e-9) {
                     WriteLaserFields(mm, 1.0, 1.0);
                     mm.laserLocalInterval = (int)BGet("laserB_iL", mm.laserLocalInterval);
                     mm.laserSpaceInterval = (int)BGet("laserB_iS", mm.laserSpaceInterval);
                     RemoveBases("laser"); laserApplied = false;
-                    Plugin.Log.LogInfo("laser boost re-applying for wizard factor " + bc);
+                    Plugin.Log.LogInfo("laser boost re-applying for wizard factor " + laserWizFactor);
                 }
-                if (laserR > 0) {
+                if (laserBoost > 0) {
                     laserApplied = true;
                     // Saves without the laserRealCharge marker get their stored base intervals
                     // back.
@@ -1706,10 +1706,10 @@ namespace TallaDor {
                         else { BSet("laserB_dL", mm.laserLocalDamage); BSet("laserB_dS", mm.laserSpaceDamage); BSet("laserB_rL", mm.laserLocalAttackRange); BSet("laserB_rS", mm.laserSpaceAttackRange); BSet("laserB_iL", mm.laserLocalInterval); BSet("laserB_iS", mm.laserSpaceInterval); }
                         // laserDone stays set after the boost is cached, so a later removal still
                         // triggers the rollback branch below.
-                        BSet("laserOn", 1); BSet("laserW", bc); HexState.Bases["laserDone"] = 1;
-                        Plugin.Log.LogInfo("laser boost applied (baseline cached, x" + lD.ToString("0.##") + ")");
+                        BSet("laserOn", 1); BSet("laserW", laserWizFactor); HexState.Bases["laserDone"] = 1;
+                        Plugin.Log.LogInfo("laser boost applied (baseline cached, x" + laserDamageMul.ToString("0.##") + ")");
                     }
-                    WriteLaserFields(mm, lD, lR);
+                    WriteLaserFields(mm, laserDamageMul, laserRangeMul);
                     BSet("laserRealCharge", 1); ApplyAmmoLock(mm);
                 } else if (laserApplied || laserOn || HexState.Bases.ContainsKey("laserDone")) {
                     laserApplied = false; ReleaseAmmoLock(mm);
@@ -1723,7 +1723,7 @@ namespace TallaDor {
             }
             // Ship damage gets 20% × the wizard factor while a laser boost card is owned, applied
             // relatively through the recorded multiplier.
-            ApplyHistory(HexKind.LaserBoost, laserR > 0 ? 1 + 0.2 * bc : 1,
+            ApplyHistory(HexKind.LaserBoost, laserBoost > 0 ? 1 + 0.2 * laserWizFactor : 1,
                 (h, v) => { h.combatShipDamageRatio *= (float)v; });
 
             FleetBonus.Apply(m);

@@ -143,12 +143,12 @@ internal static class ExtendedDurability {
     var hp = AccessTools.Field(typeof(Mecha), nameof(Mecha.hp));
     for (var index = 0; index < code.Count; index++) {
       if (!code[index].LoadsField(hp)) continue;
-      var divideByBattery = index + 2 < code.Count && code[index + 1].LoadsConstant(100)
+      var dividesToPoints = index + 2 < code.Count && code[index + 1].LoadsConstant(100)
         && code[index + 2].opcode == OpCodes.Div;
       code[index].opcode = OpCodes.Call;
       code[index].operand = AccessTools.Method(typeof(ExtendedDurability),
-        divideByBattery ? nameof(DisplayPoints) : nameof(GaugeValue));
-      if (divideByBattery) code.RemoveRange(index + 1, 2);
+        dividesToPoints ? nameof(DisplayPoints) : nameof(GaugeValue));
+      if (dividesToPoints) code.RemoveRange(index + 1, 2);
     }
     return code;
   }

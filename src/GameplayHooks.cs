@@ -284,14 +284,14 @@ namespace TallaDor {
 
     /// <summary>
     /// In DamageObject the damage is argument 1, the target argument 3 and the caster argument 4;
-    /// the two ground methods shift each by one. damageArgument holds the caster index, whose type
+    /// the two ground methods shift each by one. casterArgument holds the caster index, whose type
     /// field decides which side struck.
     /// </summary>
     static IEnumerable<CodeInstruction> ResolveEnemyDamage(IEnumerable<CodeInstruction> instructions, MethodBase original) {
       var codes = instructions.ToList();
       bool space = original.Name == nameof(SkillSystem.DamageObject);
       bool local = original.Name == nameof(SkillSystem.DamageGroundObjectByLocalCaster);
-      byte damageArgument = (byte)(space ? 4 : 5);
+      byte casterArgument = (byte)(space ? 4 : 5);
       // Only the local-caster ground method takes SkillTargetLocal; the other two use SkillTarget,
       // so the type field must come from the matching struct.
       var targetType = local ? typeof(SkillTargetLocal) : typeof(SkillTarget);
@@ -306,7 +306,7 @@ namespace TallaDor {
       // value is 100 as before or 0 when penetration applies.
       var caster = codes[armor + 2];
       caster.opcode = OpCodes.Ldarg_S;
-      caster.operand = damageArgument;
+      caster.operand = casterArgument;
       codes.InsertRange(armor + 3, new[] {
         new CodeInstruction(OpCodes.Ldfld, targetKind),
         new CodeInstruction(OpCodes.Call, Helper(nameof(ArmorScale)))
@@ -317,7 +317,7 @@ namespace TallaDor {
       codes.InsertRange(0, new[] {
         new CodeInstruction(space ? OpCodes.Ldarg_1 : OpCodes.Ldarg_2),
         new CodeInstruction(space ? OpCodes.Ldarg_3 : OpCodes.Ldarg_S, space ? null : (object)(byte)4),
-        new CodeInstruction(OpCodes.Ldarg_S, damageArgument),
+        new CodeInstruction(OpCodes.Ldarg_S, casterArgument),
         new CodeInstruction(OpCodes.Ldfld, targetKind),
         new CodeInstruction(OpCodes.Call, Helper(space ? nameof(SpaceHit) : nameof(GroundHit))),
         new CodeInstruction(OpCodes.Starg_S, (byte)(space ? 1 : 2))
@@ -347,7 +347,7 @@ namespace TallaDor {
     static IEnumerable<CodeInstruction> ResolveBattleReduction(IEnumerable<CodeInstruction> instructions, MethodBase original) {
       var codes = instructions.ToList();
       bool space = original.Name == "DamageObjectPrePatch";
-      byte damageArgument = (byte)(space ? 4 : 5);
+      byte casterArgument = (byte)(space ? 4 : 5);
       var targetType = original.Name == "DamageGroundObjectByLocalCasterPrePatch" ? typeof(SkillTargetLocal) : typeof(SkillTarget);
       var targetKind = AccessTools.Field(targetType, "type");
       var evolveLevel = AccessTools.Field(typeof(EvolveData), "level");
@@ -359,7 +359,7 @@ namespace TallaDor {
       if (factorIndex < 0) throw new InvalidOperationException("DSP_Battle armor calculation changed");
 
       var multipliers = new List<int>();
-      int divisor = -1;
+      int percentStage = -1;
       var voidEnemyFactor = AccessTools.Field(AccessTools.TypeByName("DSP_Battle.Configs"), "voidEnemyTakeDamageFactor");
       // Scans only past the armour constant, so every recorded index lies above factorIndex.
       for (int i = factorIndex + 1; i + 3 < codes.Count; i++) {
@@ -381,15 +381,15 @@ namespace TallaDor {
         if (i >= 3 && codes[i - 3].opcode == OpCodes.Ldc_R4 && Convert.ToSingle(codes[i - 3].operand) == 100f &&
             codes[i + 1].opcode == OpCodes.Mul && codes[i + 2].opcode == OpCodes.Ldc_R4 &&
             Convert.ToSingle(codes[i + 2].operand) == 100f && codes[i + 3].opcode == OpCodes.Div)
-          divisor = i;
+          percentStage = i;
       }
 
       // The space prefix must show two factor stages and the percent stage, the ground prefixes
       // exactly one factor stage; anything else throws so no partial rewrite is applied.
-      if (multipliers.Count != (space ? 2 : 1) || (space && divisor < 0))
+      if (multipliers.Count != (space ? 2 : 1) || (space && percentStage < 0))
         throw new InvalidOperationException("DSP_Battle reduction stages changed");
-      if (space) codes.InsertRange(divisor + 1, new[] {
-        new CodeInstruction(OpCodes.Ldarg_S, damageArgument),
+      if (space) codes.InsertRange(percentStage + 1, new[] {
+        new CodeInstruction(OpCodes.Ldarg_S, casterArgument),
         new CodeInstruction(OpCodes.Ldfld, targetKind),
         new CodeInstruction(OpCodes.Call, Helper(nameof(BattlePercentFactor)))
       });
@@ -397,7 +397,7 @@ namespace TallaDor {
       // valid.
       for (int i = multipliers.Count - 1; i >= 0; i--)
         codes.InsertRange(multipliers[i] + 1, new[] {
-          new CodeInstruction(OpCodes.Ldarg_S, damageArgument),
+          new CodeInstruction(OpCodes.Ldarg_S, casterArgument),
           new CodeInstruction(OpCodes.Ldfld, targetKind),
           new CodeInstruction(OpCodes.Call, Helper(nameof(BattleDamageFactor)))
         });
@@ -405,7 +405,7 @@ namespace TallaDor {
       // The armour constant is edited last because it precedes every other recorded index.
       var caster = codes[factorIndex];
       caster.opcode = OpCodes.Ldarg_S;
-      caster.operand = damageArgument;
+      caster.operand = casterArgument;
       codes.InsertRange(factorIndex + 1, new[] {
         new CodeInstruction(OpCodes.Ldfld, targetKind),
         new CodeInstruction(OpCodes.Call, Helper(nameof(ArmorScale)))
@@ -1022,15 +1022,15 @@ namespace TallaDor {
         // within twelve more goes through BackpackCap, with the storage from argument 0, just
         // before the store.
         if (codes[i].opcode == OpCodes.Ldsfld && Equals(codes[i].operand, stackCount)) {
-          int store = codes.FindIndex(i + 1, c => c.opcode == OpCodes.Ldelem_I4);
-          if (store < 0 || store - i > 12) throw new InvalidOperationException("Storage item cap lookup changed");
-          int slotCap = codes.FindIndex(store + 1, c => c.opcode.Name.StartsWith("stloc", StringComparison.Ordinal));
-          if (slotCap < 0 || slotCap - store > 12) throw new InvalidOperationException("Storage item cap store changed");
-          var preservePurist = new CodeInstruction(OpCodes.Ldarg_0);
-          preservePurist.labels.AddRange(codes[slotCap].labels);
+          int capRead = codes.FindIndex(i + 1, c => c.opcode == OpCodes.Ldelem_I4);
+          if (capRead < 0 || capRead - i > 12) throw new InvalidOperationException("Storage item cap lookup changed");
+          int slotCap = codes.FindIndex(capRead + 1, c => c.opcode.Name.StartsWith("stloc", StringComparison.Ordinal));
+          if (slotCap < 0 || slotCap - capRead > 12) throw new InvalidOperationException("Storage item cap store changed");
+          var loadStorage = new CodeInstruction(OpCodes.Ldarg_0);
+          loadStorage.labels.AddRange(codes[slotCap].labels);
           codes[slotCap].labels.Clear();
           codes.InsertRange(slotCap, new[] {
-            preservePurist,
+            loadStorage,
             new CodeInstruction(OpCodes.Call, Helper(nameof(BackpackCap)))
           });
         }
@@ -1199,8 +1199,8 @@ namespace TallaDor {
 
     static int AvailableSlotSpace(int cap, int count) => Math.Max(0, cap - count);
 
-    static void FillSlot(ref StorageComponent.GRID grid, int cap)
-      => grid.count = Math.Max(grid.count, cap);
+    static void FillSlot(ref StorageComponent.GRID grid, int count)
+      => grid.count = Math.Max(grid.count, count);
 
     /// <summary>
     /// Turns the BackpackStackCap marker back into the item's own cap before storing, so the large

@@ -50,12 +50,12 @@ namespace TallaDor
 
             // One transpiler serves both inserter updates, so the animated and the non-animated
             // paths use the same travel scaling.
-            var guard = new HarmonyMethod(typeof(HexBelts),
+            var scaleInserter = new HarmonyMethod(typeof(HexBelts),
                 nameof(ScaleInserterMotion));
             harmony.Patch(AccessTools.Method(typeof(InserterComponent),
-                    "InternalUpdate"), transpiler: guard);
+                    "InternalUpdate"), transpiler: scaleInserter);
             harmony.Patch(AccessTools.Method(typeof(InserterComponent),
-                    "InternalUpdateNoAnim"), transpiler: guard);
+                    "InternalUpdateNoAnim"), transpiler: scaleInserter);
             harmony.Patch(AccessTools.Method(typeof(FactorySystem), "Import"),
                 postfix: new HarmonyMethod(typeof(HexBelts),
                     nameof(RestoreInserterSpans)));
@@ -172,8 +172,8 @@ namespace TallaDor
                 if (nativeSpeed <= 0) continue;
                 // A saved speed of exactly two or three times native counts as boosted; for native
                 // 1 and saved 3, the belt speed is set back to 1.
-                bool nativeBoost = WasBoosted(belt.speed, nativeSpeed);
-                if (nativeBoost) belt.speed = nativeSpeed;
+                bool beltBoosted = WasBoosted(belt.speed, nativeSpeed);
+                if (beltBoosted) belt.speed = nativeSpeed;
                 CargoPath[] paths = __instance.pathPool;
                 if (paths == null || belt.segPathId <= 0
                     || belt.segPathId >= paths.Length) continue;
@@ -182,7 +182,7 @@ namespace TallaDor
                     || ChunkCount(path) <= 0 || belt.segIndex < 0) continue;
                 // A belt already at native speed is still repaired when its path segment holds a
                 // doubled or tripled speed; otherwise nothing needs changing.
-                if (!nativeBoost && (belt.speed != nativeSpeed
+                if (!beltBoosted && (belt.speed != nativeSpeed
                     || !WasBoosted(SegmentSpeed(path, belt.segIndex),
                         nativeSpeed))) continue;
                 // Use the belt's segment length, or the rest of the path for

@@ -8,15 +8,15 @@ namespace TallaDor
     {
         /// <summary>
         /// First value seen per id. Each pass scales from these, never from the live value, so
-        /// repeated passes do not compound. Only bSail is cleared by Reset.
+        /// repeated passes do not compound. Only sailBaselines is cleared by Reset.
         /// </summary>
-        static readonly Dictionary<int, long> bTurretHp = new Dictionary<int, long>();
-        static readonly Dictionary<int, int> bEnemyHp = new Dictionary<int, int>();
-        static readonly Dictionary<int, int> bEnemyUnitHp = new Dictionary<int, int>();
-        static readonly Dictionary<int, int> bStack = new Dictionary<int, int>();
-        static readonly Dictionary<int, long> bSail = new Dictionary<int, long>();
-        static readonly Dictionary<int, float> bCraft = new Dictionary<int, float>();
-        static readonly Dictionary<int, long> bWork = new Dictionary<int, long>();
+        static readonly Dictionary<int, long> turretHpBaselines = new Dictionary<int, long>();
+        static readonly Dictionary<int, int> enemyHpBaselines = new Dictionary<int, int>();
+        static readonly Dictionary<int, int> enemyUnitHpBaselines = new Dictionary<int, int>();
+        static readonly Dictionary<int, int> stackBaselines = new Dictionary<int, int>();
+        static readonly Dictionary<int, long> sailBaselines = new Dictionary<int, long>();
+        static readonly Dictionary<int, float> craftRangeBaselines = new Dictionary<int, float>();
+        static readonly Dictionary<int, long> workBaselines = new Dictionary<int, long>();
         static int ammoLast = -1;
         static double escapeUntil = -1, escapeReady = 0;
         static long escapeShieldBonus = 0;
@@ -25,7 +25,7 @@ namespace TallaDor
         static double lastTickAt = -1, tickDt = 0.5;
         static double critHealAcc = 0;
         static double crownStatMul = 1, crownSpeedMul = 1;
-        static readonly Dictionary<string, int> bCraftMuz = new Dictionary<string, int>();
+        static readonly Dictionary<string, int> craftMuzzleBaselines = new Dictionary<string, int>();
         /// <summary>
         /// Last consumer rate written per planet and entity slot. It is used to tell our own writes
         /// apart from rates changed elsewhere.
@@ -35,7 +35,7 @@ namespace TallaDor
         const long WizTarget = 1000000000L;
 
         // stored base value, or the default when none was recorded
-        static double BL(string k, double d) { return HexState.Bases.ContainsKey(k) ? HexState.Bases[k] : d; }
+        static double BGet(string k, double d) { return HexState.Bases.ContainsKey(k) ? HexState.Bases[k] : d; }
 
         // divides out the multiplier applied last time and applies the current one
         static double LayerD(string key, double cur, double mul)
@@ -43,7 +43,7 @@ namespace TallaDor
             // The multiplier applied last time is stored under key + "#m". Dividing it out first
             // keeps repeated calls from compounding. Example: cur 120, last 1.2, mul 1.5 gives 120
             // / 1.2 * 1.5 = 150.
-            double last = BL(key + "#m", 1);
+            double last = BGet(key + "#m", 1);
             // A stored multiplier that is zero, tiny, huge or NaN would wreck the division, so it
             // counts as 1.
             if (last <= 1e-9 || last > 1e9 || double.IsNaN(last)) last = 1;
@@ -68,7 +68,7 @@ namespace TallaDor
         internal static void Reset()
         {
             // The shield bonus comes back from saved state, and a negative value is floored at 0.
-            escapeUntil = -1; escapeReady = 0; escapeShieldBonus = (long)BL("escBonus", 0);
+            escapeUntil = -1; escapeReady = 0; escapeShieldBonus = (long)BGet("escBonus", 0);
             if (escapeShieldBonus < 0L) escapeShieldBonus = 0L;
             aidReady = 0; lastHp = -1; ammoLast = -1; goliathLogged = false;
             crownStatMul = 1; crownSpeedMul = 1;
@@ -82,14 +82,14 @@ namespace TallaDor
                         if (ss[i] == null) continue;
                         long b;
                         // Only a positive recorded base is written back.
-                        if (bSail.TryGetValue(i, out b) && b > 0) ss[i].energyGenPerSail = b;
+                        if (sailBaselines.TryGetValue(i, out b) && b > 0) ss[i].energyGenPerSail = b;
                     }
                 }
             }
             catch (Exception) { }
             // Cleared after the restore, so the next SailPass records fresh bases from stock
             // values.
-            bSail.Clear();
+            sailBaselines.Clear();
             try
             {
                 var m = GameMain.mainPlayer != null ? GameMain.mainPlayer.mecha : null;
@@ -104,29 +104,29 @@ namespace TallaDor
         }
 
         // global x2 while the wizard branch is finished
-        internal static double WizMul() { return BL("wiz", 0) > 0 ? 2 : 1; }
+        internal static double WizMul() { return BGet("wiz", 0) > 0 ? 2 : 1; }
         /// <summary>
         /// Example: 5 layers with the wizard branch done gives 10 effective layers and x1.4 stats.
         /// </summary>
-        internal static double CrownStatMul() { double L = BL("crownL", 0) * WizMul(); double v = 1 + 0.04 * L; crownStatMul = v; return v; }
+        internal static double CrownStatMul() { double L = BGet("crownL", 0) * WizMul(); double v = 1 + 0.04 * L; crownStatMul = v; return v; }
         /// <summary>
         /// Example: 5 layers gives 0.6. From 11 effective layers (0.12) the 0.15 floor applies.
         /// </summary>
-        internal static double CrownSpeedMul() { double L = BL("crownL", 0) * WizMul(); double v = 1 - 0.08 * L; if (v < 0.15) v = 0.15; crownSpeedMul = v; return v; }
+        internal static double CrownSpeedMul() { double L = BGet("crownL", 0) * WizMul(); double v = 1 - 0.08 * L; if (v < 0.15) v = 0.15; crownSpeedMul = v; return v; }
         /// <summary>
         /// The boost gives x6, or x11 with the wizard branch done.
         /// </summary>
-        internal static double TempSpeedMul() { return BL("escUntilLeft", 0) > 0 ? 1 + 5 * WizMul() : 1; }
-        internal static int CrownLayers() { return (int)BL("crownL", 0); }
-        internal static double CrownKillProgress() { return BL("crownK", 0); }
-        internal static double AmmoUsed() { return BL("ammoUsed", 0); }
-        internal static double WizardProgress() { return BL("wizP", 0); }
-        internal static bool WizardDone() { return BL("wiz", 0) > 0; }
+        internal static double TempSpeedMul() { return BGet("escUntilLeft", 0) > 0 ? 1 + 5 * WizMul() : 1; }
+        internal static int CrownLayers() { return (int)BGet("crownL", 0); }
+        internal static double CrownKillProgress() { return BGet("crownK", 0); }
+        internal static double AmmoUsed() { return BGet("ammoUsed", 0); }
+        internal static double WizardProgress() { return BGet("wizP", 0); }
+        internal static bool WizardDone() { return BGet("wiz", 0) > 0; }
 
         // ammo condenser, converts consumed ammo into flat damage
         internal static double AmmoBonus()
         {
-            double u = BL("ammoUsed", 0);
+            double u = BGet("ammoUsed", 0);
             if (u <= 0) return 0;
             double sh = Effects.Sum(HexKind.AmmoDmgStack);
             // Example: 200 ammo used at 0.05 gives 10, or 20 with StackBoost.
@@ -194,8 +194,8 @@ namespace TallaDor
         static int BInt(string key, int cur)
         {
             int b;
-            if (bCraftMuz.TryGetValue(key, out b)) return b;
-            bCraftMuz[key] = cur;
+            if (craftMuzzleBaselines.TryGetValue(key, out b)) return b;
+            craftMuzzleBaselines[key] = cur;
             return cur;
         }
 
@@ -220,10 +220,10 @@ namespace TallaDor
                 if (pd == null || !pd.isTurret) continue;
                 if (pd.isEnemy || pd.isDFGroundTurret || pd.isDFSpaceTurret) continue;
                 long b;
-                if (!bTurretHp.TryGetValue(it.ID, out b))
+                if (!turretHpBaselines.TryGetValue(it.ID, out b))
                 {
                     b = it.HpMax;
-                    bTurretHp[it.ID] = b;
+                    turretHpBaselines[it.ID] = b;
                 }
                 // Example: base 1500 at +50% gives 2250. The result stays within [1,
                 // int.MaxValue].
@@ -318,10 +318,10 @@ namespace TallaDor
                 var pd = it.prefabDesc;
                 if (pd == null || !pd.isEnemy) continue;
                 int b;
-                if (!bEnemyHp.TryGetValue(it.ID, out b))
+                if (!enemyHpBaselines.TryGetValue(it.ID, out b))
                 {
                     b = pd.enemyMaxEnergy;
-                    bEnemyHp[it.ID] = b;
+                    enemyHpBaselines[it.ID] = b;
                 }
                 int v = any ? (int)Math.Round(b * mul) : b;
                 if (v < 1) v = 1;
@@ -373,10 +373,10 @@ namespace TallaDor
                 if (arr[m] <= 0) continue; // not this unit, leave it alone
                 int b;
                 // Bases are keyed by model index, not by enemy id.
-                if (!bEnemyUnitHp.TryGetValue(m, out b))
+                if (!enemyUnitHpBaselines.TryGetValue(m, out b))
                 {
                     b = arr[m];
-                    bEnemyUnitHp[m] = b;
+                    enemyUnitHpBaselines[m] = b;
                 }
                 int v = any ? (int)Math.Round(b * mul) : b;
                 if (v < 1) v = 1;
@@ -397,10 +397,10 @@ namespace TallaDor
                 var it = items[i];
                 if (it == null) continue;
                 int b;
-                if (!bStack.TryGetValue(it.ID, out b))
+                if (!stackBaselines.TryGetValue(it.ID, out b))
                 {
                     b = it.StackSize;
-                    bStack[it.ID] = b;
+                    stackBaselines[it.ID] = b;
                 }
                 // the storage keeps its own itemStackCount table next to the proto, so update both
                 int v = grow ? 1000000 : b;
@@ -424,10 +424,10 @@ namespace TallaDor
                 if (ss[i] == null) continue;
                 long b;
                 // Keyed by sphere array index. Reset clears this after restoring.
-                if (!bSail.TryGetValue(i, out b))
+                if (!sailBaselines.TryGetValue(i, out b))
                 {
                     b = ss[i].energyGenPerSail;
-                    bSail[i] = b;
+                    sailBaselines[i] = b;
                 }
                 long v = boost ? (long)Math.Round(b * mul) : b;
                 if (ss[i].energyGenPerSail != v) ss[i].energyGenPerSail = v;
@@ -473,15 +473,15 @@ namespace TallaDor
             float b0;
             // Both ranges are recorded together the first time, so the k1 lookup below always
             // finds a value.
-            if (!bCraft.TryGetValue(k0, out b0))
+            if (!craftRangeBaselines.TryGetValue(k0, out b0))
             {
                 b0 = pd.craftUnitAttackRange0;
-                bCraft[k0] = b0;
-                bCraft[k1] = pd.craftUnitAttackRange1;
+                craftRangeBaselines[k0] = b0;
+                craftRangeBaselines[k1] = pd.craftUnitAttackRange1;
                 if (b0 > 0.01f) Plugin.Log.LogInfo("craft range base: " + key + " r0=" +
                     b0.ToString("0.##") + " r1=" + pd.craftUnitAttackRange1.ToString("0.##"));
             }
-            float b1 = bCraft[k1];
+            float b1 = craftRangeBaselines[k1];
             float v0 = on ? (float)(b0 * mul) : b0;
             float v1 = on ? (float)(b1 * mul) : b1;
             // The 0.001 tolerance skips rewrites caused by float noise.
@@ -506,10 +506,10 @@ namespace TallaDor
                 if (pd == null || pd.workEnergyPerTick <= 0) continue;
                 if (Effects.IsPowerCutTarget(it.ID)) continue; // flat cut source, keep its own rate
                 long b;
-                if (!bWork.TryGetValue(it.ID, out b))
+                if (!workBaselines.TryGetValue(it.ID, out b))
                 {
                     b = pd.workEnergyPerTick;
-                    bWork[it.ID] = b;
+                    workBaselines[it.ID] = b;
                 }
                 long v = any ? (long)Math.Round(b * mul) : b;
                 if (v < 1) v = 1;
@@ -540,7 +540,7 @@ namespace TallaDor
                     if (Effects.IsPowerCutTarget(itp.ID)) continue;
                     long b;
                     // Only buildings whose proto base was recorded above are scaled.
-                    if (!bWork.TryGetValue(itp.ID, out b)) continue;
+                    if (!workBaselines.TryGetValue(itp.ID, out b)) continue;
                     long v = any ? (long)Math.Round(b * mul) : b;
                     if (v < 1) v = 1;
                     // One key per planet and entity. Example: planet 103, entity 57 gives (103 <<
@@ -593,9 +593,9 @@ namespace TallaDor
             // stored base is reused. Any other value is taken as a new base set elsewhere.
             // Example: base 100 at x1.5 writes 150. Next call, 150 matches, so x2 gives 200. If
             // something set it to 180 instead, 180 becomes the base and x2 gives 360.
-            double w = BL(key + "#w", -1);
+            double w = BGet(key + "#w", -1);
             double cb;
-            if (w >= 0 && Math.Abs(cur - w) < 0.5) cb = BL(key + "#c", cur);
+            if (w >= 0 && Math.Abs(cur - w) < 0.5) cb = BGet(key + "#c", cur);
             else cb = cur;
             if (cb < 1) cb = 1;
             double v = cb * mul;
@@ -688,14 +688,14 @@ namespace TallaDor
             if (dt > 2) dt = 2;
             // Timers are kept as remaining seconds in the hex state, so they carry across saves.
             // They are written back at the end of every tick.
-            double until = BL("escUntilLeft", 0), ready = BL("escReadyLeft", 0);
+            double until = BGet("escUntilLeft", 0), ready = BGet("escReadyLeft", 0);
             if (until > 0) { until -= dt; if (until < 0) until = 0; }
             if (ready > 0) { ready -= dt; if (ready < 0) ready = 0; }
             // Without the plan, every escape value is cleared. ApplyAll runs only when something
             // was still nonzero, not on every tick.
             if (Effects.Sum(HexKind.EscapePlan) <= 0)
             {
-                if (escapeShieldBonus != 0 || BL("escBonus", 0) != 0 || until != 0 || ready != 0)
+                if (escapeShieldBonus != 0 || BGet("escBonus", 0) != 0 || until != 0 || ready != 0)
                 {
                     escapeShieldBonus = 0;
                     HexState.Bases["escBonus"] = 0;
@@ -771,8 +771,8 @@ namespace TallaDor
                 if (UnityEngine.Random.value < chance)
                 {
                     // Example: cap 4000 at 0.02 heals 80, and always at least 1.
-                    int base_ = (int)Math.Max(1, cap * amt);
-                    if (m.hp < cap) m.hp = Math.Min(cap, m.hp + base_);
+                    int heal = (int)Math.Max(1, cap * amt);
+                    if (m.hp < cap) m.hp = Math.Min(cap, m.hp + heal);
                 }
             }
         }
@@ -801,10 +801,10 @@ namespace TallaDor
                 {
                     // Kills count double with StackBoost, and there is one layer per 1000.
                     // Example: 2500 gives 2 layers.
-                    double total = BL("crownK", 0) + delta * (Effects.Sum(HexKind.StackBoost) > 0 ? 2 : 1);
+                    double total = BGet("crownK", 0) + delta * (Effects.Sum(HexKind.StackBoost) > 0 ? 2 : 1);
                     HexState.Bases["crownK"] = total;
                     int want = (int)(total / 1000.0);
-                    int have = (int)BL("crownL", 0);
+                    int have = (int)BGet("crownL", 0);
                     // Saves and reapplies only when the layer count changes.
                     if (want != have)
                     {
@@ -849,8 +849,8 @@ namespace TallaDor
                 bool matrix = it.ID == 6006 || it.Name == "宇宙矩阵" || it.Name == "Universe Matrix";
                 if (!matrix) return;
                 // Accrual stops once finished. The threshold equals WizTarget.
-                if (BL("wiz", 0) > 0) return; // already finished, no more accrual
-                double now = BL("wizP", 0) + count;
+                if (BGet("wiz", 0) > 0) return; // already finished, no more accrual
+                double now = BGet("wizP", 0) + count;
                 HexState.Bases["wizP"] = now;
                 if (now >= 1000000000.0)
                 {

@@ -33,7 +33,7 @@ namespace TallaDor
         private const long WizTarget = 1000000000L;
 
         /// stable pre-hex values per block key, without restarting hexes
-        private static double BL(string k, double d)
+        private static double BGet(string k, double d)
         {
             // Reads only and never inserts, so asking for a missing key leaves HexState.Bases
             // unchanged.
@@ -47,7 +47,7 @@ namespace TallaDor
             // one, so changes made elsewhere survive. Example: with 1.5 stored, cur 150 and mul
             // 2.0 gives 150 / 1.5 * 2 = 200, and a later call with 2.0 gives 200 / 2 * 2 = 200,
             // which stays stable.
-            double prev = BL(key + "#m", 1.0);
+            double prev = BGet(key + "#m", 1.0);
             // A stored multiplier that is missing, NaN, at or below 1e-9, or above 1e9 counts as
             // 1, which avoids dividing by zero or by a corrupted value.
             if (prev <= 1e-9 || prev > 1e9 || double.IsNaN(prev)) prev = 1.0;
@@ -81,7 +81,7 @@ namespace TallaDor
             lastTickAt = -1;
             LocalFogUnits = 0;
             // A negative persisted bonus is treated as zero.
-            escapeShieldBonus = (long)BL("escBonus", 0);
+            escapeShieldBonus = (long)BGet("escBonus", 0);
             if (escapeShieldBonus < 0) escapeShieldBonus = 0;
             aidReady = 0;
             lastHp = -1;
@@ -106,7 +106,7 @@ namespace TallaDor
         {
             // Returns 2 only after the wizard goal is done and only while Effects.HardOff is
             // false. Several abilities and the crown layers multiply by this value.
-            return !Effects.HardOff && BL("wiz", 0) > 0 ? 2.0 : 1.0;
+            return !Effects.HardOff && BGet("wiz", 0) > 0 ? 2.0 : 1.0;
         }
         internal static double StackEffect()
         {
@@ -123,7 +123,7 @@ namespace TallaDor
             // WizMul and StackEffect. Example: 3 layers with no wizard and a stack of 1 gives a
             // stat multiplier of 1 + 0.04 * 3 = 1.12.
             double lay = Effects.Has(HexKind.CrownLayer)
-                ? BL("crownL", 0) * WizMul() * StackEffect() : 0;
+                ? BGet("crownL", 0) * WizMul() * StackEffect() : 0;
             double m = 1.0 + 0.04 * lay;
             crownStatMul = m;
             return m;
@@ -131,7 +131,7 @@ namespace TallaDor
         internal static double CrownSpeedMul()
         {
             double lay = Effects.Has(HexKind.CrownLayer)
-                ? BL("crownL", 0) * WizMul() * StackEffect() : 0;
+                ? BGet("crownL", 0) * WizMul() * StackEffect() : 0;
             // Example: 3 layers gives 1 - 0.24 = 0.76, and 11 layers would give 0.12, which the
             // floor below raises to 0.15.
             double m = 1.0 - 0.08 * lay;
@@ -144,25 +144,25 @@ namespace TallaDor
             // While the escape timer runs, this gives 1 + 5 = 6, or 11 once the wizard goal has
             // doubled WizMul.
             if (Effects.Has(HexKind.EscapePlan) &&
-                BL("escUntilLeft", 0) > 0) return 1.0 + 5.0 * WizMul();
+                BGet("escUntilLeft", 0) > 0) return 1.0 + 5.0 * WizMul();
             return 1.0;
         }
         internal static int CrownLayers()
         {
             // The stored value is truncated to an int.
-            return (int)BL("crownL", 0);
+            return (int)BGet("crownL", 0);
         }
         internal static double CrownKillProgress()
         {
-            return BL("crownK", 0);
+            return BGet("crownK", 0);
         }
         internal static double WizardProgress()
         {
-            return BL("wizP", 0);
+            return BGet("wizP", 0);
         }
         internal static bool WizardDone()
         {
-            return BL("wiz", 0) > 0;
+            return BGet("wiz", 0) > 0;
         }
 
         /// live count of enemy units around the local star
@@ -274,7 +274,7 @@ namespace TallaDor
         /// <summary>
         /// Maps item id to the stock enemyMaxEnergy, captured once per session.
         /// </summary>
-        private static readonly Dictionary<int, int> bEnemyHp =
+        private static readonly Dictionary<int, int> enemyHpBaselines =
             new Dictionary<int, int>();
 
         /// <summary>
@@ -282,13 +282,13 @@ namespace TallaDor
         /// from the SkillSystem hp tables and are cleared whenever those tables become different
         /// array instances.
         /// </summary>
-        private static readonly Dictionary<int, int> bEnemyUnitHp =
+        private static readonly Dictionary<int, int> enemyUnitHpBaselines =
             new Dictionary<int, int>();
 
-        private static readonly Dictionary<int, int> bEnemyUpgradeHp =
+        private static readonly Dictionary<int, int> enemyUpgradeHpBaselines =
             new Dictionary<int, int>();
 
-        private static readonly Dictionary<int, int> bTurretModelHp =
+        private static readonly Dictionary<int, int> turretModelHpBaselines =
             new Dictionary<int, int>();
 
         /// <summary>
@@ -355,10 +355,10 @@ namespace TallaDor
                 PrefabDesc pd = it.prefabDesc;
                 if (pd == null || !pd.isEnemy) continue;
                 int baseHp;
-                if (!bEnemyHp.TryGetValue(it.ID, out baseHp))
+                if (!enemyHpBaselines.TryGetValue(it.ID, out baseHp))
                 {
                     baseHp = pd.enemyMaxEnergy;
-                    bEnemyHp[it.ID] = baseHp;
+                    enemyHpBaselines[it.ID] = baseHp;
                 }
                 // A zero or negative baseline is left as it is.
                 if (baseHp > 0) pd.enemyMaxEnergy = ScaleHitPoints(baseHp, mul);
@@ -378,9 +378,9 @@ namespace TallaDor
             {
                 combatModelHp = modelHp;
                 combatUpgradeHp = upgradeHp;
-                bTurretModelHp.Clear();
-                bEnemyUnitHp.Clear();
-                bEnemyUpgradeHp.Clear();
+                turretModelHpBaselines.Clear();
+                enemyUnitHpBaselines.Clear();
+                enemyUpgradeHpBaselines.Clear();
             }
 
             double turretMultiplier = TurretHpMultiplier;
@@ -402,11 +402,11 @@ namespace TallaDor
                     // Turret models get the turret multiplier. Enemy models scale both the base hp
                     // and the per-level upgrade hp, so a levelled enemy is scaled as a whole.
                     if (IsPlayerTurret(model.prefabDesc))
-                        ScaleModelHp(modelHp, bTurretModelHp, index, turretMultiplier);
+                        ScaleModelHp(modelHp, turretModelHpBaselines, index, turretMultiplier);
                     else if (model.prefabDesc?.isEnemy == true)
                     {
-                        ScaleModelHp(modelHp, bEnemyUnitHp, index, enemyMultiplier);
-                        ScaleModelHp(upgradeHp, bEnemyUpgradeHp, index, enemyMultiplier);
+                        ScaleModelHp(modelHp, enemyUnitHpBaselines, index, enemyMultiplier);
+                        ScaleModelHp(upgradeHp, enemyUpgradeHpBaselines, index, enemyMultiplier);
                     }
                 }
             }
@@ -425,9 +425,9 @@ namespace TallaDor
                         int index = enemy.ModelIndex + offset;
                         if (index <= 0 || (uint)index >= (uint)modelHp.Length ||
                             (uint)index >= (uint)upgradeHp.Length ||
-                            bTurretModelHp.ContainsKey(index)) continue;
-                        ScaleModelHp(modelHp, bEnemyUnitHp, index, enemyMultiplier);
-                        ScaleModelHp(upgradeHp, bEnemyUpgradeHp, index, enemyMultiplier);
+                            turretModelHpBaselines.ContainsKey(index)) continue;
+                        ScaleModelHp(modelHp, enemyUnitHpBaselines, index, enemyMultiplier);
+                        ScaleModelHp(upgradeHp, enemyUpgradeHpBaselines, index, enemyMultiplier);
                     }
                 }
             }
@@ -443,8 +443,8 @@ namespace TallaDor
                     {
                         int index = item.ModelIndex + offset;
                         if (index > 0 && (uint)index < (uint)modelHp.Length &&
-                            !bEnemyUnitHp.ContainsKey(index))
-                            ScaleModelHp(modelHp, bTurretModelHp, index, turretMultiplier);
+                            !enemyUnitHpBaselines.ContainsKey(index))
+                            ScaleModelHp(modelHp, turretModelHpBaselines, index, turretMultiplier);
                     }
                 }
             }
@@ -452,8 +452,8 @@ namespace TallaDor
             // Reassert live hp only when a multiplier is or was something other
             // than the exact baseline, so the ordinary path remains untouched.
             if (turretMultiplier != 1.0 || enemyMultiplier != 1.0 ||
-                BL("turretHpMultiplier", 1.0) != 1.0 ||
-                BL("fogHpMultiplier", 1.0) != 1.0)
+                BGet("turretHpMultiplier", 1.0) != 1.0 ||
+                BGet("fogHpMultiplier", 1.0) != 1.0)
                 RefreshCombatHp();
             // Stores the multipliers used this time. After a multiplier returns to 1, the check
             // above still sees the old value and runs one more refresh to restore live hp. From
@@ -506,7 +506,7 @@ namespace TallaDor
                     // The entity must point back to this stat, and its model must have a turret
                     // baseline. Otherwise the stat is not touched.
                     if (e.id != entity || e.combatStatId != stat ||
-                        !bTurretModelHp.ContainsKey(model)) continue;
+                        !turretModelHpBaselines.ContainsKey(model)) continue;
                     float techHp = skill.history?.globalHpEnhancement ?? 0;
                     int maximum = ScaleHitPoints(
                         combatModelHp[model], 1 + techHp);
@@ -523,7 +523,7 @@ namespace TallaDor
                     ref EnemyData enemy = ref enemies[entity];
                     int model = enemy.modelIndex;
                     if (enemy.id != entity || enemy.combatStatId != stat ||
-                        !bEnemyUnitHp.ContainsKey(model)) continue;
+                        !enemyUnitHpBaselines.ContainsKey(model)) continue;
                     int level = space ? HiveLevel(sector, astro) :
                         BaseLevel(planetFactory, enemy.owner);
                     // The maximum is the model hp plus the level times the upgrade hp. Both table
@@ -556,7 +556,7 @@ namespace TallaDor
 
         // ---------------- craft unit attack range ----------------
 
-        private static readonly Dictionary<int, float> bCraft =
+        private static readonly Dictionary<int, float> craftRangeBaselines =
             new Dictionary<int, float>();
 
         /// craft ids and item ids are separate namespaces
@@ -596,21 +596,21 @@ namespace TallaDor
             double mul, HashSet<PrefabDesc> seen)
         {
             if (pd == null || !seen.Add(pd)) return;
-            int b0 = ("cr0_" + key).GetHashCode();
-            int b1 = ("cr1_" + key).GetHashCode();
+            int range0Key = ("cr0_" + key).GetHashCode();
+            int range1Key = ("cr1_" + key).GetHashCode();
             float base0;
             // Both ranges are captured together, with the presence of the range0 key acting as the
             // flag for both.
-            if (!bCraft.TryGetValue(b0, out base0))
+            if (!craftRangeBaselines.TryGetValue(range0Key, out base0))
             {
                 base0 = pd.craftUnitAttackRange0;
-                bCraft[b0] = base0;
-                bCraft[b1] = pd.craftUnitAttackRange1;
+                craftRangeBaselines[range0Key] = base0;
+                craftRangeBaselines[range1Key] = pd.craftUnitAttackRange1;
                 if (base0 > 0.01f) Plugin.Log.LogInfo("craft range base: " + key +
                     " r0=" + base0.ToString("0.##") +
                     " r1=" + pd.craftUnitAttackRange1.ToString("0.##"));
             }
-            float base1 = bCraft[b1];
+            float base1 = craftRangeBaselines[range1Key];
             // Example: a base of 40 with a sum of 0.25 gives 40 * 1.25 = 50.
             float want0 = on ? (float)(base0 * mul) : base0;
             float want1 = on ? (float)(base1 * mul) : base1;
@@ -623,10 +623,10 @@ namespace TallaDor
 
         // ---------------- factory work energy ----------------
 
-        private static readonly Dictionary<int, long> bWork =
+        private static readonly Dictionary<int, long> workBaselines =
             new Dictionary<int, long>();
         /// <summary>
-        /// Maps item id to the stock idle energy, captured alongside the work energy in bWork.
+        /// Maps item id to the stock idle energy, captured alongside the work energy in workBaselines.
         /// </summary>
         private static readonly Dictionary<int, long> idleBaselines =
             new Dictionary<int, long>();
@@ -658,12 +658,12 @@ namespace TallaDor
                     pd.idleEnergyPerTick <= 0) continue;
                 // The first-seen values become baselines, so the prototype is always rescaled from
                 // stock values rather than compounding.
-                long baseE; if (!bWork.TryGetValue(it.ID, out baseE))
-                    bWork[it.ID] = baseE = pd.workEnergyPerTick;
+                long workBase; if (!workBaselines.TryGetValue(it.ID, out workBase))
+                    workBaselines[it.ID] = workBase = pd.workEnergyPerTick;
                 long idleBase;
                 if (!idleBaselines.TryGetValue(it.ID, out idleBase))
                     idleBaselines[it.ID] = idleBase = pd.idleEnergyPerTick;
-                pd.workEnergyPerTick = ScaleEnergy(baseE, mul);
+                pd.workEnergyPerTick = ScaleEnergy(workBase, mul);
                 pd.idleEnergyPerTick = ScaleEnergy(idleBase, mul);
             }
             PlanetFactory[] pl = GameMain.data?.factories;
@@ -683,14 +683,14 @@ namespace TallaDor
                         f.entityPool[eid].id != eid) continue;
                     int pid = f.entityPool[eid].protoId;
                     if (Effects.IsPowerCutTarget(pid)) continue;
-                    long id, idle;
-                    if (!bWork.TryGetValue(pid, out id) ||
+                    long workBase, idle;
+                    if (!workBaselines.TryGetValue(pid, out workBase) ||
                         !idleBaselines.TryGetValue(pid, out idle)) continue;
                     // Combines the planet id and the entity id into one key. Example: planet 103
                     // with entity 7 gives 103 * 2^40 + 7. Keys stay distinct while entity ids
                     // remain below 2^40.
                     long key = ((long)planet << 40) + eid;
-                    UpdateEnergy(ref pc.workEnergyPerTick, id, mul,
+                    UpdateEnergy(ref pc.workEnergyPerTick, workBase, mul,
                         on, key, workWritten);
                     UpdateEnergy(ref pc.idleEnergyPerTick, idle, mul,
                         on, key, idleWritten);
@@ -763,9 +763,9 @@ namespace TallaDor
             // class's value, so the stored base (#c) is reused. Otherwise the live value becomes
             // the new base. Example: a base of 100 with mul 1.5 writes 150 and stays at 150. If
             // the value is changed to 200 elsewhere, the base becomes 200 and the result 300.
-            double prevw = BL(key + "#w", -1);
-            double b = prevw >= 0 && Math.Abs(cur - prevw) < 0.5
-                ? BL(key + "#c", cur) : cur;
+            double lastWritten = BGet(key + "#w", -1);
+            double b = lastWritten >= 0 && Math.Abs(cur - lastWritten) < 0.5
+                ? BGet(key + "#c", cur) : cur;
             // The base and the result are both at least 1, and the multiplier is clamped to the
             // range 0 to 1e6.
             if (b < 1) b = 1;
@@ -783,10 +783,10 @@ namespace TallaDor
         private static void LaserPass(Mecha m)
         {
             if (m == null) return;
-            bool cont = Effects.Sum(HexKind.LaserAlways) > 0;
+            bool alwaysOn = Effects.Sum(HexKind.LaserAlways) > 0;
             // The laser is turned back on each pass while LaserAlways is active. When the hex goes
             // away, the laser is switched off only if this code was the one forcing it.
-            if (cont) { if (!m.laserActive) m.laserActive = true; laserForced = true; }
+            if (alwaysOn) { if (!m.laserActive) m.laserActive = true; laserForced = true; }
             else if (laserForced) { laserForced = false; m.laserActive = false; }
 
             double dmgMul = 1.0 + Effects.Sum(HexKind.LaserDmgPct);
@@ -822,14 +822,14 @@ namespace TallaDor
             }
             // Damage and energy cost are layered independently for local and space, each under its
             // own key.
-            int lld = LaserLayer("laserDmgL", m.laserLocalDamage, dmgMul);
-            int lls = LaserLayer("laserDmgS", m.laserSpaceDamage, dmgMul);
-            if (m.laserLocalDamage != lld) m.laserLocalDamage = lld;
-            if (m.laserSpaceDamage != lls) m.laserSpaceDamage = lls;
-            int llc = LaserLayer("laserCostL", m.laserLocalEnergyCost, costMul);
-            int lls2 = LaserLayer("laserCostS", m.laserSpaceEnergyCost, costMul);
-            if (m.laserLocalEnergyCost != llc) m.laserLocalEnergyCost = llc;
-            if (m.laserSpaceEnergyCost != lls2) m.laserSpaceEnergyCost = lls2;
+            int localDamage = LaserLayer("laserDmgL", m.laserLocalDamage, dmgMul);
+            int spaceDamage = LaserLayer("laserDmgS", m.laserSpaceDamage, dmgMul);
+            if (m.laserLocalDamage != localDamage) m.laserLocalDamage = localDamage;
+            if (m.laserSpaceDamage != spaceDamage) m.laserSpaceDamage = spaceDamage;
+            int localCost = LaserLayer("laserCostL", m.laserLocalEnergyCost, costMul);
+            int spaceCost = LaserLayer("laserCostS", m.laserSpaceEnergyCost, costMul);
+            if (m.laserLocalEnergyCost != localCost) m.laserLocalEnergyCost = localCost;
+            if (m.laserSpaceEnergyCost != spaceCost) m.laserSpaceEnergyCost = spaceCost;
         }
 
         private static bool goliathLogged;
@@ -908,8 +908,8 @@ namespace TallaDor
             // Both timers count down in seconds of game time and stop at zero.
             double dt = tickDt;
             if (dt < 0) dt = 0;
-            double until = BL("escUntilLeft", 0);
-            double ready = BL("escReadyLeft", 0);
+            double until = BGet("escUntilLeft", 0);
+            double ready = BGet("escReadyLeft", 0);
             if (until > 0) { until -= dt; if (until < 0) until = 0; }
             if (ready > 0) { ready -= dt; if (ready < 0) ready = 0; }
             // Everything is cleared and ApplyAll runs only if something is still non-zero, so a
@@ -917,7 +917,7 @@ namespace TallaDor
             if (Effects.Sum(HexKind.EscapePlan) <= 0)
             {
                 // hex removed mid trip
-                if (escapeShieldBonus != 0 || BL("escBonus", 0) != 0 ||
+                if (escapeShieldBonus != 0 || BGet("escBonus", 0) != 0 ||
                     until != 0 || ready != 0)
                 {
                     escapeShieldBonus = 0;
@@ -953,7 +953,7 @@ namespace TallaDor
                 Effects.HardOff || !Effects.Has(HexKind.EscapePlan) ||
                 GameMain.mainPlayer == null || mecha != GameMain.mainPlayer.mecha)
                 return;
-            if (BL("escUntilLeft", 0) > 0 || BL("escReadyLeft", 0) > 0) return;
+            if (BGet("escUntilLeft", 0) > 0 || BGet("escReadyLeft", 0) > 0) return;
             // The bonus is 1000000, or 2000000 once the wizard goal doubles WizMul.
             escapeShieldBonus = (long)(1000000 * WizMul());
             // 30 minute cooldown, 60 s active
@@ -990,8 +990,8 @@ namespace TallaDor
             if (pct <= 0) return;
             int cap = Effects.HpCap(m);
             if (cap <= 0) return;
-            double ch = Effects.CritChanceRaw();
-            if (ch <= 0) return;
+            double chance = Effects.CritChanceRaw();
+            if (chance <= 0) return;
             // Example: with steps of 0.4 the total goes 0.4, 0.8, 1.2, so one roll happens and 0.2
             // carries over. At most 5 rolls happen per tick. Example: 12.3 gives 5 rolls and
             // leaves 7.3 to drain on later ticks.
@@ -1002,7 +1002,7 @@ namespace TallaDor
             critHealAcc -= n;
             for (int k = 0; k < n; k++)
             {
-                if (UnityEngine.Random.value < ch)
+                if (UnityEngine.Random.value < chance)
                 {
                     // Each success heals at least 1. Example: a cap of 10000 at 0.02 heals 200,
                     // limited by the cap.
@@ -1037,13 +1037,13 @@ namespace TallaDor
                 }
                 if (Effects.Sum(HexKind.CrownLayer) > 0)
                 {
-                    double k = BL("crownK", 0) + delta;
+                    double k = BGet("crownK", 0) + delta;
                     HexState.Bases["crownK"] = k;
                     // Every 1000 of accumulated progress is one crown layer. Example: going from
                     // 2999 to 3000 changes the layers from 2 to 3, which logs and reapplies all
                     // effects. Effects are reapplied only when the layer count changes.
                     int layers = (int)(k / 1000.0);
-                    int old = (int)BL("crownL", 0);
+                    int old = (int)BGet("crownL", 0);
                     if (layers != old)
                     {
                         HexState.Bases["crownL"] = layers;
@@ -1112,7 +1112,7 @@ namespace TallaDor
             // Example: 999999000 + 2000 is capped at 1000000000 and sets wiz. Only the completing
             // call returns true, and later calls return false because the goal is done.
             if (count < 0 || WizardDone()) return false;
-            double progress = Math.Min(WizTarget, BL("wizP", 0) + count);
+            double progress = Math.Min(WizTarget, BGet("wizP", 0) + count);
             HexState.Bases["wizP"] = progress;
             if (progress < WizTarget) return false;
             HexState.Bases["wiz"] = 1;

@@ -98,16 +98,16 @@ namespace TallaDor
             hz = 44100;
             if (wav == null || wav.Length < 44) return null;
             if (!(wav[0] == 0x52 && wav[1] == 0x49 && wav[2] == 0x46 && wav[3] == 0x46)) return null;
-            int pos = 12, fmt = 1, bits = 16, dataAt = -1, dataLen = 0;
+            int pos = 12, channels = 1, bits = 16, dataAt = -1, dataLen = 0;
             while (pos + 8 <= wav.Length)
             {
                 string id = ((char)wav[pos]).ToString() + (char)wav[pos + 1] + (char)wav[pos + 2] + (char)wav[pos + 3];
                 int size = BitConverter.ToInt32(wav, pos + 4);
                 if (id == "fmt ")
                 {
-                    // fmt is read from byte 2 of the fmt chunk body and serves as the channel
+                    // channels is read from byte 2 of the fmt chunk body and serves as the channel
                     // count for frame stride and mixing.
-                    fmt = BitConverter.ToInt16(wav, pos + 8 + 2);
+                    channels = BitConverter.ToInt16(wav, pos + 8 + 2);
                     hz = BitConverter.ToInt32(wav, pos + 8 + 4);
                     bits = BitConverter.ToInt16(wav, pos + 8 + 14);
                 }
@@ -124,18 +124,18 @@ namespace TallaDor
             if (dataAt < 0 || bits != 16) return null;
             // Each frame holds 2 bytes per channel, so 1000 data bytes in two channels give 250
             // frames.
-            int frames = dataLen / (2 * fmt);
+            int frames = dataLen / (2 * channels);
             float[] output = new float[frames];
             for (int i = 0; i < frames; i++)
             {
-                int at = dataAt + i * 2 * fmt;
+                int at = dataAt + i * 2 * channels;
                 // Dividing by 32768 maps the range -32768..32767 onto -1..just under 1.
                 float v = BitConverter.ToInt16(wav, at) / 32768f;
-                if (fmt > 1)
+                if (channels > 1)
                 {
-                    for (int c = 1; c < fmt; c++) v += BitConverter.ToInt16(wav, at + c * 2) / 32768f;
+                    for (int c = 1; c < channels; c++) v += BitConverter.ToInt16(wav, at + c * 2) / 32768f;
                     // Averaging the channels keeps the mixed value within the same range.
-                    v /= fmt;
+                    v /= channels;
                 }
                 output[i] = v;
             }

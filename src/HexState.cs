@@ -216,9 +216,9 @@ namespace TallaDor
             // file claimed for this identity.
             if (!File.Exists(receipt))
             {
-                using (var reader = new StreamWriter(new FileStream(
+                using (var writer = new StreamWriter(new FileStream(
                     receipt, FileMode.CreateNew, FileAccess.Write, FileShare.Read)))
-                    reader.Write(identity);
+                    writer.Write(identity);
             }
             RestoreLegacySnapshot(blob);
             Plugin.Log?.LogInfo("migrated legacy hex progress for " + slot

@@ -5,27 +5,27 @@ using System.Reflection;
 namespace TallaDor {
   // 击杀统计：机甲造成的击杀计数（敌/我/中立均可）
   internal static class KillCounterPatch {
-    static FieldInfo lcField;   // CombatStat.lastCaster
+    static FieldInfo lastCasterField;   // CombatStat.lastCaster
     static FieldInfo typeField; // SkillTarget.type
-    static FieldInfo otField;   // CombatStat.objectType
+    static FieldInfo objectTypeField;   // CombatStat.objectType
 
     internal static bool TryInstall(Harmony h) {
       try {
-        Type statT = AccessTools.TypeByName("CombatStat");
-        Type targT = AccessTools.TypeByName("SkillTarget");
-        if (statT == null) { Plugin.Log.LogWarning("kill counter: CombatStat not found"); return false; }
+        Type combatStatType = AccessTools.TypeByName("CombatStat");
+        Type skillTargetType = AccessTools.TypeByName("SkillTarget");
+        if (combatStatType == null) { Plugin.Log.LogWarning("kill counter: CombatStat not found"); return false; }
         // NonPublic is included so private fields resolve as well as public ones.
-        lcField = statT.GetField("lastCaster", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-        otField = statT.GetField("objectType", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-        if (targT != null) typeField = targT.GetField("type", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-        var hz = statT.GetMethod("HandleZeroHp", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+        lastCasterField = combatStatType.GetField("lastCaster", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+        objectTypeField = combatStatType.GetField("objectType", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+        if (skillTargetType != null) typeField = skillTargetType.GetField("type", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+        var handleZeroHp = combatStatType.GetMethod("HandleZeroHp", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
         // Pre reads all three fields without null checks, so the patch is installed only when
         // every member resolved.
-        if (hz == null || lcField == null || typeField == null || otField == null) {
+        if (handleZeroHp == null || lastCasterField == null || typeField == null || objectTypeField == null) {
           Plugin.Log.LogWarning("kill counter: members not found"); return false;
         }
         // 前缀接管（pre 仅计数统计，返回 true 让原 HandleZeroHp 照常执行）
-        h.Patch(hz, prefix: new HarmonyMethod(typeof(KillCounterPatch).GetMethod("Pre",
+        h.Patch(handleZeroHp, prefix: new HarmonyMethod(typeof(KillCounterPatch).GetMethod("Pre",
                    BindingFlags.Static | BindingFlags.NonPublic)));
         Plugin.Log.LogInfo("kill counter patch ok: CombatStat.HandleZeroHp");
         return true;
@@ -38,13 +38,13 @@ namespace TallaDor {
       // counting failure therefore never stops the game's own zero-HP handling.
       try {
         object inst = __instance;
-        object lc = lcField.GetValue(inst);
+        object lc = lastCasterField.GetValue(inst);
         if (lc == null) return true;
         object ty = typeField.GetValue(lc);
         if (ty == null) return true;
         int tyInt = Convert.ToInt32(ty);
         if (tyInt != 15) return true; // 非机甲
-        object ot = otField.GetValue(inst);
+        object ot = objectTypeField.GetValue(inst);
         // A null object type maps to -1, which falls outside the counted set.
         int otInt = ot == null ? -1 : Convert.ToInt32(ot);
         if (otInt != 0 && otInt != 4 && otInt != 6) return true;

@@ -86,10 +86,10 @@ namespace TallaDor
                 float headH = 24f * k;
                 Rect head = new Rect(panel.x + pad, panel.y + 6f * k, panel.width - pad * 2f, headH);
                 GUI.Label(new Rect(head.x, head.y, 200f * k, headH), "海克斯 " + HexState.Owned.Count + "/" + Effects.Slots(), stLabel);
-                bool pendA = HexState.Pending > 0;
+                bool hasPending = HexState.Pending > 0;
                 Rect btn = new Rect(head.xMax - 200f * k, head.y, 200f * k, headH);
                 bool overBtn = btn.Contains(Event.current.mousePosition);
-                if (pendA)
+                if (hasPending)
                 {
                     DrawUI.Fill(btn, overBtn ? new Color(0.20f, 0.27f, 0.35f, 1f) : new Color(0.145f, 0.19f, 0.25f, 1f));
                     DrawUI.Outline(btn, new Color(colAccent.r, colAccent.g, colAccent.b, overBtn ? 0.95f : 0.6f), 1);
@@ -99,7 +99,7 @@ namespace TallaDor
                     DrawUI.Fill(btn, new Color(0.10f, 0.11f, 0.13f, 0.9f));
                     DrawUI.Outline(btn, new Color(colEdge.r, colEdge.g, colEdge.b, 0.45f), 1);
                 }
-                string pendStr = pendA ? "海克斯抽奖 · 剩 " + HexState.Pending + " 次" : "海克斯抽奖 · 剩 0 次";
+                string pendStr = hasPending ? "海克斯抽奖 · 剩 " + HexState.Pending + " 次" : "海克斯抽奖 · 剩 0 次";
                 GUI.Label(btn, pendStr, stBtn);
                 // An invisible button laid over the label takes the click. It opens the draw
                 // window even when no draws are pending.

@@ -19,7 +19,7 @@ namespace TallaDor {
     // the warp arrays' radius doubles and trips inside an array cost no energy,
     // the star cannon's cooldown halves, the Star Assembler gains 8 slots (up to
     // 24) and Matter Decompressor receivers produce twice as much.
-    // Active is re-read on every call, so dropping the hexagon restores MML's
+    // Active is re-read on every call, so dropping the hexagon restores MMS's
     // own numbers at once.
     internal static class MmsBridge {
         /// <summary>
@@ -140,25 +140,25 @@ namespace TallaDor {
                 n += Patch(tWarp, "GetRadiusByEnergyPerFrame", null, "RadiusPost");
                 n += Patch(typeof(StationComponent),
                     "CalcTripEnergyCost", null, "TripPost");
-                // MML lowers the Dark Fog hive debuff in a megastructure star;
+                // MMS lowers the Dark Fog hive debuff in a megastructure star;
                 // lift it there while active, and let receivers pick the extra
                 // products of the Matter Decompressor and Crystal Reconstructor.
                 n += Patch(typeof(DysonSphere), "get_energyDFHivesDebuffCoef",
                     null, "DebuffPost");
                 n += Patch(typeof(EnemyDFHiveSystem), "DecisionAI", null, null,
                     transpiler: "ProtectHiveTransfer");
-                var types = FindType("MoreMegaStructure.ReceiverPatchers");
-                oreTypesFi = AccessTools.Field(types, "ProductId2MegaType");
+                var receiverPatchers = FindType("MoreMegaStructure.ReceiverPatchers");
+                oreTypesFi = AccessTools.Field(receiverPatchers, "ProductId2MegaType");
                 megaDecomp = EnumValue("MatterDecompressor");
                 megaCrystal = EnumValue("CrystalReconstructor");
-                receiverHeat = AccessTools.Field(types, "productHeat");
+                receiverHeat = AccessTools.Field(receiverPatchers, "productHeat");
                 // The receiver hooks all rewrite lookups on these two dictionaries, so they are
                 // skipped entirely when either field is missing.
                 if (oreTypesFi != null && receiverHeat != null) {
                     var ui = FindType("MoreMegaStructure.UIReceiverPatchers");
                     n += Patch(tMod, "GameTick_GammaBody", null, null,
                         transpiler: "ReceiverOutput");
-                    n += Patch(types, "RequestDysonSpherePowerPrePatch",
+                    n += Patch(receiverPatchers, "RequestDysonSpherePowerPrePatch",
                         null, null, transpiler: "ReceiverPowerMode");
                     n += Patch(ui, "UIOnUpdatePostPatch", null, null,
                         transpiler: "ReceiverUiMode");
@@ -414,10 +414,10 @@ namespace TallaDor {
             // The player hand-off is replaced with a call that also receives local 0; when the
             // call is absent, collection is left unchanged.
             var playerAdd = AccessTools.Method(typeof(Player), nameof(Player.TryAddItemToPackage));
-            var ok = code.FindIndex(i => i.opcode == OpCodes.Callvirt &&
+            var packageAdd = code.FindIndex(i => i.opcode == OpCodes.Callvirt &&
                 Equals(i.operand, playerAdd));
-            if (ok >= 0)
-                ProductionSpray.ReplaceCall(code, ok,
+            if (packageAdd >= 0)
+                ProductionSpray.ReplaceCall(code, packageAdd,
                     AccessTools.Method(typeof(ProductionSpray), "CollectManualOutput"),
                     new CodeInstruction(OpCodes.Ldloc_0));
             return code;
@@ -620,7 +620,7 @@ namespace TallaDor {
                 MegaTypeAt(__instance.starData.index) > 0) __result = 1;
         }
 
-        // Hives at a megastructure star get no swarm power from MML's hive AI
+        // Hives at a megastructure star get no swarm power from MMS's hive AI
         // while active.
         private static IEnumerable<CodeInstruction> ProtectHiveTransfer(
             IEnumerable<CodeInstruction> instructions) {
@@ -750,10 +750,10 @@ namespace TallaDor {
         /// </summary>
         private static void IaBegin(DysonSphere __0, ref AssemblyTick __state) {
             if (__0 == null || __0.starData == null || Effects.HardOff) return;
-            var safetyRecipe = Effects.RecipeFreeOn && !Effects.SafeMode;
-            var safeProduct = (Effects.CritProdOn && !Effects.SafeMode) ||
+            var freeRecipe = Effects.RecipeFreeOn && !Effects.SafeMode;
+            var settleProducts = (Effects.CritProdOn && !Effects.SafeMode) ||
                 ProductionSpray.Active || Effects.WizardTaskOn;
-            if (!safetyRecipe && !safeProduct) return;
+            if (!freeRecipe && !settleProducts) return;
             var tick = new AssemblyTick {
                 Star = __0.starData.index,
                 Previous = currentAssembly
@@ -762,7 +762,7 @@ namespace TallaDor {
             // transpiler calls during the update.
             __state = tick;
             currentAssembly = tick;
-            if (safeProduct) {
+            if (settleProducts) {
                 // Snapshots are copies, so FinishAssemblyProducts can count each product's rise
                 // during this update.
                 var store = ProductBuffer(iaStorageFi, tick.Star);
@@ -774,7 +774,7 @@ namespace TallaDor {
                         new Dictionary<int, int>(inc);
                 }
             }
-            if (!safetyRecipe) return;
+            if (!freeRecipe) return;
             var inputs = iaInputsFi == null ? null :
                 iaInputsFi.GetValue(null) as Dictionary<int, List<List<int>>>;
             var counts = iaCountsFi == null ? null :
@@ -838,7 +838,7 @@ namespace TallaDor {
             return buffers != null && buffers.TryGetValue(star, out value) ? value : null;
         }
 
-        // Settle critical products right before MML handles remote gear
+        // Settle critical products right before MMS handles remote gear
         // delivery, add free recipe cycles, and carry pending proliferator
         // points onto products handed to the player.
         private static IEnumerable<CodeInstruction> InterstellarProduction(
@@ -869,17 +869,17 @@ namespace TallaDor {
             // own with a warning while the rest still applies.
             AddFreeAssemblyCycles(code, original, generator);
             var playerAdd = AccessTools.Method(typeof(Player), nameof(Player.TryAddItemToPackage));
-            var ok = code.FindIndex(op => op.opcode == OpCodes.Callvirt &&
+            var packageAdd = code.FindIndex(op => op.opcode == OpCodes.Callvirt &&
                 Equals(op.operand, playerAdd));
             // ReceiveAssemblyProduct has the same arguments as the instance method with the player
             // first, so only the call instruction changes.
-            if (ok >= 0)
-                ProductionSpray.ReplaceCall(code, ok,
+            if (packageAdd >= 0)
+                ProductionSpray.ReplaceCall(code, packageAdd,
                     AccessTools.Method(typeof(MmsBridge), "ReceiveAssemblyProduct"));
             return code;
         }
 
-        // Before MML's no-waste step, take the free cycles out of the planned
+        // Before MMS's no-waste step, take the free cycles out of the planned
         // count, and add them back just before the recipe's output is made.
         private static void AddFreeAssemblyCycles(List<CodeInstruction> code,
             MethodBase original, ILGenerator generator) {
@@ -1031,7 +1031,7 @@ namespace TallaDor {
             tick.Before = null;
             var critical = Effects.CritProdChance();
             var criticalBonus = Effects.ProductionCritBonus;
-            var restrictProducts = tick.IncBefore != null && ProductionSpray.Active;
+            var paintProducts = tick.IncBefore != null && ProductionSpray.Active;
             var inc = iaIncFi == null ? null :
                 iaIncFi.GetValue(null) as Dictionary<int, Dictionary<int, int>>;
             // Rises are collected first, because the storage dictionary is written in the next
@@ -1052,7 +1052,7 @@ namespace TallaDor {
                 Effects.AddProductStat(productRegister, product.Key, extra);
                 if (Effects.WizardTaskOn) HexNew.RecordProduction(product.Key,
                     product.Value + extra);
-                if (inc != null && restrictProducts) {
+                if (inc != null && paintProducts) {
                     if (!inc.TryGetValue(star, out var incoming))
                         inc[star] = incoming = new Dictionary<int, int>();
                     incoming.TryGetValue(product.Key, out var current);

@@ -1,7 +1,7 @@
 /*
- * Widens a static matrix-server class from 16 to 24 recipe slots and adds bonus fleet slots to
+ * Widens MoreMegaStructure's static StarAssembly class from 16 to 24 recipe slots and adds bonus fleet slots to
  * both of the player's mech combat modules, using reflection and Harmony patches. MmsSlots.Install
- * must run before the server panel exists. It pins the native import, export and max-index code at
+ * must run before the StarAssembly panel exists. It pins the native import, export and max-index code at
  * 16, so Store and Restore carry slots 16 to 23 through HexState.Bases around each save and load.
  * FleetBonus.Install either hooks the companion fleet-cap plugin or widens the native setup and UI
  * itself. Apply, or the companion hook, then recomputes each module's fleet count from a
@@ -22,7 +22,7 @@ using UnityEngine.UI;
 
 namespace TallaDor
 {
-    // Appended-only widening of Multifunctional Matrix Server's fixed 16-slot
+    // Appended-only widening of MoreMegaStructure StarAssembly's fixed 16-slot
     // controls.
     internal static class MmsSlots
     {
@@ -42,7 +42,7 @@ namespace TallaDor
             "productSpeedRequest", "recipeAssemblerFactor"
         };
 
-        private static Type assembly;
+        private static Type starAssemblyType;
         private static FieldInfo slotCount;
         private static FieldInfo[] stateFields;
         private static Action<int> cacheRecipeData;
@@ -60,19 +60,19 @@ namespace TallaDor
         /// </summary>
         internal static bool Install(Harmony harmony, Type starAssembly)
         {
-            assembly = starAssembly;
-            slotCount = AccessTools.Field(assembly, "slotCount");
+            starAssemblyType = starAssembly;
+            slotCount = AccessTools.Field(starAssemblyType, "slotCount");
             if (slotCount == null || (int)slotCount.GetValue(null) != NativeSlots) return false;
             // The panel may be built lazily, when 16 controls are already baked.
-            if (AccessTools.Field(assembly, "GigaFactoryUIObj").GetValue(null) != null) return false;
-            stateFields = Array.ConvertAll(stateNames, name => AccessTools.Field(assembly, name));
+            if (AccessTools.Field(starAssemblyType, "GigaFactoryUIObj").GetValue(null) != null) return false;
+            stateFields = Array.ConvertAll(stateNames, name => AccessTools.Field(starAssemblyType, name));
             // Compilation can rename members across releases. Leave native
             // behavior untouched rather than partially appending to a parallel
             // variable array while upstream uses a different layout.
             if (Array.Exists(stateFields, field => field == null)) return false;
             cacheRecipeData = Delegate.CreateDelegate(typeof(Action<int>), AccessTools.Method(
-                assembly, "CalcInGameDataByStarIndex")) as Action<int>;
-            var speed = AccessTools.Field(assembly, "speedNeededToUnlockSlot").GetValue(null)
+                starAssemblyType, "CalcInGameDataByStarIndex")) as Action<int>;
+            var speed = AccessTools.Field(starAssemblyType, "speedNeededToUnlockSlot").GetValue(null)
                 as List<long>;
             if (speed == null || speed.Count != NativeSlots) return false;
 
@@ -82,8 +82,8 @@ namespace TallaDor
             // These three methods keep working on 16 slots, so saved data keeps its native width
             // and the extra slots travel only through Store and Restore.
             foreach (var name in new[] { "CalcMaxSlotIndex", "Import", "Export" })
-                harmony.Patch(AccessTools.Method(assembly, name), transpiler: width);
-            harmony.Patch(AccessTools.Method(assembly, "InitUI"), postfix: new HarmonyMethod(
+                harmony.Patch(AccessTools.Method(starAssemblyType, name), transpiler: width);
+            harmony.Patch(AccessTools.Method(starAssemblyType, "InitUI"), postfix: new HarmonyMethod(
                 AccessTools.Method(typeof(MmsSlots), nameof(BindButtons))));
 
             // Each added slot reuses the last native unlock threshold, so slots 16 to 23 unlock
@@ -122,16 +122,16 @@ namespace TallaDor
         private static void BindButtons()
         {
             if (!expanded || buttonsBound) return;
-            var icons = AccessTools.Field(assembly, "recipeIcons").GetValue(null) as System.Collections.IList;
-            var removeButtons = AccessTools.Field(assembly, "removeRecipeBtnObjs").GetValue(null)
+            var icons = AccessTools.Field(starAssemblyType, "recipeIcons").GetValue(null) as System.Collections.IList;
+            var removeButtons = AccessTools.Field(starAssemblyType, "removeRecipeBtnObjs").GetValue(null)
                 as System.Collections.IList;
             if (icons == null || removeButtons == null || icons.Count < NativeSlots + ExtraSlots
                 || removeButtons.Count < NativeSlots + ExtraSlots) return;
             // Delegates are created once and capture only the index.
             var choose = Delegate.CreateDelegate(typeof(Action<int>), AccessTools.Method(
-                assembly, "OnRecipeSelectClick")) as Action<int>;
+                starAssemblyType, "OnRecipeSelectClick")) as Action<int>;
             var clear = Delegate.CreateDelegate(typeof(Action<int>), AccessTools.Method(
-                assembly, "OnRecipeRemoveClick")) as Action<int>;
+                starAssemblyType, "OnRecipeRemoveClick")) as Action<int>;
             for (int i = NativeSlots; i < NativeSlots + ExtraSlots; i++)
             {
                 // The copy gives each listener its own index; capturing the shared loop variable i
@@ -176,17 +176,17 @@ namespace TallaDor
                         break;
                     }
                     string prefix = "iaSlot." + starIndex + "." + slot;
-                    int restoredRecipeId = (int)recipeIds[slot];
+                    int recipeId = (int)recipeIds[slot];
                     // A slot counts as occupied when its recipe id is positive or a column-0 key
                     // is stored. Saving a slot whose id is not positive but still has a stored key
                     // falls through and removes that slot's keys instead of writing them.
                     bool hasBase = HexState.Bases.TryGetValue(prefix + ".0", out _);
                     // Never create a physically empty fixed column.
-                    if (saving && restoredRecipeId <= 0 && !hasBase) continue;
+                    if (saving && recipeId <= 0 && !hasBase) continue;
                     // On load, a slot with no stored key and recipe id 0 is left alone. A nonzero
                     // id with no stored key still falls through, and column 0 then receives the
                     // default 0 from the failed lookup, which clears that slot's recipe.
-                    if (!saving && !hasBase && restoredRecipeId == 0) continue;
+                    if (!saving && !hasBase && recipeId == 0) continue;
                     for (int column = 0; column < columns.Length; column++)
                     {
                         if (starIndex >= columns[column].Count) continue;
@@ -197,7 +197,7 @@ namespace TallaDor
                         string key = prefix + "." + column;
                         if (saving)
                         {
-                            if (restoredRecipeId > 0)
+                            if (recipeId > 0)
                                 HexState.Bases[key] = Convert.ToDouble(row[slot]);
                             else HexState.Bases.Remove(key);
                         }
@@ -309,7 +309,7 @@ namespace TallaDor
             if (module == null || module.moduleFleets == null
                 || module.moduleFleetPoses == null) return;
             int extra = (int)Math.Round(Effects.Sum(HexKind.FleetAdd));
-            string updatedKey = "fleet." + kind;
+            string keyPrefix = "fleet." + kind;
             // observed is the count before this call, and it bounds which slots are recycled
             // below.
             int observed = module.fleetCount;
@@ -318,8 +318,8 @@ namespace TallaDor
             // whatever changed fleetCount since the last write: base 8, written 10 and observed 12
             // give 10.
             if (knownBase.HasValue) baseline = knownBase.Value;
-            else if (HexState.Bases.TryGetValue(updatedKey + ".base", out baseline)
-                && HexState.Bases.TryGetValue(updatedKey + ".written", out double written))
+            else if (HexState.Bases.TryGetValue(keyPrefix + ".base", out baseline)
+                && HexState.Bases.TryGetValue(keyPrefix + ".written", out double written))
             {
                 baseline += observed - written;
             }
@@ -348,8 +348,8 @@ namespace TallaDor
             module.fleetCount = target;
             // Storing both the baseline and the count written lets the next call tell this
             // method's own change apart from changes made elsewhere.
-            HexState.Bases[updatedKey + ".base"] = baseline;
-            HexState.Bases[updatedKey + ".written"] = (double)target;
+            HexState.Bases[keyPrefix + ".base"] = baseline;
+            HexState.Bases[keyPrefix + ".written"] = (double)target;
         }
 
         // Grows the fleet arrays, cycling through the existing poses.

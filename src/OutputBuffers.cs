@@ -154,17 +154,17 @@ namespace TallaDor
             for (int f = 0; f < Math.Min(GameMain.data.factoryCount, factories.Length); f++)
             {
                 var factory = factories[f];
-                var storage = factory?.factorySystem;
-                if (storage == null) continue;
+                var factorySystem = factory?.factorySystem;
+                if (factorySystem == null) continue;
                 string factoryKey = KeyPrefix + factory.planetId + ".";
-                if (storage.assemblerPool != null)
-                    for (int i = 1; i < Math.Min(storage.assemblerCursor, storage.assemblerPool.Length); i++)
-                        { ref var assembler = ref storage.assemblerPool[i];
+                if (factorySystem.assemblerPool != null)
+                    for (int i = 1; i < Math.Min(factorySystem.assemblerCursor, factorySystem.assemblerPool.Length); i++)
+                        { ref var assembler = ref factorySystem.assemblerPool[i];
                           if (assembler.id == i) SyncArray(saving, factoryKey + "a." + assembler.entityId,
                               assembler.produced, assembler.recipeExecuteData?.products); }
-                if (storage.labPool != null)
-                    for (int i = 1; i < Math.Min(storage.labCursor, storage.labPool.Length); i++)
-                        { ref var lab = ref storage.labPool[i];
+                if (factorySystem.labPool != null)
+                    for (int i = 1; i < Math.Min(factorySystem.labCursor, factorySystem.labPool.Length); i++)
+                        { ref var lab = ref factorySystem.labPool[i];
                           if (lab.id == i) SyncArray(saving, factoryKey + "l." + lab.entityId,
                               lab.produced, lab.recipeExecuteData?.products); }
                 if (saving)

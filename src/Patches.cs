@@ -91,9 +91,9 @@ namespace TallaDor
                     try {
                         // Looked up by name on every tick. If the field is absent, the write is
                         // skipped and only the laser stays forced on.
-                        FieldInfo bombFuelF = typeof(Mecha).GetField("bombActive",
+                        FieldInfo bombActiveField = typeof(Mecha).GetField("bombActive",
                             BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                        if (bombFuelF != null) bombFuelF.SetValue(__instance, true);
+                        if (bombActiveField != null) bombActiveField.SetValue(__instance, true);
                     } catch (Exception) { }
                 }
             }

@@ -464,9 +464,9 @@ namespace TallaDor
         {
             // Each companion is tested first by plugin GUID, ignoring case, and then by exact
             // assembly name.
-            OrbitalRing = HasGuid(OrbitalRingGuid) || Has("ProjectOrbitalRing");
-            GenesisBook = HasGuid(GenesisBookGuid) || Has("ProjectGenesis");
-            Tcfv = HasGuid(BattleGuid) || HasGuid("ckcz123.DSP_Battle") || Has("DSP_Battle");
+            OrbitalRing = HasGuid(OrbitalRingGuid) || HasAssembly("ProjectOrbitalRing");
+            GenesisBook = HasGuid(GenesisBookGuid) || HasAssembly("ProjectGenesis");
+            Tcfv = HasGuid(BattleGuid) || HasGuid("ckcz123.DSP_Battle") || HasAssembly("DSP_Battle");
             Mms = DetectMms();
             Plugin.Log.LogInfo("compat: OrbitalRing=" + OrbitalRing + " GenesisBook=" + GenesisBook + " TCFV=" + Tcfv + " MMS=" + Mms);
         }
@@ -509,7 +509,7 @@ namespace TallaDor
             // Checks run from cheapest to most expensive: the plugin table first, then assembly
             // names, then a type search across all assemblies.
             if (HasGuid("Gnimaerd.DSP.plugin.MoreMegaStructure") || HasGuid("MoreMegaStructure")) return true;
-            if (Has("MoreMegaStructure")) return true;
+            if (HasAssembly("MoreMegaStructure")) return true;
             return HasType("MoreMegaStructure.StarAssembly");
         }
 
@@ -541,7 +541,7 @@ namespace TallaDor
             return false;
         }
 
-        private static bool Has(string assemblyName)
+        private static bool HasAssembly(string assemblyName)
         {
             try
             {

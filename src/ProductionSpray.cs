@@ -191,7 +191,7 @@ namespace TallaDor {
 				products = machine.recipeExecuteData?.products;
 			}
 			// The item id is kept because SendItemToPlayer takes it by ref.
-			int baseline = item;
+			int originalItem = item;
 			int retained = OutputBuffers.TakeArray(produced, products, item, count, false);
 			inc = PaintAmount(count, Math.Max(inc, retained));
 			player.SendItemToPlayer(ref item, ref count, ref inc, toPackage, sent);
@@ -199,8 +199,8 @@ namespace TallaDor {
 			// buffer slot: min(count, inc / 4). Example: 2 items left with inc 12 deposit min(2,
 			// 3) = 2.
 			if (count > 0 && inc > 0 && products != null) {
-				int index = Array.IndexOf(products, baseline);
-				if (index >= 0) OutputBuffers.DepositArray(produced, index, baseline, Math.Min(count, inc / 4), produced[index]);
+				int index = Array.IndexOf(products, originalItem);
+				if (index >= 0) OutputBuffers.DepositArray(produced, index, originalItem, Math.Min(count, inc / 4), produced[index]);
 			}
 		}
 
@@ -246,9 +246,9 @@ namespace TallaDor {
 		/// from the buffer instead of zero.
 		/// </summary>
 		private static IEnumerable<CodeInstruction> ReadFractionatorProduct(IEnumerable<CodeInstruction> instructions) {
-			var inputInc = AccessTools.Field(typeof(FractionatorComponent), "fluidOutputInc");
+			var outputInc = AccessTools.Field(typeof(FractionatorComponent), "fluidOutputInc");
 			var code = instructions.ToList();
-			int start = code.FindLastIndex(op => op.opcode == System.Reflection.Emit.OpCodes.Ldfld && Equals(op.operand, inputInc));
+			int start = code.FindLastIndex(op => op.opcode == System.Reflection.Emit.OpCodes.Ldfld && Equals(op.operand, outputInc));
 			if (start < 0 || code[start + 2].opcode != System.Reflection.Emit.OpCodes.Ldc_I4_0)
 				throw new InvalidOperationException("Fractionator manual extraction changed");
 			ReplaceCall(code, start + 2, AccessTools.Method(typeof(ProductionSpray), "TakeFractionatorProduct"), new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_0));
@@ -272,13 +272,13 @@ namespace TallaDor {
 		private static IEnumerable<CodeInstruction> TransferLabProduct(IEnumerable<CodeInstruction> instructions) {
 			var output = AccessTools.Field(typeof(LabComponent), "produced");
 			var code = instructions.ToList();
-			int remainder = code.FindLastIndex(code.FindLastIndex(op => op.opcode == System.Reflection.Emit.OpCodes.Stind_I4) - 1, i => i.opcode == System.Reflection.Emit.OpCodes.Ldfld && Equals(i.operand, output));
+			int producedLoad = code.FindLastIndex(code.FindLastIndex(op => op.opcode == System.Reflection.Emit.OpCodes.Stind_I4) - 1, i => i.opcode == System.Reflection.Emit.OpCodes.Ldfld && Equals(i.operand, output));
 			int last = code.FindLastIndex(i => i.opcode == System.Reflection.Emit.OpCodes.Stind_I4);
-			int myStore = code.FindLastIndex(last - 1, i => i.opcode == System.Reflection.Emit.OpCodes.Stind_I4);
-			if (remainder < 0 || myStore < 3 || code[myStore - 1].opcode != System.Reflection.Emit.OpCodes.Add || !code[myStore - 2].IsLdloc(null))
+			int transferStore = code.FindLastIndex(last - 1, i => i.opcode == System.Reflection.Emit.OpCodes.Stind_I4);
+			if (producedLoad < 0 || transferStore < 3 || code[transferStore - 1].opcode != System.Reflection.Emit.OpCodes.Add || !code[transferStore - 2].IsLdloc(null))
 				throw new InvalidOperationException("Lab product transfer changed");
-			ReplaceCall(code, myStore, AccessTools.Method(typeof(ProductionSpray), "StoreLabTransfer"),
-				new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_0), new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_1), new CodeInstruction(code[myStore - 2].opcode, code[myStore - 2].operand));
+			ReplaceCall(code, transferStore, AccessTools.Method(typeof(ProductionSpray), "StoreLabTransfer"),
+				new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_0), new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_1), new CodeInstruction(code[transferStore - 2].opcode, code[transferStore - 2].operand));
 			return code;
 		}
 		/// <summary>
@@ -351,9 +351,9 @@ namespace TallaDor {
 			RewriteFactoryOutputs(code, miner ? "InsertMiner" : "InsertReceiver");
 			if (!miner) {
 				var heat = AccessTools.Field(typeof(PowerGeneratorComponent), "productHeat");
-				int product = code.FindIndex(op => op.opcode == System.Reflection.Emit.OpCodes.Ldfld && Equals(op.operand, heat));
-				if (product < 0 || code[product + 2].opcode != System.Reflection.Emit.OpCodes.Div) throw new InvalidOperationException("Receiver production calculation changed");
-				code.Insert(product + 3, new CodeInstruction(System.Reflection.Emit.OpCodes.Call, AccessTools.Method(typeof(ProductionSpray), "ProductionRate")));
+				int heatLoad = code.FindIndex(op => op.opcode == System.Reflection.Emit.OpCodes.Ldfld && Equals(op.operand, heat));
+				if (heatLoad < 0 || code[heatLoad + 2].opcode != System.Reflection.Emit.OpCodes.Div) throw new InvalidOperationException("Receiver production calculation changed");
+				code.Insert(heatLoad + 3, new CodeInstruction(System.Reflection.Emit.OpCodes.Call, AccessTools.Method(typeof(ProductionSpray), "ProductionRate")));
 			}
 			return code;
 		}
@@ -430,10 +430,10 @@ namespace TallaDor {
 			var code = instructions.ToList();
 			TrackStores(code, typeof(FractionatorComponent), "productOutputCount", "StoreFractionator", System.Reflection.Emit.OpCodes.Ldarg_1, null);
 			var product = AccessTools.Field(typeof(FractionatorComponent), "productId");
-			int beltInside = code.FindIndex(op => op.opcode == System.Reflection.Emit.OpCodes.Callvirt && Equals(op.operand, beltInsert) &&
+			int beltCall = code.FindIndex(op => op.opcode == System.Reflection.Emit.OpCodes.Callvirt && Equals(op.operand, beltInsert) &&
 			                                      code.IndexOf(op) >= 3 && Equals(code[code.IndexOf(op) - 3].operand, product));
-			if (beltInside >= 0) {
-				ReplaceCall(code, beltInside, AccessTools.Method(typeof(ProductionSpray), "InsertFractionator"), new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_0), new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_1));
+			if (beltCall >= 0) {
+				ReplaceCall(code, beltCall, AccessTools.Method(typeof(ProductionSpray), "InsertFractionator"), new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_0), new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_1));
 			}
 			else {
 				// Another machine mod exposes the same route as a FractionatorPatch static method.
@@ -648,7 +648,7 @@ namespace TallaDor {
 				if (code[at].opcode != System.Reflection.Emit.OpCodes.Ldflda || !Equals(code[at].operand, store)
 				    || code[at + 1].opcode != System.Reflection.Emit.OpCodes.Dup || code[at + 2].opcode != System.Reflection.Emit.OpCodes.Ldind_I4
 				    || code[at + 4].opcode != System.Reflection.Emit.OpCodes.Add || code[at + 5].opcode != System.Reflection.Emit.OpCodes.Stind_I4) continue;
-				foreach (int guarded in new[] { 0, 1, 2, 4 }) { code[at + guarded].opcode = System.Reflection.Emit.OpCodes.Nop; code[at + guarded].operand = null; }
+				foreach (int offset in new[] { 0, 1, 2, 4 }) { code[at + offset].opcode = System.Reflection.Emit.OpCodes.Nop; code[at + offset].operand = null; }
 				code[at + 5].opcode = System.Reflection.Emit.OpCodes.Call;
 				code[at + 5].operand = AccessTools.Method(typeof(ProductionSpray), "Collect");
 				replaced++;

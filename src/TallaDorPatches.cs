@@ -12,22 +12,22 @@ namespace TallaDor {
 internal static class ExactMechaDurability {
     private static Mecha owner;
     private static int applied;
-    private static int field;
-    private static int upgrade;
+    private static int hpMax;
+    private static int hpMaxUpgrade;
     private static double scale;
 
     internal static void Set(Mecha mecha, int value) {
         // A value of zero or less clears the owner, and that turns the override off.
         owner = value > 0 ? mecha : null;
         applied = value;
-        field = mecha.hpMax;
-        upgrade = mecha.hpMaxUpgrade;
+        hpMax = mecha.hpMax;
+        hpMaxUpgrade = mecha.hpMaxUpgrade;
         scale = Effects.HpScale(mecha);
     }
 
     [HarmonyPostfix]
     private static void Post(Mecha __instance, ref int __result) {
-        if (owner == __instance && field == __instance.hpMax && upgrade == __instance.hpMaxUpgrade && scale == Effects.HpScale(__instance))
+        if (owner == __instance && hpMax == __instance.hpMax && hpMaxUpgrade == __instance.hpMaxUpgrade && scale == Effects.HpScale(__instance))
             __result = applied;
     }
 }

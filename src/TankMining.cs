@@ -72,20 +72,20 @@ internal static class TankMining {
     if (data?.factories == null || GameMain.history == null) return;
     HexState.Bases[Clock] = last + elapsed * 60;
 
-    var managerRate = Multiplier() * elapsed;
-    if (managerRate <= 0) return;
+    var stepScale = Multiplier() * elapsed;
+    if (stepScale <= 0) return;
     // A cost of 0 turns off vein depletion.
-    var blockedCost = Effects.VeinGuardOn ? 0 : Math.Max(0, GameMain.history.miningCostRate);
-    var solid = Rate(2301, EMinerType.Vein) * managerRate;
+    var miningCost = Effects.VeinGuardOn ? 0 : Math.Max(0, GameMain.history.miningCostRate);
+    var solid = Rate(2301, EMinerType.Vein) * stepScale;
     // This oil rate is multiplied by each vein's amount in Mine.
-    var oil = 5 * Rate(2307, EMinerType.Oil) * VeinData.oilSpeedMultiplier * managerRate;
-    var water = Pumps * Rate(2306, EMinerType.Water) * managerRate;
+    var oil = 5 * Rate(2307, EMinerType.Oil) * VeinData.oilSpeedMultiplier * stepScale;
+    var water = Pumps * Rate(2306, EMinerType.Water) * stepScale;
     for (var index = 0; index < data.factoryCount && index < data.factories.Length; index++) {
       var factory = data.factories[index];
       if (factory?.transport?.stationPool == null || factory.planet == null
         || factory.planet.type == EPlanetType.Gas || factory.transport.stationCursor <= 1) continue;
       // now / 60 is the rotation turn in Mine.
-      try { Mine(factory, solid, oil, water, blockedCost, now / 60); }
+      try { Mine(factory, solid, oil, water, miningCost, now / 60); }
       catch (Exception error) {
         // Only the first failure is logged, and the other planets still run.
         if (!reported)
@@ -120,7 +120,7 @@ internal static class TankMining {
     var stations = Math.Min(transport.stationCursor, transport.stationPool.Length);
     for (var stationIndex = 1; stationIndex < stations; stationIndex++) {
       var station = transport.stationPool[stationIndex];
-      if (station is not { id: var active, isCollector: false, isVeinCollector: false } || active != stationIndex) continue;
+      if (station is not { id: var stationId, isCollector: false, isVeinCollector: false } || stationId != stationIndex) continue;
       var store = station.storage;
       if (store == null) continue;
       lock (store)
