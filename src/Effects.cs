@@ -883,7 +883,7 @@ namespace TallaDor {
         private static long RecoveryGain(ref double fraction, long maximum, long missing, double rate, double seconds) {
             if (maximum <= 0 || missing <= 0) { fraction = 0; return 0; }
             double total = fraction + maximum * rate * seconds;
-            long gain = (long)Math.Min((double)missing, Math.Floor(total + 1e-9));
+            long gain = (long)Math.Min(missing, Math.Floor(total + 1e-9));
             fraction = gain == missing ? 0 : Math.Max(0, total - gain);
             return gain;
         }

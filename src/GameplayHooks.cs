@@ -1132,7 +1132,7 @@ namespace TallaDor {
       // as many slots as its count needs; items with no proto use 10000 plus their ID as the key.
       int next = 0;
       var items = LDB.items;
-      foreach (var pair in totals.OrderBy(pair => (long?)items.Select(pair.Key)?.index ?? 10000L + pair.Key)) {
+      foreach (var pair in totals.OrderBy(pair => items.Select(pair.Key)?.index ?? 10000L + pair.Key)) {
         var stack = pair.Value;
         while (stack.Count > 0) {
           while (next < length && result[next].filter > 0) next++;
@@ -1332,7 +1332,7 @@ namespace TallaDor {
       if (energy <= 0 || Effects.HardOff) return energy;
       double multiplier = receiver ? Effects.RayOutputMultiplier : Effects.GeneratorOutputMultiplier;
       return multiplier == 1 ? energy :
-        (long)Math.Min((double)long.MaxValue, Math.Round(energy * multiplier));
+        (long)Math.Min(long.MaxValue, Math.Round(energy * multiplier));
     }
   }
 }

@@ -349,7 +349,7 @@ namespace TallaDor
             // Storing both the baseline and the count written lets the next call tell this
             // method's own change apart from changes made elsewhere.
             HexState.Bases[keyPrefix + ".base"] = baseline;
-            HexState.Bases[keyPrefix + ".written"] = (double)target;
+            HexState.Bases[keyPrefix + ".written"] = target;
         }
 
         // Grows the fleet arrays, cycling through the existing poses.

@@ -538,7 +538,7 @@ namespace TallaDor {
 		internal static int InsertScalar(PlanetFactory factory, int entity, int offset, int item, byte count, byte inc,
 			out byte remain, int source, int sourceItem, int present) {
 			int retained = OutputBuffers.PeekScalar(factory, source, sourceItem, present, count);
-			byte requested = (byte)Math.Min(byte.MaxValue, Math.Max((int)inc, retained));
+			byte requested = (byte)Math.Min(byte.MaxValue, Math.Max(inc, retained));
 			int accepted = factory.InsertInto(entity, offset, item, count, requested, out remain);
 			if (accepted > 0) OutputBuffers.UseScalar(factory, source, sourceItem, Math.Min(retained, Math.Max(0, requested - remain)));
 			return accepted;
@@ -550,7 +550,7 @@ namespace TallaDor {
 		private static bool InsertFractionator(CargoTraffic traffic, int belt, int item, byte count, byte inc,
 			ref FractionatorComponent source, PlanetFactory factory) {
 			int retained = OutputBuffers.PeekScalar(factory, source.entityId, item, source.productOutputCount, count);
-			bool accepted = traffic.TryInsertItemAtHead(belt, item, count, (byte)Math.Min(byte.MaxValue, Math.Max((int)inc, retained)));
+			bool accepted = traffic.TryInsertItemAtHead(belt, item, count, (byte)Math.Min(byte.MaxValue, Math.Max(inc, retained)));
 			if (accepted) OutputBuffers.UseScalar(factory, source.entityId, item, retained);
 			return accepted;
 		}
@@ -631,7 +631,7 @@ namespace TallaDor {
 				ref var machine = ref systems.labPool[lab]; retained = OutputBuffers.TakeArray(machine.produced, machine.recipeExecuteData?.products, item, count, true);
 			}
 			// Never lower the inc the game already handed out.
-			inc = (byte)Math.Min(byte.MaxValue, Math.Max((int)inc, retained));
+			inc = (byte)Math.Min(byte.MaxValue, Math.Max(inc, retained));
 		}
 
 		/// <summary>

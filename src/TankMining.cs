@@ -156,7 +156,7 @@ internal static class TankMining {
               if (!well) earned = Math.Min(earned, (int)Math.Ceiling(vein.amount / cost));
               // For a due of 2.3, the debit is 2, and the leftover 0.3 is passed to Effects.Roll,
               // which may add one.
-              var due = Math.Min(well ? Math.Max(0, vein.amount - OilFloor) : (double)vein.amount,
+              var due = Math.Min(well ? Math.Max(0, vein.amount - OilFloor) : vein.amount,
                 earned * cost);
               var debit = (int)due;
               if (due > debit && Effects.Roll(due - debit)) debit++;
