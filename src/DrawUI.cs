@@ -19,7 +19,7 @@ namespace TallaDor {
         /// TexScale maps the 312-unit native card width to the 300-unit drawn width; the card sits
         /// NativeLeft pixels into a 512-pixel square texture, so CardH = 512 * 300 / 312 ≈ 492.3.
         /// </summary>
-        const float CardW = 300f, NativeCardW = 312f, NativeTex = 512f, NativeLeft = 100f, TexScale = 300f / 312f;
+        const float CardW = 300f, NativeCardW = 312f, NativeTex = 512f, NativeLeft = 100f, TexScale = CardW / NativeCardW;
         const float CardH = NativeTex * TexScale, CardTop = 118f, CardGap = 44f;
         const string SlotsFullNotice = "槽位已满，先移除一张海克斯。";
         const string MissingMatrices = "宇宙矩阵不足，无法刷新。";
@@ -227,7 +227,7 @@ namespace TallaDor {
             }
             // The glow square extends CardH/2 ≈ 246.15 past the texture on every side, so its side
             // is 2*CardH ≈ 984.6.
-            Rect tex = CardTexRect(body), glowR = new Rect(tex.x - 246.15384f, tex.y - 246.15384f, 984.61536f, 984.61536f);
+            Rect tex = CardTexRect(body), glowR = new Rect(tex.x - CardH * .5f, tex.y - CardH * .5f, CardH * 2f, CardH * 2f);
             // The whole card fades in through GUI.color alpha; in CancelMode it is drawn fully
             // opaque.
             Color oldGui = GUI.color; GUI.color = new Color(oldGui.r, oldGui.g, oldGui.b, oldGui.a * (CancelMode ? 1f : reveal));
@@ -541,7 +541,7 @@ namespace TallaDor {
             if (cost <= 0) { HexState.RefreshCount++; Roll(); HexSfx.Play("refresh"); return; }
             try {
                 // Reads how many items with id 6006 the player's package holds.
-                int matrix = 6006, have = GameMain.mainPlayer.package.GetItemCount(matrix);
+                int matrix = HexNew.UniverseMatrixId, have = GameMain.mainPlayer.package.GetItemCount(matrix);
                 if (have < cost) { notice = MissingMatrices; return; }
                 int inc;
                 int removed = GameMain.mainPlayer.package.TakeItem(matrix, cost, out inc);

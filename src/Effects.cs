@@ -163,7 +163,7 @@ namespace TallaDor {
             // The exact long target, clamped to 9e18, goes to ExtendedDurability. The int-based
             // fields get a copy capped at two billion, so they cannot overflow.
             long exactTarget = (long)Math.Round(Math.Max(1, Math.Min(9_000_000_000_000_000.0, target)));
-            target = Math.Min(exactTarget, 2_000_000_000L);
+            target = Math.Min(exactTarget, ExtendedDurability.NativeLimit);
             if (target < 1) target = 1;
             int actualField = HpMaxFieldFor(m, target, hpScale);
 
@@ -350,7 +350,7 @@ namespace TallaDor {
                     if (m == null) return null;
                     // Health per second is the durability maximum × RegenHpPct / 100. Shield per
                     // second is the shield capacity × RegenShieldPct.
-                    double health = ExtendedDurability.Maximum(m) * Sum(HexKind.RegenHpPct) / 100;
+                    double health = ExtendedDurability.Maximum(m) * Sum(HexKind.RegenHpPct) / DurabilityUnitsPerPoint;
                     long shield = (long)Math.Round(m.energyShieldCapacity * Sum(HexKind.RegenShieldPct));
                     return "每秒回复 " + health.ToString("0.##") + " 点耐久、" + FormatShieldEnergy(shield) + " 护盾";
                 }
@@ -758,7 +758,7 @@ namespace TallaDor {
             if (HexState.Bases.ContainsKey("laserDone") && !HexState.Bases.ContainsKey("laserOn")) BSet("laserLegacyFix", 1);
             var dead = new List<string>();
             foreach (string k in HexState.Bases.Keys) {
-                if (k == "gift.tank.1.0.10" || k.StartsWith("tank.", StringComparison.Ordinal)) continue;
+                if (k == HexState.TankGift || k.StartsWith("tank.", StringComparison.Ordinal)) continue;
                 if (k=="fleetDone" || k=="laserDone" || k=="schema" || k=="hpLegacyBase" || k=="dmgK" || k=="dmgE" || k=="dmgB" || k=="dmgM" || k=="dmgK_w" || k=="dmgE_w" || k=="dmgB_w" || k=="dmgM_w" || k=="laserLegacyFix" || k=="questCore") continue;
                 dead.Add(k);
             }
@@ -1082,7 +1082,7 @@ namespace TallaDor {
         /// snapshot array is reused for the same produced array.
         /// </summary>
         internal static void BeforeProduction(int[] produced, int[] items, bool critEligible) {
-            if (HardOff||produced==null||items==null||(!ProductionSpray.Active&&!(critEligible ? CritProdOn && !SafeMode : LabOutputBonus>0)&&(!WizardTaskOn||Array.IndexOf(items,6006)<0))) return;
+            if (HardOff||produced==null||items==null||(!ProductionSpray.Active&&!(critEligible ? CritProdOn && !SafeMode : LabOutputBonus>0)&&(!WizardTaskOn||Array.IndexOf(items,HexNew.UniverseMatrixId)<0))) return;
             int[] before = productionBefore.GetValue(produced, current => new int[current.Length]);
             Array.Copy(produced, before, produced.Length);
         }
@@ -1115,7 +1115,7 @@ namespace TallaDor {
         /// counted in the product statistics and output buffers.
         /// </summary>
         internal static void AfterProduction(int[] produced, int[] items, int[] productRegister, bool lab = false) {
-            if (HardOff||produced==null||items==null||(!ProductionSpray.Active&&!(lab ? LabOutputBonus>0 : CritProdOn && !SafeMode)&&(!WizardTaskOn||Array.IndexOf(items,6006)<0))) return;
+            if (HardOff||produced==null||items==null||(!ProductionSpray.Active&&!(lab ? LabOutputBonus>0 : CritProdOn && !SafeMode)&&(!WizardTaskOn||Array.IndexOf(items,HexNew.UniverseMatrixId)<0))) return;
             int[] before;
             if (!productionBefore.TryGetValue(produced, out before)) return;
             double chance = lab ? 0 : CritProdChance();
@@ -1817,7 +1817,7 @@ namespace TallaDor {
             string text = "额外护盾上限 +" + FormatShieldEnergy(bonus);
             double outputRate = mecha.energyShieldEnergyRate;
             return outputRate > 0
-                ? text + "（" + (bonus / (outputRate * 100)).ToString("N0") + " 点）"
+                ? text + "（" + (bonus / (outputRate * DurabilityUnitsPerPoint)).ToString("N0") + " 点）"
                 : text;
         }
 

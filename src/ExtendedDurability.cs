@@ -133,7 +133,7 @@ internal static class ExtendedDurability {
     return (int)Math.Round(Current(mecha) / (double)Maximum(mecha) * Effects.HpCap(mecha));
   }
   private static int DisplayPoints(Mecha mecha) =>
-    (int)Math.Min(int.MaxValue, Current(mecha) / 100);
+    (int)Math.Min(int.MaxValue, Current(mecha) / Effects.DurabilityUnitsPerPoint);
   /// <summary>
   /// Each hp load becomes a call on the same Mecha. When it is followed by a constant 100 and div,
   /// those two instructions are removed, because DisplayPoints divides by itself.

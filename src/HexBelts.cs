@@ -108,7 +108,7 @@ namespace TallaDor
         private static int MotionSpeed(int speed)
         {
             return (int)Math.Min(
-                2147483647L, (long)speed * multiplier);
+                int.MaxValue, (long)speed * multiplier);
         }
 
         /// <summary>
@@ -301,7 +301,7 @@ namespace TallaDor
                 if (inserter.stage == EInserterStage.Sending
                     || inserter.stage == EInserterStage.Returning)
                     // Preserve travel progress when the STT changes.
-                    inserter.time = (int)Math.Min(2147483647L,
+                    inserter.time = (int)Math.Min(int.MaxValue,
                         (long)Math.Max(0, inserter.time) * targetStt / inserter.stt);
                 inserter.stt = targetStt;
             }

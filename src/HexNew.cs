@@ -59,7 +59,7 @@ namespace TallaDor
             double v = LayerD(key, cur, mul);
             // The value is clamped to the int range before rounding, because casting a larger
             // double to int would not give a usable result.
-            if (v > 2147483647.0) v = 2147483647.0;
+            if (v > int.MaxValue) v = int.MaxValue;
             if (v < 0) v = 0;
             return (int)Math.Round(v);
         }
@@ -770,7 +770,7 @@ namespace TallaDor
             // range 0 to 1e6.
             if (b < 1) b = 1;
             double v = b * mul;
-            if (v > 2147483647.0) v = 2147483647.0;
+            if (v > int.MaxValue) v = int.MaxValue;
             if (v < 0) v = 0;
             int r = (int)Math.Round(v);
             if (r < 1) r = 1;

@@ -37,7 +37,7 @@ namespace TallaDor
         internal static bool CanOpen => HexState.CanSave && HexState.Owned.Count > 0
             && !HexState.Drawing && HexState.Pending < int.MaxValue
             && (Active || (Remaining == 0 && Price <= int.MaxValue
-            && (GameMain.mainPlayer?.package?.GetItemCount(6006) ?? -1) >= Price));
+            && (GameMain.mainPlayer?.package?.GetItemCount(HexNew.UniverseMatrixId) ?? -1) >= Price));
 
         // Taken whole; returns false and keeps the items otherwise.
         internal static bool Start()
@@ -47,7 +47,7 @@ namespace TallaDor
             if (Active) return true;
             var player = GameMain.mainPlayer;
             int requested = (int)Price;
-            const int item = 6006;
+            const int item = HexNew.UniverseMatrixId;
             int taken = player.package.TakeItem(item, requested, out int inc);
             if (taken != requested)
             {

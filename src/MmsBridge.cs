@@ -504,8 +504,8 @@ namespace TallaDor {
             // The slot count is read until a value above 1 is found; before that, 16 is used as
             // the cap, which limits the index to 15.
             if (iaSlotCap <= 1) iaSlotCap = ReadSlotCount();
-            var max = iaSlotCap > 1 ? iaSlotCap : 16;
-            var target = __result + 8;
+            var max = iaSlotCap > 1 ? iaSlotCap : MmsSlots.NativeSlots;
+            var target = __result + MmsSlots.ExtraSlots;
             if (target > max - 1) target = max - 1;
             if (target < __result) target = __result;
             __result = target;

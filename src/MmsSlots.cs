@@ -282,7 +282,7 @@ namespace TallaDor
             var p = GameMain.mainPlayer;
             var mecha = p == null ? null : p.mecha;
             if (mecha == null) return;
-            int baseline = 8 + 2 * (level - 7);
+            int baseline = NativeSlots + 2 * (level - 7);
             // The ground module is emptied while LaserBoostOn is set; the space module never is.
             if (c == mecha.groundCombatModule) ApplyModule(c, "ground",
                 Effects.LaserBoostOn, baseline);

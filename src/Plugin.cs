@@ -25,7 +25,7 @@ namespace TallaDor
     // Soft dependencies only affect load ordering.
     [BepInDependency("Gnimaerd.DSP.plugin.MoreMegaStructure", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency(Compat.BattleGuid, BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("aimod.VoidFleetCap", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(FleetBonus.FleetCapGuid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency(Compat.OrbitalRingGuid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency(Compat.GenesisBookGuid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("com.mandao.CondensedProduction", BepInDependency.DependencyFlags.SoftDependency)]
@@ -483,7 +483,7 @@ namespace TallaDor
         {
             // The type/product pairs count only while the OrbitalRing flag is set; otherwise only
             // type 7 matches.
-            return type == 7 || (OrbitalRing && (
+            return type == (int)EVeinType.Oil || (OrbitalRing && (
                 (type == 16 && product == 6202) ||
                 (type == 19 && product == 1000)));
         }
