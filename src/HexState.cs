@@ -137,7 +137,7 @@ namespace TallaDor
 
             // The gift is handled once per save because the Bases key marks it done; a new game
             // only gets the marker.
-            if (!"1.0.10".Equals("1.0.10", StringComparison.Ordinal) || Bases.ContainsKey(TankGift)) return;
+            if (Bases.ContainsKey(TankGift)) return;
             Bases[TankGift] = 1;
             if (!existing) return;
             // When the roster is full or the card is already owned, an extra draw is granted

@@ -5,20 +5,18 @@ namespace TallaDor
     // Gameplay-effect vocabulary.
     public enum HexKind
     {
-        // player worker
+        // player
         HpFlat, HpPct, ShieldPct, ShieldFromHp, WalkPct, JumpPct, SailPct, WarpPct,
         RegenHpPct, RegenShieldPct, FleetAdd, GrantMatrices, RerollAllPrism,
-        // combat worker
+        // combat
         StackBoost, AllStatsPct, WeaponDmgPct, DroneAllPct, KineticToBlast, BlastToEnergy,
         RangePct, LaserBoost, MuzzleAdd, PenetrationPct, KillHp, KillQuest,
         // power
         DroneDmgPct, DroneRofPct, DroneDurPct, StarLumPct, Fractionator, WarperRefund,
-        // building batch 1
+        // buildings
         AmmoAll, AmmoRofPct, CritHex, CritDouble, CritDmg, CritProd, SprayLight, SprayHeavy, KillBuff,
-        // building batch 2
         EjectorSpeed, TurretBoost, VeinGuard, AssemblerSpeed, RecipeFree, BeltSpeed, PowerCut,
         WindBoost, DropBoost, StationMine, GenBoost,
-        // building batch 3
         TurretHpPct, CraftRangePct, PowerDrainPct, AmmoDmgStack, KillHealPct, KillShieldPct,
         /// <summary>
         /// MmsBridge reads GoliathFlag as an on/off switch through Effects.Sum, active when the sum
