@@ -12,6 +12,9 @@ namespace TallaDor
         public string Desc;
         public Rarity R;
         public bool Once;
+        /// <summary>
+        /// Pairs each kind with its value; a list, so one kind may appear twice.
+        /// </summary>
         public List<KeyValuePair<HexKind, double>> Mods = new List<KeyValuePair<HexKind, double>>();
     }
 }
