@@ -790,8 +790,7 @@ namespace TallaDor
             else if (laserForced) { laserForced = false; m.laserActive = false; }
 
             double dmgMul = 1.0 + Effects.Sum(HexKind.LaserDmgPct);
-            double costRaw = Effects.Sum(HexKind.LaserCostPct);
-            double costMul = 1.0 + costRaw;
+            double costMul = 1.0 + Effects.Sum(HexKind.LaserCostPct);
             // a -100% hex must not zero the cost; stock value is the ceiling
             if (costMul < 0.05) costMul = 0.05;
             if (costMul > 1.0) costMul = 1.0;

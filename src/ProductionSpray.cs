@@ -113,8 +113,7 @@ namespace TallaDor {
 			var native = AccessTools.Method(typeof(Player), "TryAddItemToPackage");
 			int add = code.FindIndex(i => i.opcode == System.Reflection.Emit.OpCodes.Callvirt && Equals(i.operand, native));
 			if (add < 0) throw new InvalidOperationException("Manual output changed");
-			var helper = AccessTools.Method(typeof(ProductionSpray), "CollectManualOutput");
-			ReplaceCall(code, add, helper, new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_0));
+			ReplaceCall(code, add, AccessTools.Method(typeof(ProductionSpray), "CollectManualOutput"), new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_0));
 			// The power generator also hands its product straight to the player's hand.
 			if (original.DeclaringType == typeof(UIPowerGeneratorWindow)) {
 				var setHand = AccessTools.Method(typeof(Player), "SetHandItemInc_Unsafe");
