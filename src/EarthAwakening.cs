@@ -524,19 +524,19 @@ namespace TallaDor
                     && string.IsNullOrEmpty(entry.overrideLabel))
                     continue; // Its native row is already exact.
                 long total = 0L;
-                int seen = 0;
+                int veinCount = 0;
                 // Sums the remaining amount and the vein count over every group of this mineral
                 // type.
                 foreach (VeinGroup vein in groups)
                 {
                     if ((int)vein.type != refId) continue;
                     total += vein.amount;
-                    seen += vein.count;
+                    veinCount += vein.count;
                 }
                 if (entry == null)
                 {
                     // Add no row for a mineral with no veins left.
-                    if (seen <= 0) continue;
+                    if (veinCount <= 0) continue;
                     entry = (UIResAmountEntry)GetResourceEntry.Invoke(detail, null);
                     // A new row goes before the tip entry, or at the end when there is no tip or
                     // it is not in the list.
@@ -559,7 +559,7 @@ namespace TallaDor
                 // With infinite resources the row shows the vein count; otherwise it shows the
                 // total amount.
                 entry.valueString = (GameMain.data.gameDesc.isInfiniteResource
-                    ? seen : total).ToString("N0");
+                    ? veinCount : total).ToString("N0");
             }
             // The panel's row count is updated only when a row was inserted.
             if (added) detail.SetResCount(entries.Count);

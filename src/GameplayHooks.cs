@@ -65,8 +65,8 @@ namespace TallaDor {
     /// int slots from overflowing.
     /// </summary>
     sealed class SortStack { internal long Count, Inc; }
-    static AssemblerBatch resolveAssembler;
-    static LabBatch resolveLab;
+    static AssemblerBatch assemblerBatch;
+    static LabBatch labBatch;
     /// <summary>
     /// Keyed by the served array's identity, so each machine gets its own entry and the entry can
     /// go once that array is no longer referenced.
@@ -475,9 +475,9 @@ namespace TallaDor {
         // throwOnError is true, so a missing type ends in the catch and is logged, as does a
         // failed delegate creation.
         var engine = plugin.Instance.GetType().Assembly.GetType("CondensedProduction.MultEngine", true);
-        resolveAssembler = (AssemblerBatch)Delegate.CreateDelegate(typeof(AssemblerBatch),
+        assemblerBatch = (AssemblerBatch)Delegate.CreateDelegate(typeof(AssemblerBatch),
           AccessTools.Method(engine, "GetAsmKConsume"));
-        resolveLab = (LabBatch)Delegate.CreateDelegate(typeof(LabBatch),
+        labBatch = (LabBatch)Delegate.CreateDelegate(typeof(LabBatch),
           AccessTools.Method(engine, "GetLabKConsume"));
         Plugin.Log.LogInfo("CondensedProduction free batch integration active");
       } catch (Exception ex) { Plugin.Log.LogWarning("CondensedProduction batch API: " + ex); }
@@ -491,7 +491,7 @@ namespace TallaDor {
     /// </summary>
     static int AssemblerFreeIndex(ref AssemblerComponent assembler) {
       int free = RecipeFreeIndex(assembler.recipeExecuteData, assembler.served, true, true);
-      if (free == AllIngredients && resolveAssembler != null) { var copy = assembler; copy.served = null; resolveAssembler(ref copy); }
+      if (free == AllIngredients && assemblerBatch != null) { var copy = assembler; copy.served = null; assemblerBatch(ref copy); }
       return free;
     }
     /// <summary>
@@ -499,7 +499,7 @@ namespace TallaDor {
     /// </summary>
     static int LabFreeIndex(ref LabComponent lab) {
       int free = RecipeFreeIndex(lab.recipeExecuteData, lab.served, true, false);
-      if (free == AllIngredients && resolveLab != null) { var copy = lab; copy.served = null; resolveLab(ref copy); }
+      if (free == AllIngredients && labBatch != null) { var copy = lab; copy.served = null; labBatch(ref copy); }
       return free;
     }
 
@@ -647,11 +647,11 @@ namespace TallaDor {
       var served = AccessTools.Field(original.DeclaringType, "served");
       var replicating = AccessTools.Field(original.DeclaringType, "replicating");
       // The first store of true into replicating after the second loop is where production starts.
-      int startCheck = codes.FindIndex(inputEnds[1] + 1,
+      int productionStart = codes.FindIndex(inputEnds[1] + 1,
         i => i.opcode == OpCodes.Stfld && Equals(i.operand, replicating));
-      if (startCheck < 0 || codes[startCheck - 1].opcode != OpCodes.Ldc_I4_1)
+      if (productionStart < 0 || codes[productionStart - 1].opcode != OpCodes.Ldc_I4_1)
         throw new InvalidOperationException("Production start changed");
-      codes.InsertRange(startCheck + 1, new[] {
+      codes.InsertRange(productionStart + 1, new[] {
         new CodeInstruction(OpCodes.Ldarg_0), new CodeInstruction(OpCodes.Ldfld, served), new CodeInstruction(OpCodes.Call, Helper(nameof(FinishRecipeStart)))
       });
       var freeIndex = generator.DeclareLocal(typeof(int));
@@ -677,13 +677,13 @@ namespace TallaDor {
         codes[end - 6].labels.Add(skip);
         var body = (Label)codes[end].operand;
         int at = codes.FindIndex(i => i.labels.Contains(body));
-        var item = new CodeInstruction(codes[end - 2].opcode, codes[end - 2].operand);
+        var slotLoad = new CodeInstruction(codes[end - 2].opcode, codes[end - 2].operand);
         // The body label moves to the new check, so every pass, including the first, asks
         // SkipIngredient before running the body for that slot.
         codes[at].labels.Remove(body);
-        item.labels.Add(body);
+        slotLoad.labels.Add(body);
         codes.InsertRange(at, new[] {
-          item, new CodeInstruction(OpCodes.Ldloc, freeIndex),
+          slotLoad, new CodeInstruction(OpCodes.Ldloc, freeIndex),
           new CodeInstruction(OpCodes.Call, Helper(nameof(SkipIngredient))),
           new CodeInstruction(OpCodes.Brtrue, skip)
         });

@@ -122,19 +122,19 @@ namespace TallaDor
             // Both crown multipliers read the layer count that OnKill writes to crownL, scaled by
             // WizMul and StackEffect. Example: 3 layers with no wizard and a stack of 1 gives a
             // stat multiplier of 1 + 0.04 * 3 = 1.12.
-            double lay = Effects.Has(HexKind.CrownLayer)
+            double layers = Effects.Has(HexKind.CrownLayer)
                 ? BGet("crownL", 0) * WizMul() * StackEffect() : 0;
-            double m = 1.0 + 0.04 * lay;
+            double m = 1.0 + 0.04 * layers;
             crownStatMul = m;
             return m;
         }
         internal static double CrownSpeedMul()
         {
-            double lay = Effects.Has(HexKind.CrownLayer)
+            double layers = Effects.Has(HexKind.CrownLayer)
                 ? BGet("crownL", 0) * WizMul() * StackEffect() : 0;
             // Example: 3 layers gives 1 - 0.24 = 0.76, and 11 layers would give 0.12, which the
             // floor below raises to 0.15.
-            double m = 1.0 - 0.08 * lay;
+            double m = 1.0 - 0.08 * layers;
             if (m < 0.15) m = 0.15;
             crownSpeedMul = m;
             return m;

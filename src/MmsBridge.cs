@@ -674,11 +674,11 @@ namespace TallaDor {
             // Expects the table load, the star index and an element load, and inserts the mapping
             // right after the loaded type value.
             var code = instructions.ToList();
-            var star = code.FindIndex(i => i.opcode == OpCodes.Ldsfld &&
+            var tableLoad = code.FindIndex(i => i.opcode == OpCodes.Ldsfld &&
                 Equals(i.operand, megaTypesFi));
-            if (scienceNexus < 0 || star < 0 || code[star + 2].opcode != OpCodes.Ldelem_I4)
+            if (scienceNexus < 0 || tableLoad < 0 || code[tableLoad + 2].opcode != OpCodes.Ldelem_I4)
                 throw new InvalidOperationException("MMS science nexus ejector check changed");
-            code.Insert(star + 3, new CodeInstruction(OpCodes.Call,
+            code.Insert(tableLoad + 3, new CodeInstruction(OpCodes.Call,
                 AccessTools.Method(typeof(MmsBridge), "EjectorMegaType")));
             return code;
         }
@@ -968,8 +968,8 @@ namespace TallaDor {
         /// positive, nothing is planned or the effects are off.
         /// </summary>
         private static int FreeAssemblyCrafts(int star, int slot, int planned) {
-            var critical = Effects.FreeCycleChance;
-            if (critical <= 0 || planned <= 0 || Effects.HardOff || Effects.SafeMode) return 0;
+            var chance = Effects.FreeCycleChance;
+            if (chance <= 0 || planned <= 0 || Effects.HardOff || Effects.SafeMode) return 0;
             var inputs = iaInputsFi?.GetValue(null) as Dictionary<int, List<List<int>>>;
             var counts = iaCountsFi?.GetValue(null) as Dictionary<int, List<List<int>>>;
             if (inputs == null || counts == null ||
@@ -994,9 +994,9 @@ namespace TallaDor {
             // One material, or two with a chance of at least 1, makes every planned cycle free;
             // two with a smaller chance leave the count to ExtraCriticalProducts, capped at
             // planned.
-            if (materials == 1 || (materials == 2 && critical >= 1)) return planned;
+            if (materials == 1 || (materials == 2 && chance >= 1)) return planned;
             return materials == 2 ? Effects.ExtraCriticalProducts(
-                planned, critical, 1, planned) : 0;
+                planned, chance, 1, planned) : 0;
         }
 
         // Hand the player the proliferator points pending for this product,
